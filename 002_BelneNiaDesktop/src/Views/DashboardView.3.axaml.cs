@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace BelneNia.Desktop.Views;
+
+public partial class DashboardView : UserControl
+{
+}
