@@ -87,9 +87,9 @@ public static class ForwardTicket
     }
 
     // Wire compacto e sem padding.
-    private static string B64(byte[] d) =>
+    internal static string B64(byte[] d) =>
         Convert.ToBase64String(d).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    private static byte[] FromB64(string s)
+    internal static byte[] FromB64(string s)
     {
         s = s.Replace('-', '+').Replace('_', '/');
         // Restores the stripped padding: 22 characters gives 22 % 4 = 2, so 2 '=' are added for

@@ -212,7 +212,7 @@ public sealed class ConnectionController : IDisposable
                 + (linkWarning is null ? "" : " " + linkWarning);
             Set(new EngineStatus(EngineState.Connected, _connectedMessage,
                 GameId: cmd.GameId, RegionId: cmd.RegionId, RelayName: relayName,
-                ConnectedAtEpoch: connectedAtEpoch, Stats: tunnel.GetStats(), AppIds: CurrentApps()));
+                ConnectedAt: connectedAtEpoch, Stats: tunnel.GetStats(), AppIds: CurrentApps()));
 
             // 3) tráfego a cada 1s (bytes/velocidade/RTT); relatório a cada ReportInterval
             _statsTimer = new System.Threading.Timer(_ => PushStats(), null,
@@ -224,6 +224,8 @@ public sealed class ConnectionController : IDisposable
         catch (Exception ex)
         {
             if (tunnel is not null) { tunnel.Rejected -= OnRejected; tunnel.Dispose(); }
+            // A tunnel set above is gone with this failure; the next connect starts again.
+            _tunnel = null;
             await EndServerSessionAsync(api);
             EngineStatus failed;
             // A cancel is told apart by ct. Any other OperationCanceledException falls through to

@@ -9,7 +9,7 @@ namespace BelneNia.Core.Engine;
 /// </summary>
 public static class ElevatedActions
 {
-    public static async Task<string> RunAsync(string action, string? script, string? json)
+    public static async Task<string?> RunAsync(string action, string? script, string? json)
     {
         // An action whose script is null or empty fails its guard and lands in the default arm,
         // throwing "unknown action".
@@ -31,13 +31,13 @@ public static class ElevatedActions
         };
     }
 
-    private static async Task<string> RunPs(string script)
+    private static async Task<string?> RunPs(string script)
     {
         var (exit, stderr) = await ElevatedShell.RunPowerShellAsync(script);
         // A non-zero exit throws only when stderr is blank. Otherwise the stderr text is returned
-        // regardless of exit code, so "ok" means there was no stderr output.
+        // regardless of exit code, so null (success, as callers take it) means no stderr output.
         if (exit != 0 && string.IsNullOrWhiteSpace(stderr))
             throw new InvalidOperationException($"PowerShell saiu com código {exit}.");
-        return string.IsNullOrWhiteSpace(stderr) ? "ok" : stderr;
+        return string.IsNullOrWhiteSpace(stderr) ? null : stderr;
     }
 }

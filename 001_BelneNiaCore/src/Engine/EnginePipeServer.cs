@@ -36,7 +36,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
         Func<NamedPipeServerStream>? createPipe = null,
         Action<string>? log = null,
         string version = "1.0.0",
-        string pipeName = EnginePipe.DefaultPipeName,
+        string pipeName = EnginePipe.Name,
         Rooms.RoomController? rooms = null)
     {
         _controller = controller;
@@ -103,7 +103,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
         try
         {
             await client.SendAsync(new PipeEvent("hello", _controller.Status,
-                Version: _version, Room: _rooms?.Status));
+                ServiceVersion: _version, Room: _rooms?.Status));
             using var reader = new StreamReader(client.Pipe, Encoding.UTF8,
                 detectEncodingFromByteOrderMarks: false, bufferSize: 4096, leaveOpen: true);
             while (!ct.IsCancellationRequested)
@@ -126,7 +126,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
                     case "apps":
                         var sel = await _controller.SetAppsAsync(
                             req.AppIds ?? Array.Empty<int>(), req.AppRegions);
-                        await client.SendAsync(new PipeEvent("apps", Message: sel ?? ""));
+                        await client.SendAsync(new PipeEvent("apps", Result: sel ?? ""));
                         break;
                     case "disconnect":
                         _ = Task.Run(() => _controller.DisconnectAsync("Desconectado."));
@@ -140,7 +140,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
                         _ = Task.Run(async () =>
                         {
                             string? result = await _rooms.ConnectAsync(rc);
-                            await client.SendAsync(new PipeEvent("room-result", Message: result ?? "",
+                            await client.SendAsync(new PipeEvent("room-result", Result: result ?? "",
                                 Room: _rooms.Status));
                         });
                         break;
@@ -152,7 +152,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
                         catch (Exception ex)
                         {
                             // Report the failure back to the app.
-                            await client.SendAsync(new PipeEvent("recording", Message: ex.Message));
+                            await client.SendAsync(new PipeEvent("recording", Error: ex.Message));
                         }
                         break;
                     case "record-stop":
@@ -167,7 +167,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
                         }
                         catch (Exception ex)
                         {
-                            await client.SendAsync(new PipeEvent("elevated", Message: ex.Message));
+                            await client.SendAsync(new PipeEvent("elevated", Error: ex.Message));
                         }
                         break;
                     case "fps-start":
@@ -238,7 +238,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
 
         if (_orphanSince is { } since2 && ClientCount == 0
             && DateTime.UtcNow - since2 > OrphanTimeout
-            && _controller.Status.State is not EngineState.Disconnected)
+            && _controller.Status.State is not EngineState.Idle)
         {
             _orphanSince = null;
             _log("Nenhum app aberto: encerrando a conexão.");

@@ -23,7 +23,7 @@ public interface IEngineClient : IAsyncDisposable
     Task<List<ObservedEndpoint>> StopRecordingAsync();
 
     /// <summary>Executa uma ação com privilégio elevado.</summary>
-    Task<string> RunElevatedAsync(string action, string? script = null, string? json = null);
+    Task<string?> RunElevatedAsync(string action, string? script = null, string? json = null);
 
     /// <summary>Vários apps simultâneos. O padrão pede que o BelneNia seja atualizado.</summary>
     Task<string> SetAppsAsync(IReadOnlyList<int> appIds) => Task.FromResult<string>("Atualize o BelneNia para usar vários apps.");

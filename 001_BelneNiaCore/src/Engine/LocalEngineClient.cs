@@ -48,8 +48,8 @@ public sealed class LocalEngineClient : IEngineClient, IAsyncDisposable
         => _controller.SetAppsAsync(appIds, appRegions);
     public Task StartRecordingAsync(string exeName) { _controller.StartRecording(exeName); return Task.CompletedTask; }
     public Task<List<Api.ObservedEndpoint>?> StopRecordingAsync() => Task.FromResult(_controller.StopRecording());
-    public Task<string> RunElevatedAsync(string action, string? script = null, string? json = null)
-        => ElevatedActions.RunAsync(action, script, json).ContinueWith(t => t.Result);
+    public Task<string?> RunElevatedAsync(string action, string? script = null, string? json = null)
+        => ElevatedActions.RunAsync(action, script, json);
 
     // --- Free Fire RoomManager -----------------------------------------
 

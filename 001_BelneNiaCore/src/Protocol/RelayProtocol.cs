@@ -198,7 +198,7 @@ public static class RelayProtocol
         return down.Seal(dest, DataDownHeader, ipPacket);
     }
 
-    public static uint ToUInt32(IPAddress ip)
+    public static uint ToUInt32(this IPAddress ip)
     {
         Span<byte> bytes = stackalloc byte[4];
         // An IPv6 address needs 16 bytes, so TryWriteBytes fails on the 4-byte buffer and this
@@ -208,7 +208,7 @@ public static class RelayProtocol
         return BinaryPrimitives.ReadUInt32BigEndian(bytes);
     }
 
-    public static IPAddress ToIPAddress(uint ip)
+    public static IPAddress ToIPAddress(this uint ip)
     {
         var bytes = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(bytes, ip);

@@ -308,7 +308,7 @@ public sealed class RoomController : IDisposable
         {
             res = await api.RoomHeartbeatAsync(_roomId, new RoomHeartbeatRequest(
                 _sessionId,
-                stats.Peers.Select(p => new RoomPeerReport(p.Ip, p.RttMs, p.LossPercent)).ToList(),
+                stats.Peers?.Select(p => new RoomPeerReport(p.Ip, p.RttMs, p.LossPercent)).ToList(),
                 stats.BytesUp, stats.BytesDown, stats.Blocked));
         }
         catch (ApiException ex) when (ex.Status is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.NotFound)
@@ -329,7 +329,7 @@ public sealed class RoomController : IDisposable
 
         // Server-side changes to members, allowed ports and open mode reach the tunnel only
         // through the heartbeat.
-        tunnel.Update(ParsePeers(res.Peers, _ip), PortSet.Parse(res.AllowedPorts), res.OpenMode);
+        tunnel.Update(ParsePeers(res.Peers ?? Array.Empty<string>(), _ip), PortSet.Parse(res.AllowedPorts), res.OpenMode);
     }
 
     private void OnRejected() => _ = DisconnectAsync("O servidor encerrou sua conexão com a sala.");

@@ -196,7 +196,7 @@ public sealed class RoomHubHost : IAsyncDisposable
             resp = await _api.HubPollAsync(_roomId, new HubPollRequest(
                 _sessionId, Endpoints(), DirectMembers, UplinkActive), cts.Token);
         }
-        catch (ApiException e) when (e.Status is 401 or 403 or 404)
+        catch (ApiException e) when (e.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound)
         {
             // The server refuses or no longer knows the room, so it is treated as ended.
             Ended?.Invoke(e.Message);
@@ -210,18 +210,19 @@ public sealed class RoomHubHost : IAsyncDisposable
 
         // Sondagens: cada endereço do amigo recebe a sonda para abrir o NAT na direção certa.
         // Repete três vezes.
-        foreach (var p in resp.Punches)
+        foreach (var p in resp.Punches ?? Array.Empty<HubPunch>())
             foreach (var s in p.Endpoints)
                 if (IPEndPoint.TryParse(s, out var to) && to.AddressFamily == AddressFamily.InterNetwork)
                     for (var i = 0; i < 3; i++)
                         _hub?.SendRaw(PunchPayload, to);
 
         // A allow-list do firewall é a lista de participações: quem saiu some da malha também ali.
-        var allowed = resp.Allowed.ToHashSet();
-        allowed.Add(_sessionId);   // a própria sessão do dono (hospedar e jogar na mesma máquina)
+        // Uma resposta sem a lista não derruba ninguém.
+        var allowed = resp.Allowed?.ToHashSet();
+        allowed?.Add(_sessionId);   // a própria sessão do dono (hospedar e jogar na mesma máquina)
         // Every session missing from the allow-list is dropped. The owner's id was added above, so
         // a player on the same machine stays.
-        if (_hub?.KickExcept(allowed) is { } kicked and > 0)
+        if (allowed != null && _hub?.KickExcept(allowed) is { } kicked and > 0)
             _log($"Hub: {kicked} conexão(ões) derrubada(s) pelo painel.");
 
         // A ponte: aberta só enquanto alguém precisa dela, fechada 2 minutos depois do último caso (evita

@@ -3,24 +3,6 @@ using System.Collections.Generic;
 
 namespace BelneNia.Core.Rooms;
 
-/// <summary>
-/// Idle is the first member, so default(RoomState) is Idle.
-/// </summary>
-public enum RoomState
-{
-    Idle,
-    Connecting,
-    Authenticating,
-    Negotiating,
-    TunnelCreating,
-    Connected,
-    OpenPending,
-    Open,
-    Lost,
-    Closing,
-    Error,
-}
-
 /// <summary>Снимок статуса для окна.</summary>
 public sealed record RoomStatus(
     RoomState State,
@@ -53,14 +35,6 @@ public sealed record RoomConnectCommand(
     string? DeviceId = null,
     string? AppVersion = null);
 
-/// <summary>
-/// Record equality compares the port lists by reference, so two sets holding the same ports in
-/// different lists are not equal.
-/// </summary>
-public sealed record PortSet(
-    IReadOnlyList<ushort> TcpIn,
-    IReadOnlyList<ushort> UdpIn);
-
 /// <summary>Параметры виртуальной сети хоста.</summary>
 public sealed record RoomTunnelOptions(
     string RoomName,
@@ -76,3 +50,6 @@ public sealed record RoomTunnelStats(
     long Blocked,
     IReadOnlyList<RoomPeerStat>? Peers,
     double? RelayRttMs);
+
+/// <summary>Medição de um membro da sala, vista por este cliente.</summary>
+public sealed record RoomPeerStat(string Ip, double? RttMs, double LossPercent, double? JitterMs, bool Reachable);
