@@ -22,7 +22,9 @@ var builder = Host.CreateApplicationBuilder(args);
 builder.Services.AddWindowsService(options => options.ServiceName = "BelneNia");
 builder.Services.AddHostedService<EngineWorker>();
 
-builder.Logging.AddEventLog(o => o.SourceName = "BelneNia");
+// The Windows event log exists only on Windows; elsewhere the console logger stays.
+if (OperatingSystem.IsWindows())
+    builder.Logging.AddEventLog(o => o.SourceName = "BelneNia");
 
 var host = builder.Build();
 host.Run();
@@ -52,7 +54,7 @@ internal sealed class EngineWorker : BackgroundService
             Log);
         roomController.HubPortReady = port => HubFirewall.Allow(port, Log);
 
-        await using var pipeServer = new EnginePipeServer(controller, CreatePipe, Log, serviceVersion, roomController: roomController);
+        await using var pipeServer = new EnginePipeServer(controller, CreatePipe, Log, serviceVersion, rooms: roomController);
         pipeServer.Start();
 
         // Blocks until the host signals shutdown; the cancellation is swallowed so the disconnects
@@ -69,6 +71,12 @@ internal sealed class EngineWorker : BackgroundService
     /// <summary>Pipe que o client (sessão logada) conecta. Aceita quem está autenticado e o SYSTEM.</summary>
     private static NamedPipeServerStream CreatePipe()
     {
+        // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket under the file
+        // system's own permissions.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(EnginePipe.Name, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
         var security = new PipeSecurity();
         // Signed-in users get ReadWrite only, not FullControl, so they cannot change the pipe's
         // permissions or owner.

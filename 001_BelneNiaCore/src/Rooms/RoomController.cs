@@ -52,7 +52,7 @@ public sealed class RoomController : IDisposable
     public bool DiscoverNat { get; init; } = true;
 
     /// <summary>Handed to the hub this PC hosts; receives the local port the hub listens on.</summary>
-    public Action<int>? HubPortReady { get; init; }
+    public Action<int>? HubPortReady { get; set; }
 
     public bool HubAnnounceLoopback { get; init; }
 

@@ -7,6 +7,8 @@ public static class Elevation
 {
     public static bool IsAdmin()
     {
+        // Off Windows there is no Administrators role: root is the elevated process.
+        if (!OperatingSystem.IsWindows()) return Environment.IsPrivilegedProcess;
         // True only when the current Windows token is in the Administrators role.
         using var id = WindowsIdentity.GetCurrent();
         return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
