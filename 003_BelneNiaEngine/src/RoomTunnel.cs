@@ -139,7 +139,7 @@ public sealed partial class RoomTunnel : IRoomTunnel
             meter.Sent(s, t);
             try
             {
-                _tunnel.SendPacket(RoomProbe.Build(_ip, ip, muted: false, s, t));
+                _tunnel.SendPacket(RoomProbe.Build(_ip, ip, reply: false, s, t));
             }
             catch { }
         }

@@ -56,6 +56,8 @@ public sealed class TunnelEngine : ITunnelEngine
         public RelayTunnel Tunnel { get; }
         public HelloAckInfo Info { get; }
         public PacketHandler? Handler;
+        /// <summary>Rotas dos jogos que saíram do túnel por conter este servidor; voltam quando ele fecha.</summary>
+        public readonly List<(AppSlot Slot, Ipv4Cidr Net)> RemovedRoutes = new();
     }
 
     private readonly GameProfile _game;
@@ -226,15 +228,16 @@ public sealed class TunnelEngine : ITunnelEngine
                     var frame = _rewriteBuffer.AsSpan(0, wirePacket);
                     ipPayload[..wirePacket].CopyTo(frame);
                     Ipv4.RewriteAddress(frame, true, link.Info.ClientIp);
-                    // When a send on an extra tunnel fails, the packet is dropped uncounted, and
-                    // the finally still releases it.
+                    // When a send fails, the packet is dropped uncounted, and the finally still
+                    // releases it.
                     try { link.Tunnel.SendPacket(frame); }
                     catch (Exception) { continue; }
                 }
                 else
                 {
                     // Sem túnel extra: sai pelo da conexão principal.
-                    _tunnel!.SendPacket(ipPayload);
+                    try { _tunnel!.SendPacket(ipPayload); }
+                    catch (Exception) { continue; }
                 }
                 Interlocked.Increment(ref _packetsUp);
                 Interlocked.Add(ref _bytesUp, ipPayload.Length);
@@ -354,7 +357,7 @@ public sealed class TunnelEngine : ITunnelEngine
                 var link = LinkOf(mainProfile.LinkId);
                 if (!ReferenceEquals(link, slot.Link))
                     _log($"{slot.Profile.Name} agora sai por {link?.Server.Name ?? _relay.Name}.");
-                slot.Profile.LinkId = link?.Id;
+                slot.Profile.LinkId = mainProfile.LinkId;
                 slot.Link = link;
             }
 
@@ -417,7 +420,10 @@ public sealed class TunnelEngine : ITunnelEngine
         {
             // The first slot whose learner claims the flow gets it. Once a route is added or
             // fails, the method returns, so one flow routes at most one game.
-            if (slot.Learner?.OnFlow(e) is not { } network)
+            // The learner reads slot.Routes, which is changed under _appsLock.
+            Ipv4Cidr? learned;
+            lock (_appsLock) learned = slot.Learner?.OnFlow(e);
+            if (learned is not { } network)
             {
                 // The 512 in this message is fixed text. It is not read from the learner.
                 if (slot.Learner?.TakeLimitNotice() == true) _log($"{slot.Profile.Name} já tem {512} redes aprendidas nesta conexão; as novas ficam fora do túnel até reconectar.");
@@ -464,6 +470,7 @@ public sealed class TunnelEngine : ITunnelEngine
         }
 
         var ips = tunnel.RelayEndPoints.Select(e => RelayProtocol.ToUInt32(e.Address)).ToList();
+        var link = new Link(linkId, relay, regionId, tunnel, info);
         // Conflicting routes are removed before the link is published, so packets to the new
         // server never enter the tunnel.
         lock (_appsLock)
@@ -474,6 +481,7 @@ public sealed class TunnelEngine : ITunnelEngine
                 {
                     slot.Routes.Remove(net);
                     RemoveKernelRoute(net);
+                    link.RemovedRoutes.Add((slot, net));
                     _log($"{net} de {slot.Profile.Name} saiu do túnel: contém o servidor {relay.Name}.");
                 }
             // O que os jogos aprenderem depois também ignora esse servidor.
@@ -481,7 +489,6 @@ public sealed class TunnelEngine : ITunnelEngine
             RebuildSnapshot();
         }
 
-        var link = new Link(linkId, relay, regionId, tunnel, info);
         // The handler is stored so RemoveLink and Dispose can unsubscribe exactly this delegate.
         link.Handler = p => OnPacketFromLink(link, p);
         tunnel.PacketReceived += link.Handler;
@@ -504,8 +511,19 @@ public sealed class TunnelEngine : ITunnelEngine
         // _links is released before _appsLock is taken. The two are not nested in this direction.
         lock (_links) if (!_links.Remove(linkId, out link)) return;
         lock (_appsLock)
+        {
             foreach (var slot in _apps.Where(a => ReferenceEquals(a.Link, link)))
             { slot.Link = null; slot.Profile.LinkId = null; }
+            // Routes taken out for this server come back, unless another open server still needs
+            // them left out.
+            foreach (var (slot, net) in link.RemovedRoutes)
+            {
+                if (!_apps.Contains(slot) || slot.Routes.Contains(net) || AllRelayIps().Any(net.Contains)) continue;
+                try { AddKernelRoute(net); slot.Routes.Add(net); }
+                catch (Exception ex) { _log($"Não foi possível rotear {net} de {slot.Profile.Name}: {ex.Message}"); }
+            }
+            RebuildSnapshot();
+        }
         if (link.Handler != null) link.Tunnel.PacketReceived -= link.Handler;
         link.Tunnel.Dispose();
         _log($"Túnel extra até {link.Server.Name} fechado.");
