@@ -45,8 +45,8 @@ public sealed record EngineStatus(
     /// <summary>appIds sendo repassados.</summary>
     IReadOnlyList<int>? AppIds = null)
 {
-    /// <summary>true enquanto o motor está conectando ou conectado.</summary>
-    public bool Busy => State is EngineState.Connecting or EngineState.Connected;
+    /// <summary>true enquanto o motor liga o servidor ou conecta.</summary>
+    public bool Busy => State is EngineState.Starting or EngineState.Connecting;
 
     /// <summary>
     /// This one instance is shared by every caller. Positional record properties are init-only, so
