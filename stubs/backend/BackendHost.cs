@@ -71,6 +71,8 @@ public static class BackendHost
         app.MapGet("/covers/{slug}", (string slug) => Image(s.HasCover(slug)));
         app.MapGet("/covers/{slug}/hero", (string slug) => Image(s.HasCover(slug)));
         app.MapGet("/banners/{id:int}", (int id) => Image(s.HasBanner(id)));
+        app.MapGet("/downloads/BelneNia-Setup-{version}.exe", (string version) =>
+            Results.File(BackendStore.Installer(version), "application/octet-stream"));
 
         app.MapPost("/api/connect", (HttpContext c, ConnectRequest r) =>
             s.Connect(Token(c), c.Request.Headers["X-Device-Id"].FirstOrDefault(), c.Request.Headers["X-App-Version"].FirstOrDefault(), r));

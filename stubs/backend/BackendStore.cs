@@ -193,9 +193,15 @@ public sealed class BackendStore : IAsyncDisposable
     {
         var latest = Version.Parse(_seed.LatestVersion);
         var have = Version.TryParse(current, out var v) ? v : latest;
+        var installer = Installer(_seed.LatestVersion);
         return new AppVersionDto(_seed.LatestVersion, have < latest, have < Version.Parse(_seed.MinVersion),
-            $"{origin}/downloads/BelneNia-Setup-{_seed.LatestVersion}.exe", "", 0, "");
+            $"{origin}/downloads/BelneNia-Setup-{_seed.LatestVersion}.exe",
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(installer)), installer.Length, "");
     }
+
+    /// <summary>O "instalador" servido: só um arquivo de marcação com a versão, não um programa.</summary>
+    public static byte[] Installer(string version) =>
+        System.Text.Encoding.UTF8.GetBytes($"BelneNia {version}: instalador de marcação do stand-in.\n");
 
     public void Report(string? token, object report)
     {
