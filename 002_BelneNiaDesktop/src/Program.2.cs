@@ -10,6 +10,9 @@ static class Program
     // Single instance
     static System.Threading.Mutex? _single;
 
+    /// <summary>
+    /// The UI thread must be a single-threaded apartment for Windows COM features.
+    /// </summary>
     [STAThread]
     public static int Main(string[] args)
     {
@@ -39,14 +42,17 @@ static class Program
         // holds the name; that instance keeps running and this one exits.
         _single = new System.Threading.Mutex(true, @"Local\BelneNia.App", out var first);
         // Created before the ownership check so both the new and the running instance open the
-        // same named event. AutoReset means each Set wakes one wait.
-        var showSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\BelneNia.App.Show");
+        // same named event. AutoReset means each Set wakes one wait. Named events exist only on
+        // Windows; elsewhere there is no show signal.
+        var showSignal = OperatingSystem.IsWindows()
+            ? new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\BelneNia.App.Show")
+            : null;
         if (!first)
         {
             // Já há um BelneNia rodando (que pode estar escondido na bandeja) — traz ele pra frente.
             AppLog.Info("Outra instância já aberta — trazendo para frente.");
             // Asks the running instance to show itself, then exits without starting any UI.
-            showSignal.Set();
+            showSignal?.Set();
             return 0;
         }
 

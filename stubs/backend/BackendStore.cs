@@ -42,7 +42,7 @@ public sealed class BackendStore : IAsyncDisposable
             ?? throw new InvalidDataException(seedFile);
         _games = _seed.Games.Select(g => g with { CoverUrl = $"/covers/{g.Slug}?v=1", HeroUrl = $"/covers/{g.Slug}/hero?v=1" }).ToList();
         _regions = _seed.Regions.ToDictionary(r => r.Id, r => new RegionState(r));
-        foreach (var u in _seed.Users) AddUser(u.Email, u.Password, u.DisplayName, emailVerified: true);
+        foreach (var u in _seed.Users) AddUser(u.Email, u.Password, u.DisplayName, emailVerified: true).TotpSecret = u.TotpSecret;
         Relay = new RelayHost(relayPort, _secret, new NullPacketDevice(), new RelayNetworkOptions(), log);
         Relay.Start();
     }
@@ -70,6 +70,12 @@ public sealed class BackendStore : IAsyncDisposable
             var u = FindUser(r.Email);
             if (u is null || !CryptographicOperations.FixedTimeEquals(Hash(r.Password, u.Salt), u.Hash))
                 throw new StandInError(401, "E-mail ou senha incorretos.");
+            if (u.TotpSecret is { } secret)
+            {
+                // Second factor: without a code the answer only asks for it.
+                if (string.IsNullOrWhiteSpace(r.TotpCode)) return new AuthResponse("", DateTimeOffset.UtcNow, Account(u), Requires2Fa: true);
+                if (!TotpMatches(secret, r.TotpCode.Trim(), DateTimeOffset.UtcNow)) throw new StandInError(401, "Código 2FA inválido.");
+            }
             return Issue(u);
         }
     }
@@ -689,6 +695,28 @@ public sealed class BackendStore : IAsyncDisposable
         return new AuthResponse(token, expires, Account(u));
     }
 
+    /// <summary>RFC 6238: HMAC-SHA1 over the 30-second step, 6 digits; the step before and after also count.</summary>
+    public static string TotpCode(string base32Secret, DateTimeOffset at)
+    {
+        var key = new List<byte>();
+        int buffer = 0, bits = 0;
+        foreach (var c in base32Secret.TrimEnd('=').ToUpperInvariant())
+        {
+            buffer = (buffer << 5) | "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c);
+            bits += 5;
+            if (bits >= 8) { key.Add((byte)(buffer >> (bits - 8))); bits -= 8; }
+        }
+        var counter = new byte[8];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(counter, at.ToUnixTimeSeconds() / 30);
+        var h = HMACSHA1.HashData(key.ToArray(), counter);
+        var o = h[^1] & 0x0F;
+        var code = ((h[o] & 0x7F) << 24 | h[o + 1] << 16 | h[o + 2] << 8 | h[o + 3]) % 1_000_000;
+        return code.ToString("D6");
+    }
+
+    private static bool TotpMatches(string secret, string code, DateTimeOffset now) =>
+        new[] { -30, 0, 30 }.Any(d => TotpCode(secret, now.AddSeconds(d)) == code);
+
     private static byte[] Hash(string password, byte[] salt) =>
         Rfc2898DeriveBytes.Pbkdf2(password, salt, 50_000, HashAlgorithmName.SHA256, 32);
 
@@ -699,7 +727,7 @@ public sealed class BackendStore : IAsyncDisposable
         Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     // ── Estado ──────────────────────────────────────────────────────────
-    private sealed record SeedUser(string Email, string Password, string DisplayName);
+    private sealed record SeedUser(string Email, string Password, string DisplayName, string? TotpSecret = null);
 
     private sealed record SeedData(
         string LatestVersion, string MinVersion, int WakeSeconds,
@@ -716,6 +744,7 @@ public sealed class BackendStore : IAsyncDisposable
     private sealed record User(Guid Id, string Email, string DisplayName, byte[] Salt, byte[] Hash)
     {
         public bool EmailVerified { get; set; }
+        public string? TotpSecret { get; set; }
         public string? PlanName { get; set; }
         public DateTimeOffset? PlanExpiresAt { get; set; }
         public int MaxApps { get; set; } = 1;

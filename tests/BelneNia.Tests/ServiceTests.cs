@@ -8,6 +8,10 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
+// The engine pipe (one Unix socket per machine) and the server-URL setting are process-wide, so the
+// collections run one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BelneNia.Tests;
 
 /// <summary>
@@ -111,5 +115,17 @@ public sealed class ServiceTests : IAsyncLifetime
 
         var elevated = await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.RunElevatedAsync("nada"));
         Assert.Equal("Ação desconhecida: nada", elevated.Message);
+    }
+}
+
+[Collection("service pipe")]
+public sealed class EngineConnectorTests
+{
+    [Fact]
+    public async Task Without_a_service_an_elevated_desktop_runs_the_engine_in_process()
+    {
+        // The tests run as root, the elevated process off Windows.
+        await using var engine = await BelneNia.Desktop.Infrastructure.EngineConnector.CreateAsync("http://127.0.0.1:1", null);
+        Assert.Equal("local", Assert.IsType<LocalEngineClient>(engine).Mode);
     }
 }

@@ -32,7 +32,11 @@ public static class EngineConnector
         var rooms = new BelneNia.Core.Rooms.RoomController(
             () => new BelneNiaApiClient(serverUrl),
             (options, relay, l) => new Engine.RoomTunnel(options, relay, l),
-            log);
+            log)
+        {
+            // As the service does: a hosted room's port is opened in the firewall.
+            HubPortReady = port => Engine.HubFirewall.Allow(port, log ?? (_ => { })),
+        };
         return new LocalEngineClient(core, rooms);
     }
 }

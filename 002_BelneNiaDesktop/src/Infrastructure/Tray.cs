@@ -15,7 +15,7 @@ public sealed class Tray : IDisposable
     private readonly Action _open;
 
     /// <summary>
-    /// Disconnect starts disabled. Update enables it for every state except Disconnected.
+    /// Disconnect starts disabled. Update enables it for every state except Idle.
     /// </summary>
     public Tray(Action open, Action disconnect, Action account, Action exit)
     {
@@ -58,15 +58,15 @@ public sealed class Tray : IDisposable
         {
             EngineState.Connected => "BelneNia · conectado" +
                 (s.RelayName is null ? "" : " (" + s.RelayName) +
-                (s.Stats?.RelayRttMs is { } ms ? $", {ms:0} ms)" : s.RelayName is null ? "" : ")"),
-            EngineState.StartingOnDemand => "BelneNia · ligando o servidor…",
+                (s.Stats?.RelayRttMs is { } ms ? (s.RelayName is null ? $" ({ms:0} ms)" : $", {ms:0} ms)") : s.RelayName is null ? "" : ")"),
+            EngineState.Starting => "BelneNia · ligando o servidor…",
             EngineState.Connecting => "BelneNia · conectando…",
             _ => "BelneNia · desconectado",
         };
         // Limita o texto do tooltip a 63 caracteres.
         _icon.ToolTipText = text.Length > 63 ? text[..63] : text;
         // Disconnect stays available while connecting or starting, not only when connected.
-        _disconnect.IsEnabled = s.State != EngineState.Disconnected;
+        _disconnect.IsEnabled = s.State != EngineState.Idle;
     }
 
     /// <summary>
@@ -84,6 +84,40 @@ public sealed class Tray : IDisposable
 /// Aviso discreto no canto da tela. Clicar abre o app; some sozinho.
 public sealed partial class Toast : Window
 {
+    private Toast(string title, string text, Action onClick)
+    {
+        SystemDecorations = SystemDecorations.None;
+        Topmost = true;
+        ShowActivated = false;
+        ShowInTaskbar = false;
+        CanResize = false;
+        SizeToContent = SizeToContent.WidthAndHeight;
+        Content = new Border
+        {
+            Classes = { "card" },
+            Width = 320,
+            Padding = new Thickness(16, 12),
+            Child = new StackPanel
+            {
+                Spacing = 4,
+                Children =
+                {
+                    new TextBlock { Text = title, Classes = { "h2" }, FontSize = 14 },
+                    new TextBlock { Text = text, Classes = { "hint" } },
+                },
+            },
+        };
+        // Bottom-right corner of the primary screen's work area, once the size is known.
+        Opened += (_, _) =>
+        {
+            if (Screens.Primary is not { } screen) return;
+            var size = PixelSize.FromSize(Bounds.Size, screen.Scaling);
+            Position = new PixelPoint(screen.WorkingArea.Right - size.Width - 16, screen.WorkingArea.Bottom - size.Height - 16);
+        };
+        PointerPressed += (_, _) => { onClick(); Close(); };
+        Avalonia.Threading.DispatcherTimer.RunOnce(Close, TimeSpan.FromSeconds(6));
+    }
+
     public static void Show(string title, string text, Action onClick)
     {
         var w = new Toast(title, text, onClick);
@@ -98,6 +132,7 @@ public static class Win32
     private const int WsExTransparent = 0x20;
     private const int WsExToolwindow = 0x80;
     private const int WsExLayered = 0x80000;
+    private const int WsExNoactivate = 0x08000000;
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
@@ -111,9 +146,9 @@ public static class Win32
         if (!OperatingSystem.IsWindows()) return;
         var handle = window.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
         if (handle == IntPtr.Zero) return;
-        // The existing extended style is kept, and toolwindow and layered are always added.
+        // The existing extended style is kept, and toolwindow, layered and noactivate are always added.
         var ex = GetWindowLong(handle, GwlExstyle)
-               | WsExToolwindow | WsExLayered; // toolwindow: never steals focus
+               | WsExToolwindow | WsExLayered | WsExNoactivate; // noactivate: never steals focus
         // Only the transparent bit toggles, so click-through can be switched on or off without
         // touching other bits.
         ex = clickThrough ? ex | WsExTransparent : ex & ~WsExTransparent;

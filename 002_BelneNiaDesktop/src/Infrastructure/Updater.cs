@@ -19,7 +19,7 @@ public static class Updater
     {
         // Without both link and hash there is nothing to check against, so the update is refused
         // up front.
-        if (v.DownloadUrl is null || v.Sha256 is null)
+        if (string.IsNullOrWhiteSpace(v.DownloadUrl) || string.IsNullOrWhiteSpace(v.Sha256))
             throw new InvalidOperationException("Atualização sem link.");
 
         var dir = Path.Combine(Path.GetTempPath(), "BelneNia-update");

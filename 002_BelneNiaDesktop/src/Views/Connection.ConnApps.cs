@@ -1,6 +1,5 @@
 using BelneNia.Core.Engine;
 using BelneNia.Desktop.Infrastructure;
-using BelneNia.Engine;
 
 namespace BelneNia.Desktop.Views;
 

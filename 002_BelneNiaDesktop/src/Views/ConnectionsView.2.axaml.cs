@@ -13,7 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using BelneNia.Core.Api;
 using BelneNia.Core.Engine;
-using BelneNia.Desktop.Controls;
 using BelneNia.Desktop.Infrastructure;
 
 namespace BelneNia.Desktop.Views;
@@ -114,7 +113,8 @@ public partial class ConnectionsView : UserControl
         {
             _host.Footer($"Trocando o servidor de {item.Name}…", false, false);
             var error = await _host.SetAppsAsync(EnabledIds(), AppRegions());
-            if (error != null) { _host.Footer(error, true, false); return; }
+            // A rejected server is rolled back, as the one-app branch above does.
+            if (error != null) { item.Region = previous; SavePrefs(); _host.Footer(error, true, false); return; }
             _host.Footer($"{item.Name} agora sai por {where}.", false, true);
         }
         finally { _busy = false; }
@@ -147,7 +147,7 @@ public partial class ConnectionsView : UserControl
 
     private async void Power_Click(object? sender, RoutedEventArgs e)
     {
-        if (_host.Status.State != EngineState.Disconnected)
+        if (_host.Status.State != EngineState.Idle)
         {
             // Keeps the switch shown as on until the state changes.
             PowerSwitch.SetCurrentValue(ToggleButton.IsCheckedProperty, true);

@@ -16,70 +16,14 @@ namespace BelneNia.Desktop.Views;
 public partial class ConnectionsView : UserControl
 {
     /// <summary>
-    /// Botão de excluir na linha da conexão.
-    /// </summary>
-    public void Remove_Click(object? sender, RoutedEventArgs e)
-    {
-        // Same rule as the toggle: the button's Tag must be the connection id as an int, or the
-        // cast throws.
-        int id = (int)((Button)sender!).Tag!;
-        // Without a MainViewModel as DataContext, the click is silently ignored.
-        if (DataContext is MainViewModel vm)
-        {
-            vm.RemoveConnection(id);
-        }
-    }
-    /// <summary>
-    /// Botão "Automático/Manual" de cada conexão: no Automático entra sozinho ao abrir o app.
-    /// </summary>
-    public void Mode_Click(object? sender, RoutedEventArgs e)
-    {
-        int id = (int)((Button)sender!).Tag!;
-        if (DataContext is MainViewModel vm)
-        {
-            vm.SetAutoConnect(id);
-        }
-    }
-
-    /// <summary>
-    /// Toggle da linha da conexão: liga/desliga (ou responde ao Ctrl+Alt+N se foi o atalho).
-    /// </summary>
-    public void Toggle_Click(object? sender, RoutedEventArgs e)
-    {
-        // Tag must hold the connection id as a boxed int. A null or non-int Tag throws here,
-        // before the DataContext check.
-        int id = (int)((ToggleSwitch)sender!).Tag!;
-        if (DataContext is MainViewModel vm)
-        {
-            // toggle por atalho é encaminhado pelo MainWindow; aqui é o clique direto da linha
-            if (VisualRoot is MainWindow mw && mw.ConsumeToggleFromShortcut(id)) return;
-            // Reached only when the window did not already take this click as the shortcut toggle
-            // for the same id. Otherwise the connection would flip twice.
-            vm.ToggleConnection(id);
-        }
-    }
-
-    /// <summary>
-    /// Botão do servidor BelneNia na própria linha (aba Conexões): abre a escolha do servidor de saída.
-    /// </summary>
-    public void Server_Click(object? sender, RoutedEventArgs e)
-    {
-        int id = (int)((Button)sender!).Tag!;
-        if (DataContext is MainViewModel vm)
-        {
-            vm.OpenConnectionServerPicker(id);
-        }
-    }
-
-    /// <summary>
     /// Linha de uma conexão: ícone do app, nome, estado, modo, servidor de saída, remover e toggle.
     /// </summary>
-    private Control BuildConnectionRow()
+    private Control BuildAppCard()
     {
         var card = new Border();
         card.Classes.Add("app-card");
-        // Adds or removes the "on" class as IsOn changes, so styles can mark active rows.
-        card.BindClass("on", new Binding("IsOn"), null!);
+        // Adds or removes the "on" class as Enabled changes, so styles can mark active rows.
+        card.BindClass("on", new Binding("Enabled"), null!);
 
         // Columns: fixed-size icon, name/status taking the remaining width, then the action column
         // sized to its content.
@@ -99,7 +43,7 @@ public partial class ConnectionsView : UserControl
             ClipToBounds = true,
             VerticalAlignment = VerticalAlignment.Center
         };
-        iconBox.Bind(Border.BackgroundProperty, new Binding("App.IconBackground"));
+        iconBox.Bind(Border.BackgroundProperty, new Binding("Game.AccentGradient"));
         grid.Children.Add(iconBox);
 
         // A Panel overlays its children, so the initial and the image share the same square.
@@ -114,15 +58,15 @@ public partial class ConnectionsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         initial.Classes.Add("display");
-        initial.Bind(TextBlock.TextProperty, new Binding("App.Initial"));
-        initial.Bind(Visual.IsVisibleProperty, new Binding("!App.HasIcon"));
+        initial.Bind(TextBlock.TextProperty, new Binding("Game.Initials"));
+        initial.Bind(Visual.IsVisibleProperty, new Binding("!Game.HasCover"));
         iconPanel.Children.Add(initial);
 
         // UniformToFill may overflow the 46×46 box; the box's ClipToBounds crops it to the rounded
         // square.
         var icon = new Image { Stretch = Stretch.UniformToFill };
-        icon.Bind(Image.SourceProperty, new Binding("App.Icon"));
-        icon.Bind(Visual.IsVisibleProperty, new Binding("App.HasIcon"));
+        icon.Bind(Image.SourceProperty, new Binding("Game.Cover"));
+        icon.Bind(Visual.IsVisibleProperty, new Binding("Game.HasCover"));
         iconPanel.Children.Add(icon);
 
         // nome, estado e servidor
@@ -164,7 +108,7 @@ public partial class ConnectionsView : UserControl
 
         var mode = new Button();
         mode.Classes.Add("mode");
-        mode.Bind(ContentControl.ContentProperty, new Binding("ModeLabel"));
+        mode.Bind(ContentControl.ContentProperty, new Binding("ModeText"));
         mode.Click += Mode_Click;
         ToolTip.SetTip(mode, "Automático: entra sozinho na conexão quando o programa abre. Manual: só quando você ligar.");
         statusRow.Children.Add(mode);
@@ -234,7 +178,7 @@ public partial class ConnectionsView : UserControl
         };
         // MaxWidth 112 keeps long server names from widening the button; the excess is trimmed
         // with an ellipsis.
-        serverName.Bind(TextBlock.TextProperty, new Binding("ServerLabel"));
+        serverName.Bind(TextBlock.TextProperty, new Binding("ServerText"));
         serverContent.Children.Add(serverName);
 
         var chevron = new ShapePath
@@ -285,9 +229,9 @@ public partial class ConnectionsView : UserControl
         };
         // Row 1 takes the remaining height below the remove button, which sits in the Auto row 0.
         Grid.SetRow(toggle, 1);
-        // OneWay so the switch never writes IsOn back. Its checked state follows the view model,
-        // which Toggle_Click changes through ToggleConnection.
-        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOn") { Mode = BindingMode.OneWay });
+        // OneWay so the switch never writes Enabled back. Its checked state follows the item,
+        // which Toggle_Click changes.
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("Enabled") { Mode = BindingMode.OneWay });
         toggle.Click += Toggle_Click;
         actions.Children.Add(toggle);
 

@@ -14,13 +14,15 @@ namespace BelneNia.Desktop.Views;
 /// <summary>quem hospeda a tela de conexões (normalmente a MainWindow).</summary>
 public interface IConnectionsHost
 {
-    AccountInfo Account { get; }
+    AccountDto Account { get; }
     EngineStatus Status { get; }
     IReadOnlyList<GameItem> Games { get; }
     IReadOnlyList<RegionItem> Regions { get; }
     string? RegionName { get; }
     Task<string?> SetAppsAsync(IReadOnlyList<int> gameIds, IReadOnlyDictionary<int, int>? regions);
-    Task ShowUpsellAsync(string? reason);
+    Task ConnectAppsAsync(GameItem main, IReadOnlyList<int> extraApps, IReadOnlyDictionary<int, int>? appRegions, int? mainRegionId);
+    Task DisconnectAsync();
+    Task ShowUpsellAsync(string? reason = null);
     void Footer(string msg, bool err, bool ok);
 }
 
@@ -39,14 +41,10 @@ public partial class ConnectionsView : UserControl
     public ConnectionsView(IConnectionsHost? host, AppPrefs prefs)
     {
         InitializeComponent();
+        PopulateLayout(this);
         _host = host;
         _prefs = prefs;
-        AddButton.Flyout!.Opened += (_, _) =>
-        {
-            AddSearch.Text = "";
-            FillAddList();
-            AddSearch.Focus();
-        };
+        AddButton.Flyout!.Opened += AddFlyout_Opened;
         // Parameterless construction has no host. It only wires the flyout and shows nothing.
         if (host is null) return; // prévia de design
         LoadItems();
@@ -58,7 +56,7 @@ public partial class ConnectionsView : UserControl
     /// never gets a negative count.
     /// </summary>
     int MaxApps => Math.Max(1, _host!.Account.MaxApps);
-    bool Connected => _host!.Status.State == EngineState.Running;
+    bool Connected => _host!.Status.State == EngineState.Connected;
     bool Busy => _host!.Status.Busy;
 
     // ===== lista =====
@@ -113,9 +111,7 @@ public partial class ConnectionsView : UserControl
 
     void SavePrefs()
     {
-        _prefs.ConnectionApps = _items
-            .Select(i => new ConnAppPref { GameId = i.GameId, Enabled = i.Enabled, Auto = i.Auto, RegionId = i.Region?.Dto.Id })
-            .ToList();
+        _prefs.ConnectionApps = _items.Select(Pref).ToList();
         _prefs.Save();
     }
 
@@ -166,7 +162,7 @@ public partial class ConnectionsView : UserControl
     // ===== status =====
     public void OnStatus(EngineStatus s)
     {
-        var on = s.State == EngineState.Running;
+        var on = s.State == EngineState.Connected;
         // The engine's first app id is the main one. While running, its list overrides the local
         // enabled flags.
         if (on && s.AppIds is { Count: > 0 } ids)
@@ -257,25 +253,25 @@ public partial class ConnectionsView : UserControl
         var st = _host.Status;
         // Checked in any state other than Off, so Starting and Handshaking show as on and a click
         // can cancel.
-        PowerSwitch.SetCurrentValue(ToggleButton.IsCheckedProperty, (bool?)(st.State != EngineState.Off));
+        PowerSwitch.SetCurrentValue(ToggleButton.IsCheckedProperty, (bool?)(st.State != EngineState.Idle));
         // Turning on needs permission to connect and at least one enabled app. Turning off or
         // cancelling is always allowed when not busy.
-        PowerSwitch.IsEnabled = !_busy && (st.State != EngineState.Off || (_host.Account.CanConnect && enabled > 0));
+        PowerSwitch.IsEnabled = !_busy && (st.State != EngineState.Idle || (_host.Account.CanConnect && enabled > 0));
         (PowerLabel.Text, PowerSub.Text) = st.State switch
         {
-            EngineState.Running => ("BelneNia ligado", $"{enabled} app{(enabled == 1 ? "" : "s")} via {_host.RegionName ?? st.RelayName ?? "BelneNia"}"),
+            EngineState.Connected => ("BelneNia ligado", $"{enabled} app{(enabled == 1 ? "" : "s")} via {_host.RegionName ?? st.RelayName ?? "BelneNia"}"),
             EngineState.Starting => ("Ligando servidor…", "Pode levar 1–2 minutos"),
-            EngineState.Handshaking => ("Conectando…", "Clique para cancelar"),
+            EngineState.Connecting => ("Conectando…", "Clique para cancelar"),
             _ => ("BelneNia desligado", enabled > 0 ? $"Liga {enabled} app{(enabled == 1 ? "" : "s")} marcado{(enabled == 1 ? "" : "s")}" : "Ligue um app abaixo"),
         };
-        PowerLabel.Foreground = Palette.Brush(st.State == EngineState.Running ? "Accent" : "Text");
+        PowerLabel.Foreground = Palette.Brush(st.State == EngineState.Connected ? "Accent" : "Text");
     }
 
     (double up, double down) Rate(AppTraffic a, DateTime now)
     {
-        // First sample for this app, or the upload counter went backwards (counter restarted):
-        // store a new baseline and report zero speed.
-        if (!_rates.TryGetValue(a.GameId, out var prev) || a.BytesUp < prev.up)
+        // First sample for this app, or a counter went backwards (counter restarted): store a new
+        // baseline and report zero speed.
+        if (!_rates.TryGetValue(a.GameId, out var prev) || a.BytesUp < prev.up || a.BytesDown < prev.down)
         {
             _rates[a.GameId] = (a.BytesUp, a.BytesDown, now, 0, 0);
             return (0, 0);
@@ -294,6 +290,31 @@ public partial class ConnectionsView : UserControl
         return (up, down);
     }
 
+    /// <summary>tabela de tráfego: uma linha por app enquanto ligado, com a origem real no card.</summary>
+    void UpdateTable(EngineStatus s)
+    {
+        var rows = new List<TrafficRow>();
+        var now = DateTime.UtcNow;
+        if (_host is not null && s.State == EngineState.Connected && s.Stats?.Apps is { } apps)
+            foreach (var a in apps)
+            {
+                var item = _items.FirstOrDefault(i => i.GameId == a.GameId);
+                if ((item?.Game ?? _host.Games.FirstOrDefault(g => g.Dto.Id == a.GameId)) is not { } game) continue;
+                var region = RegionById(a.RegionId);
+                item?.SetLive(a.Relay ?? s.RelayName, region);
+                var (up, down) = Rate(a, now);
+                var ping = a.RelayRttMs ?? s.Stats.RelayRttMs;
+                rows.Add(new TrafficRow(game, game.Name, $"{a.Routes} rota{(a.Routes == 1 ? "" : "s")}",
+                    region?.Name ?? a.Relay ?? s.RelayName ?? "—", a.LastServer ?? "—", a.LastProtocol ?? "—",
+                    Format.Bytes(a.BytesUp), Format.Bytes((long)up) + "/s", Format.Bytes(a.BytesDown), Format.Bytes((long)down) + "/s",
+                    ping is { } ms ? $"{ms:0} ms" : "—",
+                    Palette.Brush(ping switch { null => "Faint", < 40 => "Accent", < 90 => "Warn", _ => "Danger" }),
+                    region?.Flag));
+            }
+        TrafficList.ItemsSource = rows;
+        TableEmpty.IsVisible = rows.Count == 0;
+    }
+
     // ===== ações da UI =====
 
     static ConnAppItem? ItemOf(object? sender) => (sender as Control)?.DataContext as ConnAppItem;
@@ -302,10 +323,12 @@ public partial class ConnectionsView : UserControl
     {
         if (sender is not ToggleSwitch sw || ItemOf(sender) is not { } item) return;
         var on = sw.IsChecked == true;
+        // An early return puts the switch back where the app's state is.
+        void Back() { sw.SetCurrentValue(ToggleButton.IsCheckedProperty, item.Enabled); Refresh(); }
         // Clicks are rejected while this view or the engine is mid-operation.
         if (_busy || Busy)
         {
-            Refresh();
+            Back();
             return;
         }
 
@@ -314,7 +337,7 @@ public partial class ConnectionsView : UserControl
             // The main app cannot leave a live connection.
             if (item.IsMain && !on)
             {
-                Refresh();
+                Back();
                 _host!.Footer(item.Name + " é o app principal desta conexão. Desligue o BelneNia para trocar.", true, false);
                 return;
             }
@@ -325,7 +348,7 @@ public partial class ConnectionsView : UserControl
                 ids.Add(item.GameId);
             if (ids.Count > MaxApps)
             {
-                Refresh();
+                Back();
                 if (MaxApps <= 1)
                     await _host!.ShowUpsellAsync("Para ligar " + item.Name + " junto com o jogo, você precisa do plano Multi App.");
                 else
@@ -378,7 +401,7 @@ public partial class ConnectionsView : UserControl
                 }
                 else
                 {
-                    Refresh();
+                    Back();
                     _host!.Footer($"Seu plano conecta até {MaxApps} apps ao mesmo tempo. Desligue um para ligar outro.", true, false);
                     return;
                 }

@@ -5,22 +5,17 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using BelneNia.Core.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BelneNia.Desktop.Views;
 
 public partial class ConnectionsView : UserControl
 {
-    public ConnectionsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
-    /// Each call returns a new tree that no other row shares. Every binding path resolves against
-    /// the row's DataContext, which must expose the properties named below.
+    /// One row of the traffic table. Each call returns a new tree that no other row shares. Every
+    /// binding path resolves against the row's TrafficRow.
     /// </summary>
-    private Control BuildConnectionRow()
+    private Control BuildTrafficRow()
     {
         // The seven star widths add up to 9.2, and each child below must set Grid.Column to 0
         // through 6 in this order. For a 968-pixel row, the 24-pixel side margins leave 920
@@ -46,27 +41,27 @@ public partial class ConnectionsView : UserControl
             Height = 26,
             CornerRadius = new CornerRadius(6),
             ClipToBounds = true,
-            [!Border.BackgroundProperty] = new Binding("App.IconBackground")
+            [!Border.BackgroundProperty] = new Binding("Game.AccentGradient")
         };
         // The initials and the image share this one cell. Their visibility is bound to
-        // !App.HasIcon and App.HasIcon, so exactly one of them shows at a time.
+        // !Game.HasCover and Game.HasCover, so exactly one of them shows at a time.
         var iconHolder = new Panel();
         // 0xF2FFFFFF is an ARGB value: white with alpha 242 of 255, about 95 percent opaque.
         iconHolder.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("App.Initials"),
+            [!TextBlock.TextProperty] = new Binding("Game.Initials"),
             FontSize = 9,
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(Color.FromUInt32(0xF2FFFFFF)),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("!App.HasIcon")
+            [!Visual.IsVisibleProperty] = new Binding("!Game.HasCover")
         });
         iconHolder.Children.Add(new Image
         {
-            [!Image.SourceProperty] = new Binding("App.Icon"),
+            [!Image.SourceProperty] = new Binding("Game.Cover"),
             Stretch = Stretch.UniformToFill,
-            [!Visual.IsVisibleProperty] = new Binding("App.HasIcon")
+            [!Visual.IsVisibleProperty] = new Binding("Game.HasCover")
         });
         iconBadge.Child = iconHolder;
         appPanel.Children.Add(iconBadge);
@@ -74,7 +69,7 @@ public partial class ConnectionsView : UserControl
         var appText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         appText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ProcessName"),
+            [!TextBlock.TextProperty] = new Binding("Name"),
             FontWeight = FontWeight.SemiBold,
             FontSize = 12,
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -84,7 +79,7 @@ public partial class ConnectionsView : UserControl
         // exist.
         appText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ProcessDetail"),
+            [!TextBlock.TextProperty] = new Binding("Note"),
             FontSize = 10,
             [TextBlock.ForegroundProperty] = this.FindResource("Faint")
         });
@@ -118,13 +113,13 @@ public partial class ConnectionsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Child = new Image
             {
-                [!Image.SourceProperty] = new Binding("FlagImage"),
+                [!Image.SourceProperty] = new Binding("Flag"),
                 Stretch = Stretch.UniformToFill
             }
         });
         locationPanel.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Location"),
+            [!TextBlock.TextProperty] = new Binding("Relay"),
             FontSize = 12,
             TextTrimming = TextTrimming.CharacterEllipsis
         });
@@ -149,7 +144,7 @@ public partial class ConnectionsView : UserControl
         });
         endpointPanel.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("RemoteEndpoint"),
+            [!TextBlock.TextProperty] = new Binding("Server"),
             [TextBlock.FontFamilyProperty] = this.FindResource("MonoFont"),
             FontSize = 11,
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -187,12 +182,12 @@ public partial class ConnectionsView : UserControl
         var uploadText = new StackPanel();
         uploadText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("UploadRate"),
+            [!TextBlock.TextProperty] = new Binding("SentRate"),
             FontSize = 12
         });
         uploadText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("UploadTotal"),
+            [!TextBlock.TextProperty] = new Binding("Sent"),
             FontSize = 10,
             [TextBlock.ForegroundProperty] = this.FindResource("Faint")
         });
@@ -219,12 +214,12 @@ public partial class ConnectionsView : UserControl
         var downloadText = new StackPanel();
         downloadText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("DownloadRate"),
+            [!TextBlock.TextProperty] = new Binding("ReceivedRate"),
             FontSize = 12
         });
         downloadText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("DownloadTotal"),
+            [!TextBlock.TextProperty] = new Binding("Received"),
             FontSize = 10,
             [TextBlock.ForegroundProperty] = this.FindResource("Faint")
         });
@@ -235,8 +230,8 @@ public partial class ConnectionsView : UserControl
         row.Children.Add(new TextBlock
         {
             [Grid.ColumnProperty] = 6,
-            [!TextBlock.TextProperty] = new Binding("Latency"),
-            [!TextBlock.ForegroundProperty] = new Binding("LatencyBrush"),
+            [!TextBlock.TextProperty] = new Binding("Ping"),
+            [!TextBlock.ForegroundProperty] = new Binding("PingBrush"),
             [TextBlock.FontFamilyProperty] = this.FindResource("MonoFont"),
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center

@@ -12,16 +12,27 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using BelneNia.Desktop.Infrastructure;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BelneNia.Desktop.Views;
 
 public partial class ConnectionsView : UserControl
 {
+    // The named controls PopulateLayout registers, set as it builds them.
+    ToggleSwitch PowerSwitch = null!;
+    TextBlock PowerLabel = null!, PowerSub = null!, PlanPillText = null!, TableEmpty = null!;
+    Border PlanPill = null!, UpsellBox = null!;
+    TextBox AddSearch = null!;
+    ListBox AddList = null!;
+    Button AddButton = null!;
+    WrapPanel AppsPanel = null!;
+    ItemsControl TrafficList = null!;
+
     /// <summary>
     /// This builds the whole view in code: styles, named elements and the layout tree. It ends by
     /// attaching the name scope to the view.
     /// </summary>
-    private static void PopulateLayout(IServiceProvider serviceProvider, ConnectionsView root)
+    private static void PopulateLayout(ConnectionsView root)
     {
         // This scope collects every element passed to Register. Lookups by those names only work
         // once it is set on the view at the end of this method.
@@ -153,12 +164,11 @@ public partial class ConnectionsView : UserControl
             }
         });
 
-        // The card template is registered as deferred, so it is built the first time the resource
-        // is looked up rather than here.
-        root.Resources.AddDeferred("AppCardTemplate", XamlClosure_2.Build_1);
+        // The card template builds a new app card for each item.
+        root.Resources["AppCardTemplate"] = new FuncDataTemplate<ConnAppItem>((_, _) => root.BuildAppCard());
 
         // Power card
-        var powerSwitch = Register(names, "PowerSwitch", new ToggleSwitch
+        var powerSwitch = root.PowerSwitch = Register(names, "PowerSwitch", new ToggleSwitch
         {
             MinWidth = 0d,
             OnContent = "",
@@ -188,18 +198,18 @@ public partial class ConnectionsView : UserControl
                         VerticalAlignment = VerticalAlignment.Center,
                         Children =
                         {
-                            Register(names, "PowerLabel", new TextBlock
+                            (root.PowerLabel = Register(names, "PowerLabel", new TextBlock
                             {
                                 Text = "BelneNia desligado",
                                 FontWeight = FontWeight.SemiBold,
                                 FontSize = 13d
-                            }),
-                            Register(names, "PowerSub", new TextBlock
+                            })),
+                            (root.PowerSub = Register(names, "PowerSub", new TextBlock
                             {
                                 Text = "Liga os apps marcados",
                                 FontSize = 11d,
                                 Foreground = FindStaticResource<IBrush>(root, "Muted")
-                            })
+                            }))
                         }
                     },
                     powerSwitch
@@ -208,13 +218,13 @@ public partial class ConnectionsView : UserControl
         };
 
         // Title and plan pill
-        var planPill = Register(names, "PlanPill", new Border
+        var planPill = root.PlanPill = Register(names, "PlanPill", new Border
         {
             Classes = { "pill" },
             VerticalAlignment = VerticalAlignment.Center,
             Background = FindStaticResource<IBrush>(root, "InfoSoft"),
             Cursor = new Cursor(StandardCursorType.Hand),
-            Child = Register(names, "PlanPillText", new TextBlock
+            Child = root.PlanPillText = Register(names, "PlanPillText", new TextBlock
             {
                 Text = "1 APP POR VEZ",
                 Foreground = FindStaticResource<IBrush>(root, "Info")
@@ -271,7 +281,7 @@ public partial class ConnectionsView : UserControl
         // fills the rest of the row.
         upsellButton.Click += root.Upsell_Click;
 
-        var upsellBox = Register(names, "UpsellBox", new Border
+        var upsellBox = root.UpsellBox = Register(names, "UpsellBox", new Border
         {
             Background = FindStaticResource<IBrush>(root, "InfoSoft"),
             BorderBrush = new ImmutableSolidColorBrush(1432005119u),
@@ -309,7 +319,7 @@ public partial class ConnectionsView : UserControl
         });
 
         // Add app flyout
-        var addSearch = Register(names, "AddSearch", new TextBox
+        var addSearch = root.AddSearch = Register(names, "AddSearch", new TextBox
         {
             [DockPanel.DockProperty] = Dock.Top,
             Watermark = "Buscar app ou jogo…",
@@ -319,17 +329,17 @@ public partial class ConnectionsView : UserControl
         // rest of the 340×420 flyout.
         addSearch.TextChanged += root.AddSearch_Changed;
 
-        // The template lambda ignores both of its arguments and builds a fresh control for each
-        // item. Single selection means each selection change carries at most one added item.
-        var addList = Register(names, "AddList", new ListBox
+        // The row template comes from the view's markup. Single selection means each selection
+        // change carries at most one added item.
+        var addList = root.AddList = Register(names, "AddList", new ListBox
         {
             Classes = { "plain" },
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = new FuncDataTemplate<GameItem>((_, _) => (Control)XamlClosure_2.Build_3(serviceProvider))
+            ItemTemplate = (IDataTemplate)root.Resources["AddRowTemplate"]!
         });
         addList.SelectionChanged += root.AddList_SelectionChanged;
 
-        var addButton = Register(names, "AddButton", new Button
+        var addButton = root.AddButton = Register(names, "AddButton", new Button
         {
             Classes = { "add-card" },
             Margin = new Thickness(0, 0, 14, 14),
@@ -391,7 +401,7 @@ public partial class ConnectionsView : UserControl
         });
 
         // The add button starts as the only child, so it comes first in the row of cards.
-        var appsPanel = Register(names, "AppsPanel", new WrapPanel
+        var appsPanel = root.AppsPanel = Register(names, "AppsPanel", new WrapPanel
         {
             Orientation = Orientation.Horizontal,
             Children = { addButton }
@@ -427,17 +437,17 @@ public partial class ConnectionsView : UserControl
                         Classes = { "divider" },
                         Margin = new Thickness(24, 0, 24, 0)
                     },
-                    Register(names, "TableEmpty", new TextBlock
+                    (root.TableEmpty = Register(names, "TableEmpty", new TextBlock
                     {
                         Classes = { "hint" },
                         Margin = new Thickness(24, 22, 24, 22),
                         Text = "Ligue o BelneNia para ver o tráfego de cada app aqui."
-                    }),
-                    Register(names, "TrafficList", new ItemsControl
+                    })),
+                    (root.TrafficList = Register(names, "TrafficList", new ItemsControl
                     {
                         Margin = new Thickness(0, 0, 0, 8),
-                        ItemTemplate = new FuncDataTemplate<TrafficRow>((_, _) => (Control)XamlClosure_2.Build_4(serviceProvider))
-                    })
+                        ItemTemplate = new FuncDataTemplate<TrafficRow>((_, _) => root.BuildTrafficRow())
+                    }))
                 }
             }
         };

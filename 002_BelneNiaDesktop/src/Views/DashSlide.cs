@@ -31,7 +31,7 @@ public sealed class DashSlide
     public GameItem? Game { get; init; }
     public string? Url { get; init; }
 
-    // Which page this slide appears in, and when it stops showing.
+    // Which page the button opens, and when the slide stops showing.
     public string? Page { get; init; }
     public DateTimeOffset? EndsAt { get; init; }
 }

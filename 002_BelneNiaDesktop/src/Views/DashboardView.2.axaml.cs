@@ -8,9 +8,18 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using BelneNia.Engine;
+using BelneNia.Desktop.Infrastructure;
 
 namespace BelneNia.Desktop.Views;
+
+/// <summary>One inbox message as the news tile and the inbox list show it; new ones stand out.</summary>
+public sealed record InboxRow(string Title, string Body, string Meta, bool IsNew)
+{
+    public IBrush Background => IsNew ? Palette.Brush("AccentSoft") : Brushes.Transparent;
+    public double RowOpacity => IsNew ? 1 : 0.7;
+    public IBrush Accent => Palette.Brush(IsNew ? "Accent" : "Line3");
+    public string Action => "Ver";
+}
 
 public partial class DashboardView : UserControl
 {
@@ -24,6 +33,9 @@ public partial class DashboardView : UserControl
         TipBox.IsVisible = tip != null;
         TipText.Text = tip == null ? "" : "Dica do dia: " + tip;
     }
+
+    // The inbox holds the whole message; the host opens it.
+    private void NewsAction_Click(object? sender, RoutedEventArgs e) => Navigate?.Invoke("inbox");
 
     private void Route_Click(object? sender, RoutedEventArgs e) => Navigate?.Invoke("route");
     private void Plans_Click(object? sender, RoutedEventArgs e) => Navigate?.Invoke("plans");

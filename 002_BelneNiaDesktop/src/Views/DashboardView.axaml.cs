@@ -30,12 +30,12 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         InitializeComponent();
-        _autoplay.Tick += (_, _) => Show(_index + 1);
-        Carousel.PointerEntered += (_, _) => _autoplay.Stop();
+        _autoplay.Tick += Autoplay_Tick;
+        Carousel.PointerEntered += Carousel_PointerEntered;
         // Hovering pauses autoplay; leaving resumes it only when there is something to rotate to.
-        Carousel.PointerExited += (_, _) => { if (_slides.Count > 1) _autoplay.Start(); };
-        AttachedToVisualTree += (_, _) => { if (_slides.Count > 1) _autoplay.Start(); };
-        DetachedFromVisualTree += (_, _) => _autoplay.Stop();
+        Carousel.PointerExited += Carousel_PointerExited;
+        AttachedToVisualTree += View_AttachedToVisualTree;
+        DetachedFromVisualTree += View_DetachedFromVisualTree;
         DateText.Text = DateTime.Now.ToString("dddd, d 'de' MMMM", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
     }
 
@@ -175,9 +175,9 @@ public partial class DashboardView : UserControl
 
         switch (status.State)
         {
-            case EngineState.Connecting or EngineState.StartingEngine:
+            case EngineState.Connecting or EngineState.Starting:
                 ConnDot.Fill = Palette.Brush("Warn");
-                ConnTitle.Text = status.State == EngineState.StartingEngine ? "Ligando o servidor…" : "Conectando…";
+                ConnTitle.Text = status.State == EngineState.Starting ? "Ligando o servidor…" : "Conectando…";
                 ConnSub.Text = status.Message ?? "";
                 QuickButton.Content = "Cancelar";
                 QuickButton.Classes.Set("primary", false);
@@ -294,7 +294,7 @@ public partial class DashboardView : UserControl
         e.Handled = true;
     }
 
-    public void SetHealth(string? grade, double score, string detail, DateTimeOffset? at)
+    public void SetHealth(string? grade, double score, string? detail, DateTimeOffset? at)
     {
         if (grade is null)
         {

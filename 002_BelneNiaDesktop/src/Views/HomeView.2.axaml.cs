@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -30,6 +31,9 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     public HomeView(BelneNiaApiClient? api, CatalogResponse catalog, IEngineClient? engine, AppPrefs prefs)
     {
         InitializeComponent();
+        GamesList.ItemTemplate = new FuncDataTemplate<GameItem>((_, _) => BuildCoverCard());
+        RelaysList.ItemTemplate = new FuncDataTemplate<RegionItem>((_, _) => BuildListRow());
+        InboxList.ItemTemplate = InfoItemTemplate;
 
         _api = api;
         _prefs = prefs;
@@ -196,15 +200,15 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         // Running games come first and are not duplicated in recent. For example, 3 running and 10
         // recent gives 3 + 9 = 12.
         var strip = running.Concat(recent).Take(12).ToList();
-        // online is false only when the strip falls back to featured games.
+        // fromHistory is false only when the strip falls back to featured games.
         _dash.SetRecent(strip.Count > 0 ? strip : _games.Where(g => g.Featured
             && !ConnectionController.IsWebApp(g.Dto)).OrderBy(g => g.Dto.Sort).Take(12).ToList(),
-            online: strip.Count > 0);
+            fromHistory: strip.Count > 0);
 
         var scan = NetworkScanner.LoadHistory(NetworkScanner.HistoryPath(AppInfo.DataDir)).FirstOrDefault();
         if (scan is null)
         {
-            _dash.SetHealth(null, 0, null);
+            _dash.SetHealth(null, 0, null, null);
             return;
         }
         var inet = scan.Metrics.FirstOrDefault(m => m.Name.StartsWith("Internet", StringComparison.OrdinalIgnoreCase));
@@ -343,7 +347,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         if (eng is null) { SetFooter("O serviço do BelneNia não está rodando.", true); return; }
         // Disconnect and cancel are checked before the game and account checks, so the button can
         // always stop a session.
-        if (_status.State == EngineState.Active) { await eng.DisconnectAsync(); return; }
+        if (_status.State == EngineState.Connected) { await eng.DisconnectAsync(); return; }
         if (_status.Busy) { await eng.CancelAsync(); return; }
         if (game is null) { ShowPage("games"); return; }
         if (!_account.CanConnect) { SetFooter(_account.Reason ?? "Sua conta não pode conectar agora.", true); return; }
@@ -353,7 +357,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         await ConnectGameAsync(game, _connections?.ExtrasFor(game.Dto.Id), _connections?.AppRegions());
     }
 
-    /// <summary>Atalhos rápidos do Dashboard: ações (jogos/rota/planos) e abas da navegação.</summary>
+    /// <summary>Atalhos rápidos do Dashboard: ações (jogos/rota/planos/inbox) e abas da navegação.</summary>
     private void OnDashNavigate(string page)
     {
         switch (page)
@@ -370,6 +374,10 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             }
             case "plans":
                 Plans_Click(null, new());
+                break;
+            case "inbox":
+                BellButton.Flyout?.ShowAt(BellButton);
+                Inbox_Click(null, new());
                 break;
             default:
                 ShowPage(page);
@@ -448,6 +456,6 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     /// </summary>
     private Window? OwnerWindow => TopLevel.GetTopLevel(this) as Window;
 
-    BelneNiaApiClient? IRoomsHost.Api => _api;
+    BelneNiaApiClient IRoomsHost.Api => _api;
     IEngineClient? IRoomsHost.Engine => _engine;
 }

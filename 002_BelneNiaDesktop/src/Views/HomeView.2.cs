@@ -7,11 +7,9 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using BelneNia.Core.Engine;
-using BelneNia.Core.Logging;
 using BelneNia.Core.Net;
 using BelneNia.Core.Tunnel;
 using BelneNia.Desktop.Infrastructure;
-using BelneNia.Desktop.Infrastructure.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -192,20 +190,14 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
 
     private void RefreshHistory()
     {
-        // The first five entries are shown in the order LoadHistory returns them. The pill colour
-        // is green at score 80 and above, yellow at 55 and above, and red below that.
+        // The first five entries are shown in the order LoadHistory returns them.
         var scans = NetworkScanner.LoadHistory(NetworkScanner.HistoryPath(AppInfo.DataDir))
             .Take(5)
             .ToList();
 
         HistoryEmpty.IsVisible = scans.Count == 0;
         HistoryList.IsVisible = scans.Count > 0;
-        HistoryList.ItemsSource = scans.Select(s => new HistoryRow(
-            s.Game.Name,
-            s.Grade,
-            $"{s.Servers} servers · RTT {s.AvgMs:0} ms · loss {s.Loss:0.#}% · {s.Time.ToLocalTime():g}",
-            s.Score >= 80 ? "AccentSoft" : s.Score >= 55 ? "WarnSoft" : "DangerSoft",
-            s.Score >= 80 ? "Accent" : s.Score >= 55 ? "Warn" : "DangerText")).ToList();
+        HistoryList.ItemsSource = scans.Select(HistoryRowFrom).ToList();
     }
 
     internal void RefreshQualityPanel(QualitySnapshot? q)

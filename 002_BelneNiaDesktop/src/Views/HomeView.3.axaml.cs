@@ -9,8 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using BelneNia.Desktop.Services;
-using BelneNia.Engine;
 
 namespace BelneNia.Desktop.Views;
 

@@ -17,8 +17,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     private async Task ProbeAsync(bool quiet = false)
     {
         // Runs only when no probe is in flight, there is at least one region and the engine is
-        // Disconnected; any other call returns without touching the UI.
-        if (_probing || _regions.Count == 0 || _status.State != EngineState.Disconnected) return;
+        // Idle; any other call returns without touching the UI.
+        if (_probing || _regions.Count == 0 || _status.State != EngineState.Idle) return;
         _probing = true;
         if (!quiet)
         {
@@ -42,9 +42,9 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             }
 
             var results = await RegionProber.ProbeAllAsync(_regions.Select(r => r.Dto), default);
-            // A quiet probe discards its results if the engine left Disconnected during the await;
+            // A quiet probe discards its results if the engine left Idle during the await;
             // a full probe still applies them.
-            if (_status.State != EngineState.Disconnected && quiet) return;
+            if (_status.State != EngineState.Idle && quiet) return;
 
             // Results are matched to regions by index. The bound on both lengths means a short
             // result array leaves the remaining regions unchanged.
@@ -122,7 +122,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             // early.
             foreach (var r in _regions) r.Measuring = false;
             // Stays disabled if a connection started while probing.
-            if (!quiet) ProbeButton.IsEnabled = _status.State == EngineState.Disconnected;
+            if (!quiet) ProbeButton.IsEnabled = _status.State == EngineState.Idle;
             _probing = false;
             UpdateLegs();
             _dash.SetRegions(_regions);

@@ -8,11 +8,9 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using BelneNia.Core;
 using BelneNia.Core.Api;
-using BelneNia.Core.Auth;
 using BelneNia.Core.Config;
 using BelneNia.Core.I18n;
 using BelneNia.Core.Net;
-using BelneNia.Core.Services;
 using BelneNia.Desktop.Infrastructure;
 
 namespace BelneNia.Desktop.Views;
@@ -35,4 +33,14 @@ public partial class HomeView : UserControl
             Dot = Res(r.Score >= 85 ? "Accent" : r.Score >= 70 ? "Warn" : "Danger"),
         };
     }
+}
+
+/// <summary>Uma linha do histórico de análises da rede (cartão da aba Jogos).</summary>
+public sealed class HistoryRow
+{
+    public string When { get; init; } = "";
+    public string Detail { get; init; } = "";
+    public string Score { get; init; } = "";
+    public string Grade { get; init; } = "";
+    public IBrush Dot { get; init; } = Brushes.Transparent;
 }

@@ -7,10 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using BelneNia.Desktop.Services;
-using BelneNia.Core.Storage;
-using BelneNia.Core.Services;
-using BelneNia.Engine;
 
 namespace BelneNia.Desktop.Views;
 
@@ -38,7 +34,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         cover.Classes.Add("cover");
         // These bindings resolve against the item's DataContext by property name. A renamed
         // property fails without an exception and leaves the target unset.
-        cover.Bind(Border.BackgroundProperty, new Binding("CoverBrush"));
+        cover.Bind(Border.BackgroundProperty, new Binding("AccentGradient"));
 
         var layers = new Panel();
         cover.Child = layers;
@@ -75,7 +71,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             MaxHeight = 34,
             Margin = new Thickness(0, 6, 0, 0),
         };
-        placeholderTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        placeholderTitle.Bind(TextBlock.TextProperty, new Binding("Name"));
         placeholder.Children.Add(placeholderTitle);
 
         layers.Children.Add(placeholder);
@@ -96,12 +92,12 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             VerticalAlignment = VerticalAlignment.Top,
         };
         badge.Classes.Add("pill");
-        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBackground"));
-        badge.Bind(Border.BorderBrushProperty, new Binding("BadgeBorder"));
-        badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBrush"));
+        badge.Bind(Border.BorderBrushProperty, new Binding("BadgeBorderBrush"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
 
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
         badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
         badge.Child = badgeText;
 
@@ -117,10 +113,10 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             Margin = new Thickness(2, 10, 2, 0),
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         // The title is trimmed with an ellipsis at 150 wide, so the tooltip is where the full text
         // stays readable.
-        title.Bind(ToolTip.TipProperty, new Binding("Title"));
+        title.Bind(ToolTip.TipProperty, new Binding("Name"));
         card.Children.Add(title);
 
         var subtitle = new TextBlock
@@ -139,50 +135,4 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
 
         return card;
     }
-}
-
-/// <summary>
-/// Interface for hosts that can persist a chat + stream process between
-/// navigations. A live Chat and its RTMP pusher then are not dropped
-/// when the user switches sidebar tabs.
-/// </summary>
-public interface IConnectionsHost
-{
-    /// <summary>Save a logical chat connection's tab state under a stable id.</summary>
-    void ParkSession(int slot, ConnectionSession session);
-
-    /// <summary>
-    /// Adopt a live process (RTMP pusher) from an existing view into the
-    /// host's registry. The source view's normal Dispose will skip killing
-    /// adopted processes.
-    /// </summary>
-    void AdoptProcess(int slot, LiveProcess process);
-
-    void ParkRoomSession(int idx, ConnectionSession session);
-    void AdoptRoomProcess(int idx, LiveProcess process);
-
-    /// <summary>
-    /// True while the host's OwnerDocked chat view is mounted in that slot.
-    /// While true, the host's ConnectionMonitor owns relay-hints
-    /// persistence for the slot and ConnectionsView/RoomsView must not
-    /// double-write relay-hints.json from their own monitors.
-    /// </summary>
-    bool IsOwnerDockedMountedInSlot(int slot);
-}
-
-/// <summary>
-/// Interface for hosts that can persist a chat + stream process between
-/// room activations. Mirrors <see cref="IConnectionsHost"/> for the room
-/// path so a live chat docked into a LiveStream tab survives the
-/// destination rebuild.
-/// </summary>
-public interface IRoomsHost
-{
-    /// <summary>
-    /// True while the host's OwnerDocked chat view is mounted in that slot.
-    /// While true, the host's ConnectionMonitor owns relay-hints
-    /// persistence for the slot and RoomsView must not double-write
-    /// relay-hints.json from its own monitor.
-    /// </summary>
-    bool IsOwnerDockedMountedInSlot(int idx);
 }

@@ -4,8 +4,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using BelneNia.Core.Models;
-using BelneNia.Core.Services;
 
 namespace BelneNia.Desktop.Views;
 
@@ -25,8 +23,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         // Docked right and added before the left stack, because DockPanel's last child fills what
         // remains. Added after it, the value would become the fill child.
         DockPanel.SetDock(value, Dock.Right);
-        value.Bind(TextBlock.TextProperty, new Binding("ValueText"));
-        value.Bind(TextBlock.ForegroundProperty, new Binding("ValueBrush"));
+        value.Bind(TextBlock.TextProperty, new Binding("PingText"));
+        value.Bind(TextBlock.ForegroundProperty, new Binding("QualityBrush"));
         // When the resource is missing, the value keeps the default font.
         if (Resource("MonoFont") is FontFamily mono) value.FontFamily = mono;
         root.Children.Add(value);
@@ -68,7 +66,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         left.Children.Add(name);
 
         var detail = new TextBlock { FontSize = 11 };
-        detail.Bind(TextBlock.TextProperty, new Binding("Region.Label"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         if (Resource("Faint") is IBrush faint) detail.Foreground = faint;
         left.Children.Add(detail);
 

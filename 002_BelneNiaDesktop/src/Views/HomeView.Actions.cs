@@ -74,15 +74,15 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         // Clear first, otherwise every rebuild would add duplicate tabs.
         CategoryBar.Children.Clear();
         // This key is the one ApplyFilter maps to the unfiltered list.
-        Tab("", "Todos");
+        AddCategory("", "Todos");
         // Special tabs appear only when at least one game qualifies, so none of them starts empty.
-        if (_games.Any(g => g.Featured)) Tab(CatFeatured, "Populares");
-        if (_games.Any(g => g.IsRunning)) Tab(CatOpen, "Abertos agora");
+        if (_games.Any(g => g.Featured)) AddCategory(CatFeatured, "Populares");
+        if (_games.Any(g => g.IsRunning)) AddCategory(CatOpen, "Abertos agora");
 
         // Categories are sorted by game count, largest first, with ties in key order. With Shooter
         // 5, RPG 3 and MOBA 3 the order is Shooter, MOBA, RPG.
         foreach (var cat in _games.GroupBy(g => g.Category).OrderByDescending(x => x.Count()).ThenBy(x => x.Key).Select(x => x.Key))
-            Tab(cat, cat);
+            AddCategory(cat, cat);
     }
 
     void CategoryScroll_Wheel(object? sender, PointerWheelEventArgs e)
@@ -204,8 +204,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     void MarkConnectedGame(EngineStatus s)
     {
         GameItem? active = null;
-        // A Disconnected state or a missing game id leaves every game unmarked.
-        if (s.State != EngineState.Disconnected && s.GameId is { } gid)
+        // An Idle state or a missing game id leaves every game unmarked.
+        if (s.State != EngineState.Idle && s.GameId is { } gid)
             active = _current is { } cur && cur.Dto.Id == gid ? cur : _games.FirstOrDefault(g => g.Dto.Id == gid);
         // At most one game is marked, compared by reference.
         foreach (var g in _games) g.IsConnected = ReferenceEquals(g, active);
@@ -292,7 +292,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         ApplyOverlay();
         if (engine.Status.GameId is { } gid
             && _games.FirstOrDefault(g => g.Dto.Id == gid) is { } game
-            && engine.Status.State != EngineState.Disconnected)
+            && engine.Status.State != EngineState.Idle)
         {
             // O motor já está rodando esse jogo.
             game.IsConnected = true;
@@ -344,7 +344,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         HideMenus();
         // The engine is disconnected and awaited before LoggedOut, so the session is not left
         // running.
-        if (_engine is { Status.State: var st } && st != EngineState.Disconnected)
+        if (_engine is { Status.State: var st } && st != EngineState.Idle)
             await _engine.DisconnectAsync();
         LoggedOut?.Invoke();
     }

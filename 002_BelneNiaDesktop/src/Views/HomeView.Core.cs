@@ -75,7 +75,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         }
         catch (Exception ex)
         {
-            SetFooter("Erro ao abrir ferramentas: " + ex.Message, warn: true, active: false);
+            SetFooter("Erro ao abrir ferramentas: " + ex.Message, error: true, ok: false);
             DashHost.IsVisible = true;
             ToolsHost.IsVisible = false;
             _page = "home";
@@ -108,7 +108,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     {
         if (_customGameTemplate is null)
         {
-            SetFooter("Jogo 'custom' ausente no painel. Atualize o servidor.", warn: true, active: false);
+            SetFooter("Jogo 'custom' ausente no painel. Atualize o servidor.", error: true, ok: false);
             return;
         }
 
@@ -138,7 +138,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         // The item just appended is the last one in _games.
         OpenGame(_games.Last());
         UpdateGamesCount();
-        SetFooter("Servidor " + srv.Name + " adicionado.", warn: false, active: true);
+        SetFooter("Servidor " + srv.Name + " adicionado.", error: false, ok: true);
     }
 
     // --------- caixa de mensagens ---------
@@ -384,7 +384,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         var best = _regions.Where(r => r.GameMs is not null).OrderBy(r => r.GameMs).FirstOrDefault();
         // The fastest relay is auto-selected only if the user never picked one and the engine is
         // offline. This keeps a running session's relay unchanged.
-        if (best is not null && !_userPickedRelay && _status.State is EngineState.Offline)
+        if (best is not null && !_userPickedRelay && _status.State is EngineState.Idle)
             RelaysList.SelectedItem = best;
 
         _directGame.TryGetValue(srv.Id, out var direct);
@@ -479,7 +479,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     {
         HideMenus();
         try { Browser.Open((await _api.GetWebLinkAsync("/app")).Url); }
-        catch (Exception ex) { SetFooter("Não foi possível abrir o site: " + ex.Message, warn: true, active: false); }
+        catch (Exception ex) { SetFooter("Não foi possível abrir o site: " + ex.Message, error: true, ok: false); }
     }
 
     private async void AccountConfigReload_Click(object? sender, RoutedEventArgs e)
@@ -488,7 +488,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         var ok = await _sync.PullAsync(TimeSpan.FromSeconds(8));
         UpdateAccountConfigText();
         SetFooter(ok ? "Configurações da conta atualizadas." : "Sem conexão com o site agora. Usando as deste PC.",
-            warn: !ok, active: ok);
+            error: !ok, ok: ok);
     }
 
     // --------- solicitar jogo ---------

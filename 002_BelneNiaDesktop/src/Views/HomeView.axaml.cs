@@ -14,7 +14,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using BelneNia.Core.Api;
 using BelneNia.Core.Engine;
-using BelneNia.Core.Network;
 using BelneNia.Desktop.Infrastructure;
 
 namespace BelneNia.Desktop.Views;
@@ -24,28 +23,32 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
 {
     private readonly BelneNiaApiClient _api;
     private readonly AppPrefs _prefs;
-    internal readonly ObservableCollection<GameItem> _games; // catalog joined with the backend
-    internal readonly ObservableCollection<RegionItem> _regions;
-    private readonly DispatcherTimer _clock, _processTimer, _catalogTimer, _pingTimer;
+    internal readonly ObservableCollection<GameItem> _games = new(); // catalog joined with the backend
+    internal readonly ObservableCollection<RegionItem> _regions = new();
+    // sessão (mm:ss), processos dos jogos, catálogo e ping em segundo plano
+    private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(1) },
+        _processTimer = new() { Interval = TimeSpan.FromSeconds(3) },
+        _catalogTimer = new() { Interval = TimeSpan.FromMinutes(3) },
+        _pingTimer = new() { Interval = TimeSpan.FromSeconds(60) };
     private bool _refreshingCatalog;
     private readonly CoverCache _covers;
     private readonly ConfigSync _sync;
 
     private AccountDto _account;
     private IEngineClient? _engine;
-    private EngineStatus _status;
+    private EngineStatus _status = EngineStatus.Idle;
     private bool _probing, _userPickedRelay, _loadingPrefs;
-    private readonly Dictionary<int, double?> _directGame;
+    private readonly Dictionary<int, double?> _directGame = new();
     private bool _measuringGame;
 
     private OverlayWindow? _overlay;
     private double? _fps;
     private ToolsView? _tools;
     private string _page = "dash";
-    private readonly DashboardView _dash;
+    private readonly DashboardView _dash = new();
     private ConnectionsView? _connections;
     private RoomsView? _roomsView;
-    private AppInboxResponse _inbox;
+    private AppInboxResponse? _inbox;
     private bool _slidesFromBanners;
     private GameDto? _customGameTemplate;
 
@@ -54,9 +57,9 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     public event Action? UpdateRequired;
 
     /// Category nav. The starred values select the featured and the open games.
-    private string _category;
+    private string _category = "";
     private GameItem? _current;
-    private IReadOnlyList<double?> _history;
+    private IReadOnlyList<double?> _history = [];
     private const string CatFeatured = "*populares";
     private const string CatOpen = "*abertos";
 

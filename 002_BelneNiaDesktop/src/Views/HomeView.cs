@@ -94,8 +94,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         {
             switch (_status.State)
             {
+                case EngineState.Connecting:
                 case EngineState.Starting:
-                case EngineState.ProvisioningRelay:
                     AppLog.Info("Cancel conectando/ligando");
                     await _engine.CancelAsync();
                     break;
@@ -137,7 +137,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             AppLog.Info($"Connect game={game.Name}({game.Dto.Id}) region={region.Name}({region.Dto.Id}) " +
                         $"status={region.Dto.Status} server={SelectedServer?.Name ?? "-"} " +
                         $"multipath={MultipathCheck.IsChecked == true} apps=[{string.Join(",", extras)}]");
-            ApplyStatus(new EngineStatus(EngineState.Starting, $"Conectando {game.Name} via {region.Name}...", false,
+            ApplyStatus(new EngineStatus(EngineState.Connecting, $"Conectando {game.Name} via {region.Name}...", false,
                 GameId: game.Dto.Id, RegionId: region.Dto.Id));
 
             // servidor escolhido na seleção do servidor do jogo (apps de grupo resolvem no
@@ -345,16 +345,16 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
                 // again when the attempt ends without connecting.
                 if (connectedRegion is { Status: "starting" }) connectedRegion.Status = "sleeping"; // havia ligado no clique
                 break;
+            case EngineState.Connecting:
             case EngineState.Starting:
-            case EngineState.ProvisioningRelay:
-                var provisioning = s.State == EngineState.ProvisioningRelay;
+                var provisioning = s.State == EngineState.Starting;
                 SetConnectLook("busy", provisioning ? "LIGANDO…" : "CONECTANDO…");
                 ConnectSub.Text = s.EtaSeconds is { } eta ? $"~{eta}s · clique para cancelar" : "Clique para cancelar";
                 TimeStatus.Text = provisioning ? "Ligando servidor…" : "Conectando…";
                 SetStatusPill("Warn", provisioning ? "Ligando servidor…" : "Conectando…");
                 SetRouteControlsEnabled(false);
-                // The spinner starts only when entering the busy state, not again on each Starting
-                // or ProvisioningRelay update.
+                // The spinner starts only when entering the busy state, not again on each Connecting
+                // or Starting update.
                 if (!prev.Busy) StartSpin();
                 if (provisioning && connectedRegion != null) connectedRegion.Status = "starting";
                 break;
@@ -439,7 +439,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         if (_prefs.RecentGames.Count > 12) _prefs.RecentGames.RemoveRange(12, _prefs.RecentGames.Count - 12);
         _prefs.Save();
         // app da sessão ativa (o principal)
-        _connections?.EnsureApp(g, reassert: true);
+        _connections?.EnsureApp(g, enabled: true);
     }
 
     void SetRouteControlsEnabled(bool enabled)

@@ -54,6 +54,11 @@ public partial class LoginView : UserControl
             AppLog.Warn($"Login falhou: {ex.Status} {ex.Message}");
             ShowError(ex.Message);
         }
+        catch (Exception ex)
+        {
+            AppLog.Error("Login", ex);
+            ShowError(ex.Message);
+        }
         finally
         {
             SubmitButton.IsEnabled = true;

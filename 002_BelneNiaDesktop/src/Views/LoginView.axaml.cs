@@ -119,37 +119,8 @@ public partial class LoginView : UserControl
         if (e.Key == Key.Enter) Submit_Click(sender, e);
     }
 
-    /// <summary>
-    /// Exceptions are caught here, so none escape this async void handler.
-    /// </summary>
-    private async void Submit_Click(object? sender, RoutedEventArgs e)
-    {
-        ErrorBox.IsVisible = false;
-        try
-        {
-            if (_registerMode)
-            {
-                var response = await _api.RegisterAsync(NameBox.Text ?? "", EmailBox.Text ?? "", PasswordBox.Text ?? "");
-                LoggedIn?.Invoke(response);
-                return;
-            }
-
-            var auth = await _api.LoginAsync(EmailBox.Text ?? "", PasswordBox.Text ?? "",
-                string.IsNullOrWhiteSpace(TotpBox.Text) ? null : TotpBox.Text);
-            if (auth.Requires2Fa)
-            {
-                TotpPanel.IsVisible = true;
-                ShowError(auth.Error ?? "Informe o código 2FA");
-                return;
-            }
-
-            LoggedIn?.Invoke(auth);
-        }
-        catch (Exception ex)
-        {
-            ShowError(ex.Message);
-        }
-    }
+    // The button and Enter go to the fuller Submit (LoginView.2.axaml.cs).
+    private void Submit_Click(object? sender, RoutedEventArgs e) => Submit(sender, e);
 
     private async void Google_Click(object? sender, RoutedEventArgs e) => await OAuthAsync("google");
     private async void Discord_Click(object? sender, RoutedEventArgs e) => await OAuthAsync("discord");

@@ -1,3 +1,4 @@
+#nullable enable
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -17,6 +18,30 @@ namespace BelneNia.Desktop.Views
 {
     public partial class LoginView : UserControl
     {
+        private Grid Slide0 = null!, Slide1 = null!, Slide2 = null!, Slide3 = null!;
+        private Button Dot0 = null!, Dot1 = null!, Dot2 = null!, Dot3 = null!;
+        private TextBox EmailBox = null!, PasswordBox = null!, TotpBox = null!, NameBox = null!;
+        private StackPanel TotpPanel = null!, NamePanel = null!;
+        private TextBlock TitleText = null!, SubtitleText = null!, SwitchHint = null!, ErrorText = null!;
+        private Button SubmitButton = null!, SwitchButton = null!, ForgotButton = null!;
+        private Border ErrorBox = null!;
+
+        /// <summary>Builds the layout and binds the named controls to their fields.</summary>
+        private void InitializeComponent()
+        {
+            Populate(this);
+            T Get<T>(string name) where T : Control => this.FindControl<T>(name)!;
+            Slide0 = Get<Grid>("Slide0"); Slide1 = Get<Grid>("Slide1"); Slide2 = Get<Grid>("Slide2"); Slide3 = Get<Grid>("Slide3");
+            Dot0 = Get<Button>("Dot0"); Dot1 = Get<Button>("Dot1"); Dot2 = Get<Button>("Dot2"); Dot3 = Get<Button>("Dot3");
+            EmailBox = Get<TextBox>("EmailBox"); PasswordBox = Get<TextBox>("PasswordBox");
+            TotpBox = Get<TextBox>("TotpBox"); NameBox = Get<TextBox>("NameBox");
+            TotpPanel = Get<StackPanel>("TotpPanel"); NamePanel = Get<StackPanel>("NamePanel");
+            TitleText = Get<TextBlock>("TitleText"); SubtitleText = Get<TextBlock>("SubtitleText");
+            SwitchHint = Get<TextBlock>("SwitchHint"); ErrorText = Get<TextBlock>("ErrorText");
+            SubmitButton = Get<Button>("SubmitButton"); SwitchButton = Get<Button>("SwitchButton");
+            ForgotButton = Get<Button>("ForgotButton"); ErrorBox = Get<Border>("ErrorBox");
+        }
+
         private static object? FindStaticResource(LoginView root, string key)
         {
             if (root.TryFindResource(key, root.ActualThemeVariant, out var value))
@@ -87,7 +112,7 @@ namespace BelneNia.Desktop.Views
                 }
             });
 
-            root.Styles.Add(new Style(x => x.OfType<Button>().Class("dotNav").Class(":hover"))
+            root.Styles.Add(new Style(x => x.OfType<Button>().Class("dotNav").Class(":pointerover"))
             {
                 Setters =
                 {
@@ -242,6 +267,8 @@ namespace BelneNia.Desktop.Views
             {
                 [Grid.ColumnProperty] = column,
                 Height = 2,
+                // The card is left-aligned, so the * columns get no spare width: the line needs its own.
+                MinWidth = 48,
                 [Border.BackgroundProperty] = Res(background),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0, 6, 0)

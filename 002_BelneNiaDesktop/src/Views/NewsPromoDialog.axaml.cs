@@ -239,13 +239,15 @@ public partial class NewsPromoDialog : Window
 
     private async void PromoAction_Click(object? sender, RoutedEventArgs e)
     {
-        if (!string.IsNullOrWhiteSpace(_promoUrl))
+        // Like the home banners: a "/path" is an account page, an absolute http(s) link opens as is.
+        if (!string.IsNullOrWhiteSpace(_promoUrl) && !_promoUrl.StartsWith('/'))
         {
-            await Browser.OpenAccountAsync(_api, _promoUrl);
+            if (Uri.TryCreate(_promoUrl, UriKind.Absolute, out var uri) && uri.Scheme is "https" or "http")
+                Browser.Open(uri.ToString());
         }
         else
         {
-            await Browser.OpenAccountAsync(_api, "/planos");
+            await Browser.OpenAccountAsync(_api!, _promoUrl ?? "/conta/planos");
         }
     }
 
@@ -261,27 +263,29 @@ public partial class NewsPromoDialog : Window
             _prefs.Save();
         }
 
-        // Marca todas como lidas no servidor
-        foreach (var unread in _inbox.Messages.Where(m => !m.Read))
+        // Marca todas como lidas no servidor, sem esperar: offline a janela fecha na hora.
+        var api = _api;
+        var unread = _inbox.Messages.Where(m => !m.Read).ToList();
+        Close();
+        foreach (var m in unread)
         {
             try
             {
                 // Each failure is swallowed, so one failed call doesn't stop the remaining
-                // messages from being marked or the window from closing.
-                await _api?.MarkMessageReadAsync(unread.Id)!;
+                // messages from being marked.
+                if (api is not null) await api.MarkMessageReadAsync(m.Id);
             }
             catch { }
         }
-
-        Close();
     }
 
     public static async Task MaybeShowAsync(Window owner, BelneNiaApiClient? api, AppInboxResponse inbox, AppPrefs prefs)
     {
-        // Banners always count as new, so hiding announcements never suppresses the dialog while
-        // any banner exists. Example: message ids 3 and 7 with LastSeenAnnouncementId 7 and no
-        // banners shows the dialog only if some message is unread.
-        var hasNew = (inbox.Messages.Count > 0 ? inbox.Messages.Max(m => m.Id) : 0L) > prefs.LastSeenAnnouncementId || inbox.Banners.Count > 0;
+        // Banners count as new only until "não mostrar novamente" is checked once (Close_Click
+        // stores at least 1). Example: message ids 3 and 7 with LastSeenAnnouncementId 7 shows
+        // the dialog only if some message is unread.
+        var hasNew = (inbox.Messages.Count > 0 ? inbox.Messages.Max(m => m.Id) : 0L) > prefs.LastSeenAnnouncementId
+            || (inbox.Banners.Count > 0 && prefs.LastSeenAnnouncementId == 0);
         var hasUnread = inbox.Messages.Any(m => !m.Read);
         if (!hasNew && !hasUnread) return;
 

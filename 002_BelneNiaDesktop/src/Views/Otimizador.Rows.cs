@@ -3,11 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using BelneNia.Core.Diagnostics;
 using BelneNia.Core.Engine;
 using BelneNia.Desktop.Infrastructure;
-using BelneNia.Desktop.Infrastructure.Components;
-using BelneNia.Engine;
 
 namespace BelneNia.Desktop.Views;
 

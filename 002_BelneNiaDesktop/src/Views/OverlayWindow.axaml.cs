@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using BelneNia.Desktop.Infrastructure;
 
@@ -12,6 +13,18 @@ public partial class OverlayWindow : Window
     public OverlayWindow()
     {
         InitializeComponent();
+
+        // In game the overlay lets clicks through to the game; while BelneNia's own window is the
+        // active one it takes clicks, so it can be dragged into place.
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: { } main })
+        {
+            _clickThrough = !main.IsActive;
+            void Active(object? s, EventArgs e) => SetClickThrough(false);
+            void Inactive(object? s, EventArgs e) => SetClickThrough(true);
+            main.Activated += Active;
+            main.Deactivated += Inactive;
+            Closed += (_, _) => { main.Activated -= Active; main.Deactivated -= Inactive; };
+        }
 
         Opened += (_, _) =>
         {

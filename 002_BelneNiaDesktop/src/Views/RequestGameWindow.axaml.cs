@@ -142,7 +142,8 @@ public partial class RequestGameWindow : Window
         RecordButton.IsEnabled = false;
         try
         {
-            var res = await _api.CreateGameRequestAsync(new GameRequestCreate((NameBox.Text ?? "").Trim(), proc.Exe, endpoints));
+            // The note carries the window title the game was picked by.
+            var res = await _api.CreateGameRequestAsync(new GameRequestCreate((NameBox.Text ?? "").Trim(), proc.Exe, endpoints, "Janela: " + proc.Title));
             ShowStatus(res.Message, ok: true);
             RecordButton.Content = "Fechar";
             RecordButton.IsEnabled = true;
@@ -151,7 +152,8 @@ public partial class RequestGameWindow : Window
             RecordButton.Click -= Record_Click;
             RecordButton.Click += (_, _) => Close();
         }
-        catch (ApiException ex) { ShowStatus(ex.Message, error: true); RecordButton.IsEnabled = true; }
+        // Network errors too, or the button would stay disabled.
+        catch (Exception ex) { ShowStatus(ex.Message, error: true); RecordButton.IsEnabled = true; }
     }
 
     private void ShowStatus(string text, bool error = false, bool ok = false)

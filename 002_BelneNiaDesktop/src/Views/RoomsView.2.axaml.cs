@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using BelneNia.Core.Network;
-using BelneNia.Engine;
 
 namespace BelneNia.Desktop.Views
 {

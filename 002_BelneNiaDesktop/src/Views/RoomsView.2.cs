@@ -9,15 +9,75 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using BelneNia.Engine;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BelneNia.Desktop.Views
 {
     public partial class RoomsView : UserControl
     {
+        // The controls BuildLayout names, looked up in the view's name scope (what an .axaml
+        // would generate as fields).
+        private Button JoinButton => Part<Button>(nameof(JoinButton));
+        private TextBox JoinCode => Part<TextBox>(nameof(JoinCode));
+        private TextBox JoinPassword => Part<TextBox>(nameof(JoinPassword));
+        private TextBlock JoinError => Part<TextBlock>(nameof(JoinError));
+        private Button JoinSubmit => Part<Button>(nameof(JoinSubmit));
+        private Button CreateButton => Part<Button>(nameof(CreateButton));
+        private RadioButton ModeHost => Part<RadioButton>(nameof(ModeHost));
+        private TextBlock ModeHostHint => Part<TextBlock>(nameof(ModeHostHint));
+        private RadioButton ModeBelneNia => Part<RadioButton>(nameof(ModeBelneNia));
+        private TextBlock ModeBelneNiaHint => Part<TextBlock>(nameof(ModeBelneNiaHint));
+        private TextBox CreateName => Part<TextBox>(nameof(CreateName));
+        private TextBox CreatePassword => Part<TextBox>(nameof(CreatePassword));
+        private TextBox CreatePorts => Part<TextBox>(nameof(CreatePorts));
+        private WrapPanel CreatePresets => Part<WrapPanel>(nameof(CreatePresets));
+        private TextBlock CreateError => Part<TextBlock>(nameof(CreateError));
+        private Button CreateSubmit => Part<Button>(nameof(CreateSubmit));
+        private Run PrivacyTitle => Part<Run>(nameof(PrivacyTitle));
+        private Run PrivacyText => Part<Run>(nameof(PrivacyText));
+        private Border UpsellBox => Part<Border>(nameof(UpsellBox));
+        private ListBox RoomList => Part<ListBox>(nameof(RoomList));
+        private TextBlock LimitText => Part<TextBlock>(nameof(LimitText));
+        private Border ListEmpty => Part<Border>(nameof(ListEmpty));
+        private TextBlock LanLabel => Part<TextBlock>(nameof(LanLabel));
+        private TextBlock LanSub => Part<TextBlock>(nameof(LanSub));
+        private ToggleSwitch LanSwitch => Part<ToggleSwitch>(nameof(LanSwitch));
+        private TextBlock RoomName => Part<TextBlock>(nameof(RoomName));
+        private Border OwnerPill => Part<Border>(nameof(OwnerPill));
+        private Border ModePill => Part<Border>(nameof(ModePill));
+        private TextBlock ModePillText => Part<TextBlock>(nameof(ModePillText));
+        private TextBlock RoomCode => Part<TextBlock>(nameof(RoomCode));
+        private TextBlock RoomMeta => Part<TextBlock>(nameof(RoomMeta));
+        private Border HostInfo => Part<Border>(nameof(HostInfo));
+        private TextBlock HostInfoTitle => Part<TextBlock>(nameof(HostInfoTitle));
+        private TextBlock HostInfoText => Part<TextBlock>(nameof(HostInfoText));
+        private TextBlock MyIp => Part<TextBlock>(nameof(MyIp));
+        private TextBlock RelayTitle => Part<TextBlock>(nameof(RelayTitle));
+        private TextBlock RelayText => Part<TextBlock>(nameof(RelayText));
+        private TextBlock RelaySub => Part<TextBlock>(nameof(RelaySub));
+        private TextBlock OnlineText => Part<TextBlock>(nameof(OnlineText));
+        private TextBlock BlockedText => Part<TextBlock>(nameof(BlockedText));
+        private ItemsControl MemberList => Part<ItemsControl>(nameof(MemberList));
+        private TextBlock HowTo => Part<TextBlock>(nameof(HowTo));
+        private Border OwnerSettings => Part<Border>(nameof(OwnerSettings));
+        private ToggleSwitch LockSwitch => Part<ToggleSwitch>(nameof(LockSwitch));
+        private ToggleSwitch ApprovalSwitch => Part<ToggleSwitch>(nameof(ApprovalSwitch));
+        private ToggleSwitch OpenSwitch => Part<ToggleSwitch>(nameof(OpenSwitch));
+        private Border OpenWarning => Part<Border>(nameof(OpenWarning));
+        private TextBox PortsBox => Part<TextBox>(nameof(PortsBox));
+        private WrapPanel Presets => Part<WrapPanel>(nameof(Presets));
+        private TextBlock PasswordLabel => Part<TextBlock>(nameof(PasswordLabel));
+        private Button RemovePasswordButton => Part<Button>(nameof(RemovePasswordButton));
+        private TextBox PasswordBox => Part<TextBox>(nameof(PasswordBox));
+        private Button LeaveButton => Part<Button>(nameof(LeaveButton));
+        private StackPanel DetailPanel => Part<StackPanel>(nameof(DetailPanel));
+
+        private T Part<T>(string name) where T : class => NameScope.GetNameScope(this)!.Find<T>(name)!;
+
         /// <summary>
         /// Builds the whole view in code. Named elements go into a scope local to this method.
         /// Styles are added to this control, so they apply to it and its descendants, and among
@@ -152,7 +212,7 @@ namespace BelneNia.Desktop.Views
                 }
             });
 
-            // MaxLength only limits typing, so Join_Click can still receive empty text. The join
+            // MaxLength only limits typing, so OnJoinSubmit can still receive empty text. The join
             // password uses the same 64-character cap as CreatePassword and PasswordBox, so a
             // password set through either of those can be typed here in full. JoinError starts
             // hidden.
@@ -202,7 +262,7 @@ namespace BelneNia.Desktop.Views
                                 Content = "Entrar",
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 HorizontalContentAlignment = HorizontalAlignment.Center,
-                            }, Join_Click), "JoinSubmit"),
+                            }, OnJoinSubmit), "JoinSubmit"),
                         }
                     }
                 }
@@ -307,7 +367,7 @@ namespace BelneNia.Desktop.Views
                                 Content = "Criar sala",
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 HorizontalContentAlignment = HorizontalAlignment.Center,
-                            }, Create_Click), "CreateSubmit"),
+                            }, OnCreateSubmit), "CreateSubmit"),
                         }
                     }
                 },
@@ -1062,7 +1122,7 @@ namespace BelneNia.Desktop.Views
                                                     Classes = { "ghost" },
                                                     Content = "Salvar",
                                                     Margin = new Thickness(8, 0, 0, 0),
-                                                }, SavePorts_Click),
+                                                }, OnPortsSave),
                                                 Named(WithResource(new TextBox { Watermark = "Ex.: 25565, 27015, 7777-7780" },
                                                     TemplatedControl.FontFamilyProperty, "MonoFont"), "PortsBox"),
                                             }
@@ -1163,6 +1223,13 @@ namespace BelneNia.Desktop.Views
             // that needs a name must therefore be created through Named earlier in this method.
             nameScope.Complete();
         }
+
+        /// <summary>
+        /// The RoomList item template: the room card in RoomsView.axaml, bound to a
+        /// <see cref="RoomListItem"/>.
+        /// </summary>
+        private static Control BuildRoomListItem() =>
+            (Control)AvaloniaXamlLoader.Load(new Uri("avares://BelneNia/Views/RoomsView.axaml"));
 
         /// <summary>
         /// Resolves a resource once, at build time. It looks through this control and whatever it

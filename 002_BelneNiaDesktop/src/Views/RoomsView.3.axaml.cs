@@ -1,15 +1,8 @@
-using Avalonia;
+using System.Net;
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
-using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using BelneNia.Core.Api;
-using Avalonia.Controls.Primitives;
 using BelneNia.Core.Rooms;
-using System.Security.Cryptography;
 
 namespace BelneNia.Desktop.Views;
 
@@ -19,23 +12,26 @@ namespace BelneNia.Desktop.Views;
 /// </summary>
 public partial class RoomsView : UserControl
 {
-    public RoomsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private async void OnCreateSubmit(object? sender, RoutedEventArgs e)
     {
         CreateError.IsVisible = false;
+        var name = CreateName.Text?.Trim() ?? "";
+        var valid = PortSet.TryParse(CreatePorts.Text, out var ports, out var error);
+        if (name.Length == 0 || !valid)
+        {
+            CreateError.Text = name.Length == 0 ? "Dê um nome à sala." : PortError(error);
+            CreateError.IsVisible = true;
+            return;
+        }
         // Disabled while the request runs so a second click can't create twice; the finally block
         // re-enables it after success or an API error.
         CreateSubmit.IsEnabled = false;
         try
         {
             var room = await _host.Api.CreateRoomAsync(new CreateRoomRequest(
-                CreateName.Text?.Trim() ?? "",
+                name,
                 string.IsNullOrEmpty(CreatePassword.Text) ? null : CreatePassword.Text,
-                CreatePorts.Text,
+                ports.ToString(),
                 null,
                 ModeBelneNia.IsChecked == true ? "belnenia" : "host"));
             // The flyout closes and the fields clear only on success; after an error the inputs
@@ -44,6 +40,7 @@ public partial class RoomsView : UserControl
             CreateName.Text = CreatePassword.Text = CreatePorts.Text = "";
             _selectedId = room.Id;
             ShowRoom(room);
+            _host.Footer(room.Name + " criada. Marque \"Abrir sala\" e mande o código " + room.Code + " aos amigos.", false, true);
             await LoadListAsync(true);
         }
         catch (ApiException ex)
@@ -70,12 +67,19 @@ public partial class RoomsView : UserControl
             JoinCode.Text = JoinPassword.Text = "";
             _selectedId = room.Id;
             ShowRoom(room);
+            _host.Footer(room.MyState == "pending"
+                ? "Pedido enviado para " + room.Name + ". Assim que o dono aprovar, você aparece na lista."
+                : "Entrou em " + room.Name + ". Ligue o interruptor para entrar na LAN.", false, true);
             await LoadListAsync(true);
         }
         catch (ApiException ex)
         {
             JoinError.Text = ex.Message;
             JoinError.IsVisible = true;
+            // Sala cheia, senha errada ou banido (403), sessão vencida (401): a lista fica certa
+            // (sem chute).
+            if (ex.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                await LoadListAsync(true);
         }
         finally
         {
@@ -119,14 +123,17 @@ public partial class RoomsView : UserControl
 
     private async void OnPortsSave(object? sender, RoutedEventArgs e)
     {
-        // TryParse only validates here; the parsed set is discarded and the raw text is sent, so
-        // the request carries exactly what was typed.
-        if (!PortSet.TryParse(PortsBox.Text, out _, out var error))
+        // Invalid text is refused with the reason; valid text is sent in its canonical form
+        // ("27015,7777" becomes "7777, 27015").
+        if (!PortSet.TryParse(PortsBox.Text, out var set, out var error))
         {
-            _host.Footer($"Porta inválida: {error}. Use números separados por vírgula, ex.: 27015, 7777-7780.", true, false);
+            _host.Footer(PortError(error), true, false);
             return;
         }
 
-        await UpdateAsync(new UpdateRoomRequest(null, null, false, null, null, null, PortsBox.Text ?? "", null, false));
+        await UpdateAsync(new UpdateRoomRequest(null, null, false, null, null, null, set.ToString(), null, false));
     }
+
+    private static string PortError(string? error) =>
+        $"Porta inválida: {error}. Use números separados por vírgula, ex.: 27015, 7777-7780.";
 }

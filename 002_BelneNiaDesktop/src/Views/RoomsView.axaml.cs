@@ -13,6 +13,16 @@ using BelneNia.Desktop.Infrastructure;
 
 namespace BelneNia.Desktop.Views;
 
+/// <summary>Quem hospeda a tela de salas (normalmente a HomeView).</summary>
+public interface IRoomsHost
+{
+    BelneNiaApiClient Api { get; }
+    IEngineClient? Engine { get; }
+    Window? OwnerWindow { get; }
+    int? RegionId { get; }
+    void Footer(string message, bool error = false, bool ok = false);
+}
+
 /// <summary>Aba "Rede Virtual": a LAN BYD no primeiro plano — sala, senha, porta,
 /// cabine, membros e IP na sala, com interruptor Conectado e igual ao das outras abas.</summary>
 public partial class RoomsView : UserControl
@@ -23,14 +33,14 @@ public partial class RoomsView : UserControl
         var lan = Lan;
         var room = _room;
         if (room == null) return;
-        // mRoom covers every engine state other than Off for this room, connecting included. on is
+        // mRoom covers every engine state other than Idle for this room, connecting included. on is
         // true only once the engine reports Connected, so labels can tell "entering" apart from
         // "on".
-        var mRoom = lan.RoomId == room.Id && lan.State != RoomState.Off;
+        var mRoom = lan.RoomId == room.Id && lan.State != RoomState.Idle;
         var on = mRoom && lan.State == RoomState.Connected;
         // The engine is busy with a different room, so this room's subtitle names that room
         // instead of a generic hint.
-        var otherRoom = lan.State != RoomState.Off && lan.RoomId != room.Id;
+        var otherRoom = lan.State != RoomState.Idle && lan.RoomId != room.Id;
         var hosting = room.Mode == "host";
         // A guest can't start a host-mode room while its owner is offline. The !mRoom term still
         // lets a guest who is already in that LAN switch it off.
@@ -43,7 +53,7 @@ public partial class RoomsView : UserControl
         LanSwitch.IsEnabled = !_busy && room.MyState == "active"
             && room.MyIp != null
             && !hostOffline
-            && room.Members.FirstOrDefault(m => m.IsYou) is not { OverLimit: true };
+            && room.Members.FirstOrDefault(m => m.IsMe) is not { OverLimit: true };
         LanLabel.Text = !hosting || !room.IsOwner
             ? (on ? "LAN ligada" : !mRoom ? "LAN desligada" : "Entrando…")
             : (on ? "Sala aberta no seu PC" : !mRoom ? "Sala fechada" : "Abrindo…");
@@ -98,7 +108,7 @@ public partial class RoomsView : UserControl
         var activeCount = room.Members.Count(m => m.State == "active");
         // You count as online only when your own LAN is on. Others count when their IP appears
         // among the engine's peers. With 3 active and 2 matched, the text is "2 de 3".
-        var onlineCount = room.Members.Count(m => m.IsYou ? on : m.Ip != null && peers.ContainsKey(m.Ip));
+        var onlineCount = room.Members.Count(m => m.IsMe ? on : m.Ip != null && peers.ContainsKey(m.Ip));
         OnlineText.Text = $"{onlineCount} de {activeCount}";
         HowTo.IsVisible = room.MyState == "active";
     }
@@ -155,46 +165,7 @@ public partial class RoomsView : UserControl
         _selectedId = picked.Id;
         // The old room's member rows are dropped before the new room loads.
         _members.Clear();
-        _ = LoadRoomAsync(picked.Id, refresh: false);
-    }
-
-    private async void Create_Click(object? sender, RoutedEventArgs e)
-    {
-        var name = (await ValueDialog.AskAsync(_host.OwnerWindow, "Criar sala", "Nome da sala:", maxLength: 40, confirmLabel: "Criar"))?.Trim();
-        if (string.IsNullOrEmpty(name)) return;
-        try
-        {
-            // A sala nasce fechada: o dono abre o interruptor quando quiser, no fim
-            // desta aba — no PC dele (modo "Peer"). A aba "Hospedar" é para os amigos.
-            var room = await _host.Api.CreateRoomAsync(name, null, 5, true, null);
-            _selectedId = room.Id;
-            _host.Footer(room.Name + " criada. Marque \"Abrir sala\" e mande o código " + room.Code + " aos amigos.", false, true);
-            await LoadListAsync(refresh: false);
-        }
-        catch (ApiException ex) { _host.Footer(ex.Message, true, false); }
-    }
-
-    private async void Join_Click(object? sender, RoutedEventArgs e)
-    {
-        var code = (await ValueDialog.AskAsync(_host.OwnerWindow, "Entrar em uma sala", "Código da sala (6 letras ou números):", maxLength: 6, confirmLabel: "Entrar"))?.Trim();
-        if (string.IsNullOrEmpty(code)) return;
-        try
-        {
-            var room = await _host.Api.JoinRoomAsync(code, ValueDialog.LastValue);
-            _selectedId = room.Id;
-            _host.Footer(room.MyState == "pending"
-                ? "Pedido enviado para " + room.Name + ". Assim que o dono aprovar, você aparece na lista."
-                : "Entrou em " + room.Name + ". Ligue o interruptor para entrar na LAN.", false, true);
-            await LoadListAsync(refresh: false);
-        }
-        catch (ApiException ex)
-        {
-            _host.Footer(ex.Message, true, false);
-            // limit: a lista fica certa (sem chute). Senha errada: quem errou é quem
-            // tinha a senha antiga — a lista nova pode estar vazia e o card fica mudo.
-            if (ex.Error == "room_full" || ex.Code is 401 || ex.Code is 403)
-                await LoadListAsync(refresh: false);
-        }
+        _ = LoadRoomAsync(picked.Id);
     }
 
     private async void Upsell_Click(object? sender, RoutedEventArgs e)
@@ -284,36 +255,6 @@ public partial class RoomsView : UserControl
         await MemberActionAsync(row, action);
     }
 
-    /// <summary>Os botões por membro viraram um menu único: "Ações".</summary>
-    private async void MemberMenu_Click(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Control c || c.DataContext is not MemberRow row) return;
-        var items = new List<MemberMenuItem>();
-        // The copy entry is offered only when the member has a room IP.
-        if (row.Dto.Ip is { } ip) items.Add(new MemberMenuItem("Copiar o IP desta pessoa", "copy"));
-        if (row.IsPending)
-        {
-            items.Add(new MemberMenuItem("Aprovar a entrada", "approve"));
-            items.Add(MemberMenuItem.Sep);
-            items.Add(new MemberMenuItem("Recusar", "reject", true));
-        }
-        else
-        {
-            if (row.OverLimit)
-                items.Add(new MemberMenuItem("Liberar (o plano cobre mais 1)", "override8"));
-            items.Add(new MemberMenuItem(row.Dto.MuteVoice ? "Tirar o mudo da voz desta pessoa" : "Silenciar a voz desta pessoa", "mute"));
-            items.Add(MemberMenuItem.Sep);
-            items.Add(new MemberMenuItem("Remover da sala", "remove", true));
-            items.Add(new MemberMenuItem("Banir (não pode entrar de novo)", "ban", true));
-        }
-
-        var idx = await ActionMenu.ShowAsync(_host.OwnerWindow, items);
-        // A negative index means the menu was dismissed. Otherwise it indexes items, so list order
-        // is display order.
-        if (idx < 0) return;
-        await MemberActionAsync(row, items[idx].Tag!);
-    }
-
     private async Task MemberActionAsync(MemberRow row, string action)
     {
         if (_room is not { } room) return;
@@ -368,16 +309,7 @@ public partial class RoomsView : UserControl
             OpenSwitch.IsChecked = false;
             return;
         }
-        await UpdateAsync(new UpdateRoomRequest(OpenNetwork: want));
-    }
-
-    private async void SavePorts_Click(object? sender, RoutedEventArgs e)
-    {
-        // Empty or null text becomes an empty port list.
-        var ports = PortsBox.Text ?? "";
-        // Normaliza antes de salvar: o campo já guarda a forma canônica ("Ports.Normalize").
-        ports = PortSet.Parse(ports).ToString();
-        await UpdateAsync(new UpdateRoomRequest(Ports: ports));
+        await UpdateAsync(new UpdateRoomRequest(OpenMode: want));
     }
 
     private async void SavePassword_Click(object? sender, RoutedEventArgs e)
@@ -394,7 +326,7 @@ public partial class RoomsView : UserControl
     }
 
     private async void RemovePassword_Click(object? sender, RoutedEventArgs e)
-        => await UpdateAsync(new UpdateRoomRequest(RemovePassword: true));
+        => await UpdateAsync(new UpdateRoomRequest(ClearPassword: true));
 
     private async void Delete_Click(object? sender, RoutedEventArgs e)
     {
@@ -415,7 +347,7 @@ public partial class RoomsView : UserControl
             // With _room cleared, ApplyLan and the member handlers return early until another room
             // loads.
             _room = null;
-            await LoadListAsync(refresh: false);
+            await LoadListAsync();
         }
         catch (ApiException ex) { _host.Footer(ex.Message, true); }
     }
@@ -437,7 +369,7 @@ public partial class RoomsView : UserControl
             _host.Footer(done.Message, false, true);
             _selectedId = null;
             _room = null;
-            await LoadListAsync(refresh: false);
+            await LoadListAsync();
         }
         catch (ApiException ex) { _host.Footer(ex.Message, true); }
     }
@@ -460,13 +392,12 @@ public partial class RoomsView : UserControl
             ToolTip.SetTip(chip, "Adicionar " + ports);
             chip.Click += (_, _) =>
             {
-                // The current text is normalised first, so the check and the append work on the
-                // canonical form.
-                var current = PortSet.Parse(box.Text).ToString();
-                // Only the preset's first port (the text before any '-') is compared against range
-                // starts. "27015-27030" checks 27015.
-                if (PortSet.Parse(current).Ranges.Any(r => $"{r.Item1}" ==
-                        ports.Split('-')[0])) return;
+                // Valid text is normalised first, so the check and the append work on the
+                // canonical form. Invalid text stays as typed (Salvar shows what is wrong).
+                var current = PortSet.TryParse(box.Text, out var set, out _) ? set.ToString() : box.Text!.Trim();
+                // The preset's first port (the text before any '-') is looked up in the typed
+                // ranges. "27015-27030" checks 27015, also inside a typed "27000-27100".
+                if (set.Contains(int.Parse(ports.Split('-')[0]))) return;
                 // An empty field takes the preset alone. Otherwise it is appended after ", ".
                 box.Text = string.IsNullOrWhiteSpace(current) ? ports : current + ", " + ports;
             };

@@ -34,12 +34,12 @@ public partial class RoomsView : UserControl
 
     public RoomsView(IRoomsHost? host)
     {
-        this.InitializeComponent();
+        this.BuildLayout();
         _host = host!;
         RoomList.ItemsSource = _rooms;
         MemberList.ItemsSource = _members;
-        this.BuildPresets(this.Presets, this.PortsBox);
-        this.BuildPresets(this.CreatePresets, this.CreatePorts);
+        BuildPresets(this.Presets, this.PortsBox);
+        BuildPresets(this.CreatePresets, this.CreatePorts);
 
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += (_, _) => this.OnTick();
@@ -258,7 +258,8 @@ public partial class RoomsView : UserControl
         this.PasswordLabel.Text = room.HasPassword ? "Senha da sala (tem senha)" : "Senha da sala (sem senha)";
         this.RemovePasswordButton.IsVisible = room.HasPassword;
 
-        if (room.Notice is { } notice) _host!.Footer(notice, false, true);
+        // The notice reaches the footer once per opened room, not on every reload.
+        if (selectionChanged && room.Notice is { } notice) _host!.Footer(notice, false, true);
 
         this.ApplyLan();
     }

@@ -315,10 +315,11 @@ public partial class ToolsView : UserControl
         if (history.Count > 0)
         {
             var histCard = Card("Histórico");
-            // Only the first eight entries, in the order LoadHistory returns them.
+            // Only the first eight entries, in the order LoadHistory returns them, coloured on the
+            // live grade's cut-offs.
             foreach (var h in history.Take(8))
                 histCard.Children.Add(KeyValue($"{h.At.LocalDateTime:g} · {h.Medium}", $"{h.Grade} ({h.Score})",
-                    Res(h.Score >= 85 ? "Accent" : h.Score >= 70 ? "Warn" : "Danger")));
+                    Res(h.Score >= 80 ? "Accent" : h.Score >= 60 ? "Warn" : "Danger")));
         }
     }
 
@@ -351,7 +352,7 @@ public partial class ToolsView : UserControl
                 // Empty or non-numeric text gives null, which means a plain ping. "443" gives a
                 // TCP probe on 443. The number is not range-checked here.
                 var p = int.TryParse(port.Text, out var n) ? n : (int?)null;
-                var r = await TargetProber.ProbeAsync((host.Text ?? "").Trim(), p, false, attempts: 8);
+                var r = await TargetProber.ProbeAsync((host.Text ?? "").Trim(), p, false, count: 8);
                 SetOut(output!, r.AvgMs is double ms ? $"média {ms:0.#} ms · perda {r.LossPercent:0.#}%" : "Sem resposta.");
             }, primary: true),
             Btn("Ping dos servidores BelneNia", async () =>
@@ -419,8 +420,12 @@ public partial class ToolsView : UserControl
             if (region?.ProbeHost is null || region.ProbePort is null)
             {
                 // Sem servidor disponível, cai num teste HTTP simples.
-                var fallback = await SpeedTest.RunHttpFallbackAsync("https://speed.cloudflare.com/__down?bytes=5000000");
-                SetOut(output!, $"Teste alternativo (HTTP): ↓ {fallback.DownloadMbps} Mbps");
+                try
+                {
+                    var fallback = await SpeedTest.RunHttpFallbackAsync("https://speed.cloudflare.com/__down?bytes=5000000");
+                    SetOut(output!, $"Teste alternativo (HTTP): ↓ {fallback.DownloadMbps} Mbps");
+                }
+                catch (Exception ex) { SetOut(output!, "Teste alternativo (HTTP) falhou: " + ex.Message); }
                 return;
             }
 
@@ -432,10 +437,13 @@ public partial class ToolsView : UserControl
             }
             catch (Exception ex)
             {
-                // Runs inside the catch, so a failure of the fallback too goes to the button's
-                // log.
-                var fallback = await SpeedTest.RunHttpFallbackAsync("https://speed.cloudflare.com/__down?bytes=5000000");
-                SetOut(output!, $"O servidor BelneNia não respondeu ({ex.Message}).\nTeste alternativo (HTTP): ↓ {fallback.DownloadMbps} Mbps");
+                SetOut(output!, $"O servidor BelneNia não respondeu ({ex.Message}).");
+                try
+                {
+                    var fallback = await SpeedTest.RunHttpFallbackAsync("https://speed.cloudflare.com/__down?bytes=5000000");
+                    SetOut(output!, $"O servidor BelneNia não respondeu ({ex.Message}).\nTeste alternativo (HTTP): ↓ {fallback.DownloadMbps} Mbps");
+                }
+                catch (Exception fx) { SetOut(output!, $"O servidor BelneNia não respondeu ({ex.Message}).\nTeste alternativo (HTTP) falhou: {fx.Message}"); }
             }
         }, primary: true)));
         output = Output(card);
@@ -510,11 +518,11 @@ public partial class ToolsView : UserControl
         TextBlock? status = null;
         card.Children.Add(Row(Btn("Aplicar aos programas em segundo plano", async () =>
         {
-            // Rejects empty, non-numeric and anything under 64 Kbps. Example: "50" → message,
-            // "1000" → applied.
-            if (!int.TryParse(kbps.Text, out var rate) || rate < 64)
+            // Rejects empty, non-numeric and anything outside the range the synced config keeps
+            // (AppConfigRules). Example: "50" → message, "1000" → applied.
+            if (!int.TryParse(kbps.Text, out var rate) || rate < AppConfigRules.MinKbps || rate > AppConfigRules.MaxKbps)
             {
-                status!.Text = "Use um número a partir de 64 Kbps.";
+                status!.Text = $"Use um número de {AppConfigRules.MinKbps} a {AppConfigRules.MaxKbps} Kbps.";
                 return;
             }
             // The rate is saved before the elevated call, so it stays in prefs even if applying
@@ -607,8 +615,8 @@ public partial class ToolsView : UserControl
         card.Children.Add(Row(
             Btn(BelneNia.Core.I18n.Loc.T("boost.apply"), async () =>
             {
-                // The snapshot is taken and written before anything changes, so Desfazer has the
-                // state from before this apply.
+                // The snapshot is taken and written before anything changes. SaveSnapshot keeps one
+                // already on disk, so Desfazer has the state from before the first apply.
                 var snap = PcBoost.Capture();
                 PcBoost.SaveSnapshot(PcBoost.SnapshotPath(AppInfo.DataDir), snap);
                 // Game process priority is changed in this process, before the elevated script
@@ -618,14 +626,19 @@ public partial class ToolsView : UserControl
             }, primary: true),
             Btn(BelneNia.Core.I18n.Loc.T("boost.ram"), async () =>
             {
-                status!.Text = await RunElevated("boost-ram") ?? "Memória RAM liberada.";
+                // The engine answers "trimmed=N" on success.
+                var ram = await RunElevated("boost-ram");
+                status!.Text = ram is null || ram.StartsWith("trimmed=") ? "Memória RAM liberada." : ram;
             }),
             Btn(BelneNia.Core.I18n.Loc.T("boost.undo"), async () =>
             {
                 var snap = PcBoost.LoadSnapshot(PcBoost.SnapshotPath(AppInfo.DataDir));
                 // No snapshot file means nothing was applied, so nothing is undone.
                 if (snap == null) { status!.Text = "Nada para desfazer."; return; }
-                status!.Text = await RunElevated("boost-undo", PcBoost.UndoScript(snap)) ?? "Ajustes desfeitos.";
+                var error = await RunElevated("boost-undo", PcBoost.UndoScript(snap));
+                // Once undone, the next apply captures afresh.
+                if (error is null) File.Delete(PcBoost.SnapshotPath(AppInfo.DataDir));
+                status!.Text = error ?? "Ajustes desfeitos.";
             })));
         status = Status(card);
     }

@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using BelneNia.Core.Config;
 using BelneNia.Core.Text;
 using BelneNia.Desktop.Infrastructure;
 using System.Linq;
@@ -25,6 +26,9 @@ public partial class WhatsNewDialog : Window
     public WhatsNewDialog()
     {
         InitializeComponent();
+        // As notas ficam no site do BelneNia, o mesmo endereço da API.
+        try { NotesText.Text = $"Todas as notas em {new Uri(ClientConfig.ResolveServerUrl()).Authority}/novidades"; }
+        catch { NotesText.IsVisible = false; }
     }
 
     public WhatsNewDialog(ReleaseNotes.Release release) : this()

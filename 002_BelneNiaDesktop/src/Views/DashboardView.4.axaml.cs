@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace BelneNia.Desktop.Views;
-
-public partial class DashboardView : UserControl
-{
-}

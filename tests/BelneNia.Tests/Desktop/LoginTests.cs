@@ -1,0 +1,139 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using BelneNia.Backend;
+using BelneNia.Core.Api;
+using BelneNia.Desktop;
+using BelneNia.Desktop.Views;
+using Microsoft.AspNetCore.Builder;
+
+[assembly: AvaloniaTestApplication(typeof(BelneNia.Tests.Desktop.HeadlessApp))]
+
+namespace BelneNia.Tests.Desktop;
+
+/// <summary>The desktop app on Avalonia's headless platform, configured as Program does.</summary>
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        BelneNia.Desktop.Program.Configure(AppBuilder.Configure<App>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }));
+}
+
+/// <summary>MainWindow's login screen against the in-process backend stand-in.</summary>
+[Collection("Desktop")]
+public sealed class LoginTests : IAsyncLifetime
+{
+    private const string Email = "teste@belnenia.local";
+    private const string Password = "belnenia123";
+    private WebApplication _backend = null!;
+    private string _url = "";
+
+    public async Task InitializeAsync()
+    {
+        _backend = BackendHost.Build("http://127.0.0.1:0", 0);
+        await _backend.StartAsync();
+        _url = _backend.Urls.First();
+        // MainWindow reads the server from the settings, which take this first.
+        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", _url);
+    }
+
+    public async Task DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", null);
+        await _backend.DisposeAsync();
+    }
+
+    private static async Task<MainWindow> StartAsync()
+    {
+        var win = new MainWindow(startInTray: false);
+        win.Show();
+        await win.StartAsync();
+        return win;
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 500 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(done());
+    }
+
+    private static T Named<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
+
+    private static void Submit(LoginView login, string email, string password)
+    {
+        Named<TextBox>(login, "EmailBox").Text = email;
+        Named<TextBox>(login, "PasswordBox").Text = password;
+        Named<Button>(login, "SubmitButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    private static async Task<string> ErrorShown(LoginView login)
+    {
+        await Until(() => Named<Border>(login, "ErrorBox").IsVisible && Named<Button>(login, "SubmitButton").IsEnabled);
+        return Named<TextBlock>(login, "ErrorText").Text!;
+    }
+
+    [AvaloniaFact]
+    public async Task An_empty_field_is_refused_with_its_message()
+    {
+        var win = await StartAsync();
+        var login = Assert.IsType<LoginView>(win.Content);
+        Submit(login, Email, "");
+        Assert.Equal("Preencha e-mail e senha.", await ErrorShown(login));
+    }
+
+    [AvaloniaFact]
+    public async Task A_wrong_password_is_shown_and_the_login_stays()
+    {
+        var win = await StartAsync();
+        var login = Assert.IsType<LoginView>(win.Content);
+        Submit(login, Email, "errada");
+        Assert.Equal("E-mail ou senha incorretos.", await ErrorShown(login));
+        Assert.Same(login, win.Content);
+    }
+
+    [AvaloniaFact]
+    public async Task Login_shows_home_and_logout_goes_back_to_login()
+    {
+        var win = await StartAsync();
+        Submit(Assert.IsType<LoginView>(win.Content), Email, Password);
+        await Until(() => win.Content is HomeView);
+
+        Named<Button>((HomeView)win.Content!, "LogoutButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => win.Content is LoginView);
+    }
+
+    [AvaloniaFact]
+    public async Task Register_creates_the_account_with_its_name_and_shows_home()
+    {
+        var win = await StartAsync();
+        var login = Assert.IsType<LoginView>(win.Content);
+        Named<Button>(login, "SwitchButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Named<TextBox>(login, "NameBox").Text = "Nova Conta";
+        Submit(login, "nova@belnenia.local", "senha-nova");
+        await Until(() => win.Content is HomeView);
+
+        using var api = new BelneNiaApiClient(_url);
+        Assert.Equal("Nova Conta", (await api.LoginAsync("nova@belnenia.local", "senha-nova")).Account.DisplayName);
+    }
+
+    [AvaloniaFact]
+    public async Task Two_factor_asks_for_the_code_then_signs_in()
+    {
+        var win = await StartAsync();
+        var login = Assert.IsType<LoginView>(win.Content);
+        Submit(login, "2fa@belnenia.local", Password);
+        Assert.Equal("Digite o código 2FA do autenticador.", await ErrorShown(login));
+        Assert.True(Named<StackPanel>(login, "TotpPanel").IsVisible);
+
+        Named<TextBox>(login, "TotpBox").Text = BackendStore.TotpCode("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow);
+        Submit(login, "2fa@belnenia.local", Password);
+        await Until(() => win.Content is HomeView);
+    }
+}

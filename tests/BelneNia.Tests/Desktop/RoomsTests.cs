@@ -1,0 +1,237 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BelneNia.Backend;
+using BelneNia.Core.Api;
+using BelneNia.Desktop;
+using BelneNia.Desktop.Views;
+using Microsoft.AspNetCore.Builder;
+
+namespace BelneNia.Tests.Desktop;
+
+/// <summary>The Rooms page, reached from HomeView after login, against the in-process backend stand-in.
+/// The second member, where a job needs one, talks to the stand-in through the API client.</summary>
+[Collection("Desktop")]
+public sealed class RoomsViewTests : IAsyncLifetime
+{
+    private const string Email = "teste@belnenia.local";
+    private const string Password = "belnenia123";
+    private WebApplication _backend = null!;
+    private string _url = "";
+    private readonly List<string> _footer = [];
+
+    public async Task InitializeAsync()
+    {
+        _backend = BackendHost.Build("http://127.0.0.1:0", 0);
+        await _backend.StartAsync();
+        _url = _backend.Urls.First();
+        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", _url);
+    }
+
+    public async Task DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", null);
+        await _backend.DisposeAsync();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 500 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(done());
+    }
+
+    private static T Named<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
+
+    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Logs the seeded user in through MainWindow and opens "Salas" from the side bar;
+    /// every footer text from then on is kept (other parts of HomeView write there too).</summary>
+    private async Task<(MainWindow, RoomsView)> OpenRoomsAsync()
+    {
+        var win = new MainWindow(startInTray: false);
+        win.Show();
+        await win.StartAsync();
+        var login = Assert.IsType<LoginView>(win.Content);
+        Named<TextBox>(login, "EmailBox").Text = Email;
+        Named<TextBox>(login, "PasswordBox").Text = Password;
+        Click(Named<Button>(login, "SubmitButton"));
+        await Until(() => win.Content is HomeView);
+        var home = (HomeView)win.Content!;
+        Named<TextBlock>(home, "FooterText").PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TextBlock.TextProperty && e.NewValue is string text) _footer.Add(text);
+        };
+        Click(Named<Button>(home, "NavRooms"));
+        return (win, Assert.IsType<RoomsView>(Named<ContentControl>(home, "RoomsHost").Content));
+    }
+
+    private Task FooterShows(string start) => Until(() => _footer.Any(f => f.StartsWith(start)));
+
+    private async Task<BelneNiaApiClient> FriendAsync()
+    {
+        var api = new BelneNiaApiClient(_url);
+        api.AccessToken = (await api.RegisterAsync("amigo@belnenia.local", "senha-amigo", "Amigo")).AccessToken;
+        return api;
+    }
+
+    private async Task<BelneNiaApiClient> MeAsync()
+    {
+        var api = new BelneNiaApiClient(_url);
+        api.AccessToken = (await api.LoginAsync(Email, Password)).AccessToken;
+        return api;
+    }
+
+    private static IEnumerable<RoomListItem> Listed(RoomsView rooms) =>
+        Named<ListBox>(rooms, "RoomList").Items.Cast<RoomListItem>();
+
+    private static Button? MemberButton(RoomsView rooms, string member, string action) =>
+        Named<ItemsControl>(rooms, "MemberList").GetVisualDescendants().OfType<Button>()
+            .FirstOrDefault(b => b.Tag as string == action && (b.DataContext as MemberRow)?.Name == member);
+
+    private static async Task ConfirmAsync(Window owner)
+    {
+        await Until(() => owner.OwnedWindows.OfType<NoticeDialog>().Any());
+        Click(owner.OwnedWindows.OfType<NoticeDialog>().Single().OkButton);
+    }
+
+    [AvaloniaFact]
+    public async Task The_list_shows_my_rooms_as_cards_with_the_plan_limits()
+    {
+        using var friend = await FriendAsync();
+        var theirs = await friend.CreateRoomAsync(new CreateRoomRequest("Sala do Amigo", Mode: RoomMode.Host));
+        using (var me = await MeAsync())
+        {
+            await me.CreateRoomAsync(new CreateRoomRequest("Minha Sala", Mode: RoomMode.Host));
+            await me.JoinRoomAsync(new JoinRoomRequest(theirs.Code));
+        }
+
+        var (_, rooms) = await OpenRoomsAsync();
+        await Until(() => Listed(rooms).Count() == 2);
+        Assert.Equal("host 1/1", Named<TextBlock>(rooms, "LimitText").Text);
+        Assert.True(Named<Border>(rooms, "UpsellBox").IsVisible);
+        Assert.Equal(new[] { "", "DONO" }, Listed(rooms).Select(r => r.Badge));
+        await Until(() => Named<ListBox>(rooms, "RoomList").GetVisualDescendants().OfType<TextBlock>()
+            .Count(t => t.Text is "Sala do Amigo" or "Minha Sala") == 2);
+    }
+
+    [AvaloniaFact]
+    public async Task Create_makes_a_free_host_room_and_keeps_relay_mode_for_plans()
+    {
+        var (_, rooms) = await OpenRoomsAsync();
+        await Until(() => Named<TextBlock>(rooms, "LimitText").Text == "host 0/1");
+        Assert.False(Named<RadioButton>(rooms, "ModeBelneNia").IsEnabled);
+
+        Named<TextBox>(rooms, "CreateName").Text = "Squad";
+        Named<TextBox>(rooms, "CreatePorts").Text = "25565, 2456-2458";
+        Click(Named<Button>(rooms, "CreateSubmit"));
+        await Until(() => Listed(rooms).Any(r => r.Name == "Squad"));
+
+        await FooterShows("Squad criada.");
+        Assert.Equal("PELO HOST", Named<TextBlock>(rooms, "ModePillText").Text);
+        Assert.Equal("2456-2458, 25565", Named<TextBox>(rooms, "PortsBox").Text);
+        Assert.False(Named<Button>(rooms, "CreateButton").IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task Join_by_code_needs_the_password_and_waits_for_the_owners_approval()
+    {
+        using var friend = await FriendAsync();
+        var room = await friend.CreateRoomAsync(new CreateRoomRequest("Com Senha", "segredo", Mode: RoomMode.Host));
+        await friend.UpdateRoomAsync(room.Id, new UpdateRoomRequest(RequireApproval: true));
+        var (_, rooms) = await OpenRoomsAsync();
+
+        Named<TextBox>(rooms, "JoinCode").Text = room.Code;
+        Named<TextBox>(rooms, "JoinPassword").Text = "errada";
+        Click(Named<Button>(rooms, "JoinSubmit"));
+        await Until(() => Named<TextBlock>(rooms, "JoinError").IsVisible);
+        Assert.Equal("Senha da sala incorreta.", Named<TextBlock>(rooms, "JoinError").Text);
+
+        Named<TextBox>(rooms, "JoinPassword").Text = "segredo";
+        Click(Named<Button>(rooms, "JoinSubmit"));
+        await Until(() => Listed(rooms).Any(r => r.Badge == "PENDENTE"));
+        await FooterShows("Pedido enviado para Com Senha");
+        Assert.Equal("Esperando o dono aprovar", Named<TextBlock>(rooms, "LanSub").Text);
+    }
+
+    [AvaloniaFact]
+    public async Task The_owner_approves_bans_and_unbans_a_member()
+    {
+        using var me = await MeAsync();
+        var room = await me.CreateRoomAsync(new CreateRoomRequest("Moderada", Mode: RoomMode.Host));
+        await me.UpdateRoomAsync(room.Id, new UpdateRoomRequest(RequireApproval: true));
+        using var friend = await FriendAsync();
+        await friend.JoinRoomAsync(new JoinRoomRequest(room.Code));
+        var (win, rooms) = await OpenRoomsAsync();
+
+        await Until(() => MemberButton(rooms, "Amigo", "approve") is { IsVisible: true });
+        Click(MemberButton(rooms, "Amigo", "approve")!);
+        await Until(() => Named<TextBlock>(rooms, "OnlineText").Text == "0 de 2");
+
+        var menu = Named<ItemsControl>(rooms, "MemberList").GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Flyout is MenuFlyout && b.IsVisible);
+        menu.Flyout!.ShowAt(menu);
+        var ban = ((MenuFlyout)menu.Flyout).Items.OfType<MenuItem>().Single(i => i.Tag as string == "ban");
+        ban.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await ConfirmAsync(win);
+        await Until(() => MemberButton(rooms, "Amigo", "unban") is { IsVisible: true });
+        Assert.Empty((await friend.GetRoomsAsync()).Rooms);
+
+        Click(MemberButton(rooms, "Amigo", "unban")!);
+        await Until(() => Named<ItemsControl>(rooms, "MemberList").Items.Count == 1);
+    }
+
+    [AvaloniaFact]
+    public async Task Ports_are_saved_in_canonical_form_and_a_typo_is_refused()
+    {
+        using var me = await MeAsync();
+        var room = await me.CreateRoomAsync(new CreateRoomRequest("Portas", AllowedPorts: "25565", Mode: RoomMode.Host));
+        var (_, rooms) = await OpenRoomsAsync();
+        var box = Named<TextBox>(rooms, "PortsBox");
+        await Until(() => box.Text == "25565");
+        var save = ((DockPanel)box.Parent!).Children.OfType<Button>().Single();
+
+        box.Text = "2556a";
+        Click(save);
+        await FooterShows("Porta inválida: 2556a.");
+        Assert.Equal("25565", (await me.GetRoomAsync(room.Id)).AllowedPorts);
+
+        box.Text = "27000-27100";
+        Click(Named<WrapPanel>(rooms, "Presets").Children.OfType<Button>().Single(c => c.Content as string == "CS 1.6 / Source"));
+        Assert.Equal("27000-27100", box.Text);
+        box.Text = "27015,7777";
+        Click(save);
+        await Until(() => box.Text == "7777, 27015");
+        Assert.Equal("7777, 27015", (await me.GetRoomAsync(room.Id)).AllowedPorts);
+    }
+
+    [AvaloniaFact]
+    public async Task A_member_leaves_a_room_and_the_owner_deletes_one()
+    {
+        using var friend = await FriendAsync();
+        var theirs = await friend.CreateRoomAsync(new CreateRoomRequest("Do Amigo", Mode: RoomMode.Host));
+        using (var me = await MeAsync())
+        {
+            await me.JoinRoomAsync(new JoinRoomRequest(theirs.Code));
+            await me.CreateRoomAsync(new CreateRoomRequest("Minha", Mode: RoomMode.Host));
+        }
+        var (win, rooms) = await OpenRoomsAsync();
+        await Until(() => Named<TextBlock>(rooms, "RoomName").Text == "Do Amigo");
+
+        Click(Named<Button>(rooms, "LeaveButton"));
+        await ConfirmAsync(win);
+        await Until(() => Listed(rooms).Count() == 1 && Named<TextBlock>(rooms, "RoomName").Text == "Minha");
+        Assert.Equal(1, (await friend.GetRoomAsync(theirs.Id)).Members.Count);
+
+        Click(Named<StackPanel>(rooms, "DetailPanel").GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Content as string == "Excluir sala"));
+        await ConfirmAsync(win);
+        await Until(() => !Listed(rooms).Any() && !Named<StackPanel>(rooms, "DetailPanel").IsVisible);
+        await FooterShows("Sala excluída.");
+    }
+}
