@@ -17,7 +17,7 @@ public static class AppInfo
         ? $"{v.Major}.{v.Minor}.{Math.Max(0, v.Build)}"
         : "1.0.0";
     public static string DataDir { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelneNia");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BelneNia");
     /// Caminho real do executável (não assume o nome do projeto).
     public static string ExePath => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "BelneNia.exe");
 }

@@ -15,7 +15,7 @@ public static class SessionStore
     private sealed record Saved(string Token, DateTimeOffset ExpiresAt, string ServerUrl);
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "BelneNia", "session.dat");
 
     public static void Save(string token, DateTimeOffset expiresAt, string serverUrl)

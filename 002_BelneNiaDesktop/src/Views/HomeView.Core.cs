@@ -343,6 +343,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             _prefs.GameServers[cg.Dto.Id] = cs.Id;
             _prefs.SaveSynced();
         }
+        UpdateConnectionInfo();
         UpdateGameCompare();
         await MeasureDirectAsync();
     }
