@@ -97,7 +97,7 @@ public sealed class RoomsViewTests : IAsyncLifetime
     private static async Task ConfirmAsync(Window owner)
     {
         await Until(() => owner.OwnedWindows.OfType<NoticeDialog>().Any());
-        Click(owner.OwnedWindows.OfType<NoticeDialog>().Single().OkButton);
+        Click(owner.OwnedWindows.OfType<NoticeDialog>().Last().OkButton);
     }
 
     [AvaloniaFact]
