@@ -15,6 +15,7 @@ using BelneNia.Desktop.Infrastructure;
 using BelneNia.Desktop.Views;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using static BelneNia.Tests.Desktop.Desk;
 
 namespace BelneNia.Tests.Desktop;
 
@@ -40,18 +41,6 @@ public sealed class DialogsTests : IAsyncLifetime
         api.AccessToken = (await api.LoginAsync("teste@belnenia.local", "belnenia123")).AccessToken;
         return api;
     }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(done());
-    }
-
-    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static Button ButtonNamed(Visual root, string content) =>
         root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content);

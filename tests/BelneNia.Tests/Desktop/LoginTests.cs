@@ -9,6 +9,7 @@ using BelneNia.Core.Api;
 using BelneNia.Desktop;
 using BelneNia.Desktop.Views;
 using Microsoft.AspNetCore.Builder;
+using static BelneNia.Tests.Desktop.Desk;
 
 [assembly: AvaloniaTestApplication(typeof(BelneNia.Tests.Desktop.HeadlessApp))]
 
@@ -52,16 +53,6 @@ public sealed class LoginTests : IAsyncLifetime
         win.Show();
         await win.StartAsync();
         return win;
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(done());
     }
 
     private static T Named<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;

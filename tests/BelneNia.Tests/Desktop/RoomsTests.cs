@@ -8,6 +8,7 @@ using BelneNia.Core.Api;
 using BelneNia.Desktop;
 using BelneNia.Desktop.Views;
 using Microsoft.AspNetCore.Builder;
+using static BelneNia.Tests.Desktop.Desk;
 
 namespace BelneNia.Tests.Desktop;
 
@@ -36,19 +37,7 @@ public sealed class RoomsViewTests : IAsyncLifetime
         await _backend.DisposeAsync();
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(done());
-    }
-
     private static T Named<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
-
-    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Logs the seeded user in through MainWindow and opens "Salas" from the side bar;
     /// every footer text from then on is kept (other parts of HomeView write there too).</summary>
