@@ -124,8 +124,15 @@ public sealed class EngineConnectorTests
     [Fact]
     public async Task Without_a_service_an_elevated_desktop_runs_the_engine_in_process()
     {
-        // The tests run as root, the elevated process off Windows.
-        await using var engine = await BelneNia.Desktop.Infrastructure.EngineConnector.CreateAsync("http://127.0.0.1:1", null);
-        Assert.Equal("local", Assert.IsType<LocalEngineClient>(engine).Mode);
+        // The tests run as root, the elevated process off Windows. Off Windows the pipe is a
+        // socket in the temp folder: an empty one holds no service.
+        var tmp = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            await using var engine = await BelneNia.Desktop.Infrastructure.EngineConnector.CreateAsync("http://127.0.0.1:1", null);
+            Assert.Equal("local", Assert.IsType<LocalEngineClient>(engine).Mode);
+        }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", tmp); }
     }
 }

@@ -59,13 +59,13 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         if (settings) { UpdateAccountConfigText(); return; }
         try
         {
-            // ToolsView is built once and reused. The lambdas read _regions at call time, so tabs
-            // always see the current list.
+            // ToolsView is built once and reused. The lambdas read _regions and _games at call
+            // time, so tabs always see the current lists.
             if (_tools is null)
             {
                 _tools = new ToolsView(_api, _engine, _prefs,
                     () => _regions.Select(r => r.Dto).ToList(),
-                    () => _regions.Select(r => r.Dto.Code).ToList());
+                    () => _games.SelectMany(g => g.Dto.Processes).ToList());
                 // _page follows tab changes only while a tool page is active.
                 _tools.TabChanged += tab => { if (ToolPages.Contains(_page)) _page = tab; SetNavHighlight(_page); };
             }

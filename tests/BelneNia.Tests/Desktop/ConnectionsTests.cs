@@ -17,10 +17,18 @@ public sealed class ConnectionsTests
     private static async Task<Desk> OpenAsync(int maxApps = 0, bool engine = false, params (int, bool, bool)[] apps)
     {
         var d = await Desk.StartAsync(maxApps, engine, p => Apps(p, apps));
-        Desk.Click(d.Home.FindControl<Button>("NavApps")!);
-        // The power switch and one per card, once laid out.
-        await Desk.Until(() => d.Apps.GetVisualDescendants().OfType<ToggleSwitch>().Count() == apps.Length + 1);
-        return d;
+        try
+        {
+            Desk.Click(d.Home.FindControl<Button>("NavApps")!);
+            // The power switch and one per card, once laid out.
+            await Desk.Until(() => d.Apps.GetVisualDescendants().OfType<ToggleSwitch>().Count() == apps.Length + 1);
+            return d;
+        }
+        catch
+        {
+            await d.DisposeAsync();
+            throw;
+        }
     }
 
     private static List<ConnAppItem> Cards(Desk d) => d.Apps.FindControl<WrapPanel>("AppsPanel")!.Children
@@ -86,8 +94,8 @@ public sealed class ConnectionsTests
 
         // A process under the game's name, as ReinoTeste.exe would be on Windows.
         var exe = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ReinoTeste");
-        File.Copy("/bin/sleep", exe);
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        // A link, not a copy: a file just written can't be run at once while another thread forks.
+        File.CreateSymbolicLink(exe, "/bin/sleep");
         using var game = Process.Start(exe, "30");
         try { await Desk.Until(() => reino.Enabled); }
         finally { game.Kill(); }

@@ -52,14 +52,23 @@ internal sealed class Desk : IAsyncDisposable
             await d._worker.StartAsync(CancellationToken.None);
         }
         d.Win = new MainWindow(startInTray: false);
-        d.Win.Show();
-        await d.Win.StartAsync();
-        var login = (LoginView)d.Win.Content!;
-        login.FindControl<TextBox>("EmailBox")!.Text = Email;
-        login.FindControl<TextBox>("PasswordBox")!.Text = "belnenia123";
-        Click(login.FindControl<Button>("SubmitButton")!);
-        await Until(() => d.Win.Content is HomeView);
-        return d;
+        try
+        {
+            d.Win.Show();
+            await d.Win.StartAsync();
+            var login = (LoginView)d.Win.Content!;
+            login.FindControl<TextBox>("EmailBox")!.Text = Email;
+            login.FindControl<TextBox>("PasswordBox")!.Text = "belnenia123";
+            Click(login.FindControl<Button>("SubmitButton")!);
+            await Until(() => d.Win.Content is HomeView);
+            return d;
+        }
+        catch
+        {
+            // A worker left running would answer the next tests' pipe.
+            await d.DisposeAsync();
+            throw;
+        }
     }
 
     public static async Task Until(Func<bool> done, int seconds = 20)

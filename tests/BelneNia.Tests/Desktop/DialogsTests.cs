@@ -1,5 +1,4 @@
-using System.Net;
-using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -9,20 +8,29 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BelneNia.Backend;
 using BelneNia.Core.Api;
+using BelneNia.Core.Config;
 using BelneNia.Core.Engine;
-using BelneNia.Core.Text;
+using BelneNia.Core.I18n;
+using BelneNia.Core.Windows;
+using BelneNia.Desktop;
 using BelneNia.Desktop.Infrastructure;
 using BelneNia.Desktop.Views;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using static BelneNia.Tests.Desktop.Desk;
 
 namespace BelneNia.Tests.Desktop;
 
-/// <summary>The Tools page, the dialogs, the request-a-game window, the overlay and the updater.</summary>
+/// <summary>The Tools page, the dialogs, the request-a-game window, the overlay, the tray and the updater.</summary>
 [Collection("Desktop")]
 public sealed class DialogsTests : IAsyncLifetime
 {
+    /// <summary>
+    /// What the app hands the system to open (a page in the browser, the installer): Process.Start
+    /// runs xdg-open for it here, and this one, first on PATH, writes each down in this file.
+    /// </summary>
+    private static readonly string OpenedLog = OpenerLog();
     private WebApplication _backend = null!;
     private string _url = "";
 
@@ -61,8 +69,27 @@ public sealed class DialogsTests : IAsyncLifetime
         return owner;
     }
 
+    private static ToolsView Tools(BelneNiaApiClient? api, IEngineClient? engine, AppPrefs prefs)
+    {
+        var tools = new ToolsView(api, engine, prefs, () => [], () => []);
+        new Window { Content = tools }.Show();
+        return tools;
+    }
+
+    private static string OpenerLog()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var opener = Path.Combine(dir, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" >> '{dir}/opened'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return Path.Combine(dir, "opened");
+    }
+
+    private static bool Opened(string target) => File.Exists(OpenedLog) && File.ReadAllLines(OpenedLog).Contains(target);
+
     [AvaloniaFact]
-    public async Task Tools_tabs_switch_the_header_and_the_shaper_sends_its_script_to_the_engine()
+    public async Task Tools_tabs_switch_the_header_and_the_shaper_applies_and_clears_through_the_engine()
     {
         var engine = new FakeEngine();
         var tools = new ToolsView(null, engine, new AppPrefs(), () => [], () => ["jogo.exe"]);
@@ -84,6 +111,88 @@ public sealed class DialogsTests : IAsyncLifetime
         var (action, script) = Assert.Single(engine.Elevated);
         Assert.Equal("qos-apply", action);
         Assert.Contains("-ThrottleRateActionBitsPerSecond 1000000", script);
+
+        Click(ButtonNamed(tools, "Remover limites"));
+        await Until(() => Shows(tools, "Limites removidos."));
+        Assert.Equal("qos-clear", engine.Elevated.Last().Action);
+    }
+
+    [AvaloniaFact]
+    public async Task The_analyzer_exports_the_page_as_a_png()
+    {
+        var tools = Tools(null, null, new AppPrefs());
+
+        Click(ButtonNamed(tools, "Exportar imagem"));
+        await Until(() => Shows(tools, "Imagem salva em "));
+
+        var path = tools.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text?.StartsWith("Imagem salva em ") == true).Text![16..];
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(path)[..4]);
+        File.Delete(path);
+    }
+
+    [AvaloniaFact]
+    public async Task Dns_apply_waits_for_a_test_and_flush_and_undo_reach_the_services_powershell()
+    {
+        await using var d = await Desk.StartAsync(engine: true);
+        Click(d.Home.FindControl<Button>("NavTools")!);
+        var tools = (ToolsView)d.Home.FindControl<ContentControl>("ToolsHost")!.Content!;
+        tools.OpenTab("dns");
+        d.Win.UpdateLayout();
+
+        Click(ButtonNamed(tools, "Aplicar o mais rápido"));
+        Assert.True(Shows(tools, "Faça o teste primeiro."));
+        foreach (var label in new[] { "Limpar cache DNS", "Desfazer" })
+        {
+            var button = ButtonNamed(tools, label);
+            Click(button);
+            await Until(() => button.IsEnabled);
+            Assert.True(Shows(tools, "An error occurred trying to start process 'powershell.exe'"), label);
+        }
+    }
+
+    [AvaloniaFact]
+    public void Multi_internet_saves_the_mode_for_the_next_connect()
+    {
+        var prefs = new AppPrefs();
+        var tools = Tools(null, null, prefs);
+        tools.OpenTab("multinet");
+
+        tools.GetVisualDescendants().OfType<ComboBox>().Single().SelectedIndex = 1;
+        Click(ButtonNamed(tools, "Salvar"));
+
+        Assert.True(Shows(tools, "0 conexão(ões) · modo espelho."));
+        Assert.Equal("mirror", AppPrefs.Load().MultiNetMode);
+    }
+
+    [AvaloniaFact]
+    public async Task Boost_applies_frees_ram_and_undo_restores_from_the_snapshot()
+    {
+        var engine = new FakeEngine();
+        var tools = Tools(null, engine, new AppPrefs());
+        tools.OpenTab("boost");
+        var snapshot = PcBoost.SnapshotPath(AppInfo.DataDir);
+
+        Click(ButtonNamed(tools, Loc.T("boost.apply")));
+        await Until(() => Shows(tools, "Boost aplicado."));
+        Assert.True(File.Exists(snapshot));
+        Click(ButtonNamed(tools, Loc.T("boost.ram")));
+        await Until(() => Shows(tools, "Memória RAM liberada."));
+        Click(ButtonNamed(tools, Loc.T("boost.undo")));
+        await Until(() => Shows(tools, "Ajustes desfeitos."));
+
+        Assert.False(File.Exists(snapshot));
+        Assert.Equal(["boost-apply", "boost-ram", "boost-undo"], engine.Elevated.Select(e => e.Action));
+        Assert.Equal(PcBoost.ApplyScript(true, true, true), engine.Elevated[0].Script);
+    }
+
+    [AvaloniaFact]
+    public async Task Hardware_shows_the_daily_tip_from_the_inbox()
+    {
+        using var api = await SignedIn();
+        var tools = Tools(api, null, new AppPrefs());
+        tools.OpenTab("hw");
+
+        await Until(() => Shows(tools, Loc.T("daily.gg") + ": Dica: jogue na região com o menor ping."));
     }
 
     [AvaloniaFact]
@@ -122,7 +231,7 @@ public sealed class DialogsTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task News_switch_tabs_and_stay_away_once_dismissed()
+    public async Task News_switch_tabs_open_the_promo_and_stay_away_once_dismissed()
     {
         using var api = await SignedIn();
         var inbox = await api.GetInboxAsync();
@@ -134,6 +243,8 @@ public sealed class DialogsTests : IAsyncLifetime
         Click(dialog.TabPromoBtn);
         Assert.True(dialog.PromoScrollViewer.IsVisible);
         Assert.False(dialog.ChangelogScrollViewer.IsVisible);
+        Click(dialog.PromoActionBtn);
+        await Until(() => Opened(_url + "/conta/planos"));
         dialog.DontShowAgainCheck.IsChecked = true;
         Click(ButtonNamed(dialog, "Entendi, vamos jogar!"));
         await first;
@@ -164,63 +275,133 @@ public sealed class DialogsTests : IAsyncLifetime
         var esc = PromptDialog.AskAsync(owner, "Host:", "Servidor", "x");
         (await Owned<PromptDialog>(owner)).ValueBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
         Assert.Null(await esc);
+        var ok = PromptDialog.AskAsync(owner, "Host:", "Servidor", "outro");
+        Click(ButtonNamed(await Owned<PromptDialog>(owner), "OK"));
+        Assert.Equal("outro", await ok);
+        var no = PromptDialog.AskAsync(owner, "Host:", "Servidor", "x");
+        Click(ButtonNamed(await Owned<PromptDialog>(owner), "Cancelar"));
+        Assert.Null(await no);
     }
 
     [AvaloniaFact]
-    public async Task Whats_new_opens_the_page_its_highlight_names()
+    public async Task Whats_new_after_an_update_opens_the_page_it_names()
     {
-        var owner = Owner();
-        var release = new ReleaseNotes.Release("9.9.0", new DateOnly(2026, 1, 1), "Salas", "Resumo",
-            [new ReleaseNotes.Highlight("users", "Salas", "Jogue em LAN.", Page: "rooms")], []);
+        await using var d = await Desk.StartAsync(prefs: p => (p.OnboardingDone, p.WhatsNewSeen) = (true, "1.3.0"));
 
-        var shown = WhatsNewDialog.ShowAsync(owner, release);
-        var dialog = await Owned<WhatsNewDialog>(owner);
+        var dialog = await Owned<WhatsNewDialog>(d.Win);
         Assert.DoesNotContain("example", dialog.NotesText.Text ?? "");
         Click(dialog.MainButton);
 
-        Assert.Equal("rooms", await shown);
+        await Until(() => d.Shows("RoomsHost"));
     }
 
     [AvaloniaFact]
-    public void The_overlay_shows_ping_and_fps()
+    public async Task Ctrl_shift_i_toggles_the_overlay_at_the_top_right_with_ping_and_fps()
     {
-        var overlay = new OverlayWindow();
-        overlay.Show();
-        overlay.SetStats(23.6, null);
+        await using var d = await Desk.StartAsync();
+        OverlayWindow? overlay = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<OverlayWindow>((o, _) => overlay = o);
+        void Toggle() => d.Home.RaiseEvent(new KeyEventArgs
+            { RoutedEvent = InputElement.KeyDownEvent, Key = Key.I, KeyModifiers = KeyModifiers.Control | KeyModifiers.Shift });
 
-        Assert.Equal("24 ms", overlay.PingText.Text);
-        Assert.Equal("— FPS", overlay.FpsText.Text);
+        Toggle();
+        await Until(() => overlay?.IsVisible == true);
+        var area = overlay!.Screens.Primary!.WorkingArea;
+        Assert.True(overlay.Position.X > area.Center.X && overlay.Position.Y < area.Center.Y, overlay.Position.ToString());
+        overlay.SetStats(23.6, null);
+        Assert.Equal(("24 ms", "— FPS"), (overlay.PingText.Text, overlay.FpsText.Text));
+        Toggle();
+        Assert.False(overlay.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task The_tray_and_its_toast_open_the_window_disconnect_show_the_account_and_exit()
+    {
+        await using var d = await Desk.StartAsync(maxApps: 1, engine: true);
+        var tray = Assert.Single(TrayIcon.GetIcons(Application.Current!)!);
+        void Pick(string item) => ((INativeMenuItemExporterEventsImplBridge)tray.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == item)).RaiseClicked();
+        Toast? toast = null;
+        using (Window.WindowOpenedEvent.AddClassHandler<Toast>((t, _) => toast = t))
+            d.Win.Close();
+        Assert.False(d.Win.IsVisible);
+        await Until(() => toast is not null);
+        d.Press(toast!);
+        Assert.True(d.Win.IsVisible);
+        d.Win.Hide();
+        Pick("Abrir BelneNia");
+        Assert.True(d.Win.IsVisible);
+
+        var quick = d.Dash.FindControl<Button>("QuickButton")!;
+        await Until(() => quick.Content as string == "Conectar");
+        d.PickRelay("São Paulo");
+        Click(quick);
+        await Until(() => tray.ToolTipText?.StartsWith("BelneNia · conectado") == true, 40);
+        Pick("Desconectar");
+        await Until(() => tray.ToolTipText == "BelneNia · desconectado");
+
+        Pick("Minha conta");
+        await Until(() => Opened(Environment.GetEnvironmentVariable(ClientConfig.EnvVar) + "/conta"));
+        Pick("Sair");
+        Assert.False(tray.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task A_required_update_is_downloaded_checked_and_handed_to_the_installer()
+    {
+        // The stand-in with a newer version whose minimum this one is below.
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
+        (seed["latestVersion"], seed["minVersion"]) = ("9.9.0", "9.0.0");
+        var seedFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "seed.json");
+        File.WriteAllText(seedFile, seed.ToJsonString());
+        await using var backend = BackendHost.Build("http://127.0.0.1:0", 0, seedFile);
+        await backend.StartAsync();
+        backend.Services.GetRequiredService<BackendStore>().SetPlan(Email, "Solo", DateTimeOffset.UtcNow.AddDays(30), 1);
+        Environment.SetEnvironmentVariable(ClientConfig.EnvVar, backend.Urls.First());
+        new AppPrefs { OnboardingDone = true, WhatsNewSeen = AppInfo.Version }.Save();
+        using var worker = new EngineWorker(NullLogger<EngineWorker>.Instance);
+        await worker.StartAsync(CancellationToken.None);
+        var win = new MainWindow(startInTray: false);
+        try
+        {
+            win.Show();
+            await win.StartAsync();
+            var login = (LoginView)win.Content!;
+            login.FindControl<TextBox>("EmailBox")!.Text = Email;
+            login.FindControl<TextBox>("PasswordBox")!.Text = "belnenia123";
+            Click(login.FindControl<Button>("SubmitButton")!);
+            await Until(() => win.Content is HomeView);
+            var dash = (DashboardView)((HomeView)win.Content!).FindControl<ContentControl>("DashHost")!.Content!;
+            var quick = dash.FindControl<Button>("QuickButton")!;
+            await Until(() => quick.Content as string == "Conectar");
+            Click(quick);
+
+            var confirm = await Owned<NoticeDialog>(win);
+            Assert.Equal("Atualização necessária", confirm.TitleText.Text);
+            Click(confirm.OkButton);
+            var installer = Path.Combine(Path.GetTempPath(), "BelneNia-update", "BelneNia-Setup-9.9.0.exe");
+            await Until(() => Opened(installer));
+            Assert.Equal(BackendStore.Installer("9.9.0"), await File.ReadAllBytesAsync(installer));
+        }
+        finally
+        {
+            win.Close();
+            await worker.StopAsync(CancellationToken.None);
+            Environment.SetEnvironmentVariable(ClientConfig.EnvVar, null);
+        }
     }
 
     [Fact]
-    public async Task An_update_is_kept_only_when_its_sha256_matches()
+    public async Task An_update_whose_sha256_differs_is_deleted()
     {
-        var installer = RandomNumberGenerator.GetBytes(4096);
-        using var http = new HttpListener();
-        var port = new Random().Next(20000, 60000);
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        _ = Task.Run(async () =>
-        {
-            while (http.IsListening)
-            {
-                var c = await http.GetContextAsync();
-                await c.Response.OutputStream.WriteAsync(installer);
-                c.Response.Close();
-            }
-        });
-        var good = new AppVersionDto("9.9.0", true, true, $"http://127.0.0.1:{port}/setup.exe",
-            Convert.ToHexString(SHA256.HashData(installer)), installer.Length, "");
-
-        var path = await Updater.DownloadAsync(good, null, CancellationToken.None);
-        Assert.Equal(installer, await File.ReadAllBytesAsync(path));
+        using var api = new BelneNiaApiClient(_url);
+        var update = await api.GetAppVersionAsync();
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Updater.DownloadAsync(good with { Sha256 = new string('0', 64) }, null, CancellationToken.None));
-        Assert.False(File.Exists(path));
+            Updater.DownloadAsync(update with { Sha256 = new string('0', 64) }, null, CancellationToken.None));
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "BelneNia-update", $"BelneNia-Setup-{update.LatestVersion}.exe")));
     }
 
-    /// <summary>An engine that records what the view asks of it; elevated actions succeed.</summary>
+    /// <summary>An engine that records what the view asks of it; elevated actions succeed, as the service answers them.</summary>
     private sealed class FakeEngine : IEngineClient
     {
         public List<(string Action, string? Script)> Elevated { get; } = [];
@@ -237,7 +418,7 @@ public sealed class DialogsTests : IAsyncLifetime
         public Task<string?> RunElevatedAsync(string action, string? script = null, string? json = null)
         {
             Elevated.Add((action, script));
-            return Task.FromResult<string?>(null);
+            return Task.FromResult(action == "boost-ram" ? "trimmed=3" : null);
         }
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }

@@ -62,10 +62,10 @@ public sealed class RoomsViewTests : IAsyncLifetime
 
     private Task FooterShows(string start) => Until(() => _footer.Any(f => f.StartsWith(start)));
 
-    private async Task<BelneNiaApiClient> FriendAsync()
+    private async Task<BelneNiaApiClient> FriendAsync(string name = "Amigo")
     {
         var api = new BelneNiaApiClient(_url);
-        api.AccessToken = (await api.RegisterAsync("amigo@belnenia.local", "senha-amigo", "Amigo")).AccessToken;
+        api.AccessToken = (await api.RegisterAsync(name.ToLowerInvariant() + "@belnenia.local", "senha-amigo", name)).AccessToken;
         return api;
     }
 
@@ -87,6 +87,17 @@ public sealed class RoomsViewTests : IAsyncLifetime
     {
         await Until(() => owner.OwnedWindows.OfType<NoticeDialog>().Any());
         Click(owner.OwnedWindows.OfType<NoticeDialog>().Last().OkButton);
+    }
+
+    /// <summary>Picks an action from a member's "⋯" menu and confirms it.</summary>
+    private static async Task ModerateAsync(Window owner, RoomsView rooms, string member, string action)
+    {
+        var menu = Named<ItemsControl>(rooms, "MemberList").GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Flyout is MenuFlyout && (b.DataContext as MemberRow)?.Name == member);
+        menu.Flyout!.ShowAt(menu);
+        ((MenuFlyout)menu.Flyout).Items.OfType<MenuItem>().Single(i => i.Tag as string == action)
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await ConfirmAsync(owner);
     }
 
     [AvaloniaFact]
@@ -162,17 +173,110 @@ public sealed class RoomsViewTests : IAsyncLifetime
         Click(MemberButton(rooms, "Amigo", "approve")!);
         await Until(() => Named<TextBlock>(rooms, "OnlineText").Text == "0 de 2");
 
-        var menu = Named<ItemsControl>(rooms, "MemberList").GetVisualDescendants().OfType<Button>()
-            .Single(b => b.Flyout is MenuFlyout && b.IsVisible);
-        menu.Flyout!.ShowAt(menu);
-        var ban = ((MenuFlyout)menu.Flyout).Items.OfType<MenuItem>().Single(i => i.Tag as string == "ban");
-        ban.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        await ConfirmAsync(win);
+        await ModerateAsync(win, rooms, "Amigo", "ban");
         await Until(() => MemberButton(rooms, "Amigo", "unban") is { IsVisible: true });
         Assert.Empty((await friend.GetRoomsAsync()).Rooms);
 
         Click(MemberButton(rooms, "Amigo", "unban")!);
         await Until(() => Named<ItemsControl>(rooms, "MemberList").Items.Count == 1);
+    }
+
+    [AvaloniaFact]
+    public async Task The_owner_rejects_a_request_kicks_a_member_and_passes_the_room()
+    {
+        using var me = await MeAsync();
+        var room = await me.CreateRoomAsync(new CreateRoomRequest("Moderada", Mode: RoomMode.Host));
+        using var friend = await FriendAsync();
+        using var heir = await FriendAsync("Beto");
+        using var asker = await FriendAsync("Caio");
+        await friend.JoinRoomAsync(new JoinRoomRequest(room.Code));
+        await heir.JoinRoomAsync(new JoinRoomRequest(room.Code));
+        await me.UpdateRoomAsync(room.Id, new UpdateRoomRequest(RequireApproval: true));
+        await asker.JoinRoomAsync(new JoinRoomRequest(room.Code));
+        var (win, rooms) = await OpenRoomsAsync();
+        var members = Named<ItemsControl>(rooms, "MemberList");
+
+        await Until(() => MemberButton(rooms, "Caio", "reject") is { IsVisible: true });
+        Click(MemberButton(rooms, "Caio", "reject")!);
+        await Until(() => members.Items.Count == 3);
+        Assert.Empty((await asker.GetRoomsAsync()).Rooms);
+
+        await ModerateAsync(win, rooms, "Amigo", "kick");
+        await Until(() => members.Items.Count == 2);
+        Assert.Empty((await friend.GetRoomsAsync()).Rooms);
+
+        await ModerateAsync(win, rooms, "Beto", "owner");
+        await Until(() => !Named<Border>(rooms, "OwnerSettings").IsVisible && Named<Button>(rooms, "LeaveButton").IsVisible);
+        Assert.True((await heir.GetRoomAsync(room.Id)).IsOwner);
+    }
+
+    [AvaloniaFact]
+    public async Task Owner_settings_lock_ask_approval_open_the_network_with_a_warning_and_set_and_remove_the_password()
+    {
+        using var me = await MeAsync();
+        var room = await me.CreateRoomAsync(new CreateRoomRequest("Ajustes", Mode: RoomMode.Host));
+        var (win, rooms) = await OpenRoomsAsync();
+        await Until(() => Named<TextBlock>(rooms, "RoomName").Text == "Ajustes");
+
+        Click(Named<ToggleSwitch>(rooms, "LockSwitch"));
+        Click(Named<ToggleSwitch>(rooms, "ApprovalSwitch"));
+        Click(Named<ToggleSwitch>(rooms, "OpenSwitch"));
+        await ConfirmAsync(win);
+        await Until(() => Named<Border>(rooms, "OpenWarning").IsVisible);
+        var saved = await me.GetRoomAsync(room.Id);
+        Assert.True(saved.Locked && saved.RequireApproval && saved.OpenMode);
+
+        var box = Named<TextBox>(rooms, "PasswordBox");
+        box.Text = "segredo";
+        Click(((DockPanel)box.Parent!).Children.OfType<Button>().Single(b => b.Content as string == "Salvar"));
+        await Until(() => Named<TextBlock>(rooms, "PasswordLabel").Text == "Senha da sala (tem senha)" && box.Text == "");
+        Assert.True((await me.GetRoomAsync(room.Id)).HasPassword);
+
+        Click(Named<Button>(rooms, "RemovePasswordButton"));
+        await Until(() => Named<TextBlock>(rooms, "PasswordLabel").Text == "Senha da sala (sem senha)");
+        Assert.False(Named<Button>(rooms, "RemovePasswordButton").IsVisible);
+        Assert.False((await me.GetRoomAsync(room.Id)).HasPassword);
+    }
+
+    [AvaloniaFact]
+    public async Task The_code_and_my_ip_are_copied()
+    {
+        using var me = await MeAsync();
+        var room = await me.CreateRoomAsync(new CreateRoomRequest("Copiar", Mode: RoomMode.Host));
+        var (win, rooms) = await OpenRoomsAsync();
+        var ip = Named<TextBlock>(rooms, "MyIp");
+        await Until(() => ip.Text == room.MyIp);
+
+        Click(((Panel)Named<TextBlock>(rooms, "RoomCode").Parent!.Parent!).Children.OfType<Button>().Single());
+        await FooterShows("Código da sala copiado: " + room.Code);
+        Assert.Equal(room.Code, await win.Clipboard!.GetTextAsync());
+        Click(((Panel)ip.Parent!).Children.OfType<Button>().Single());
+        await FooterShows("Seu IP na sala copiado: " + room.MyIp);
+        Assert.Equal(room.MyIp, await win.Clipboard!.GetTextAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task The_room_lan_opens_on_my_pc_through_the_service_and_closes()
+    {
+        await using var d = await Desk.StartAsync(engine: true);
+        Click(d.Home.FindControl<Button>("NavRooms")!);
+        var rooms = (RoomsView)d.Home.FindControl<ContentControl>("RoomsHost")!.Content!;
+        await Until(() => Named<TextBlock>(rooms, "LimitText").Text == "host 0/1");
+        Named<TextBox>(rooms, "CreateName").Text = "LAN";
+        Click(Named<Button>(rooms, "CreateSubmit"));
+        var lan = Named<ToggleSwitch>(rooms, "LanSwitch");
+        await Until(() => Named<TextBlock>(rooms, "RoomName").Text == "LAN" && lan.IsEnabled);
+
+        Click(lan);
+        await Until(() => Named<TextBlock>(rooms, "LanLabel").Text == "Sala aberta no seu PC", 40);
+        Assert.True(lan.IsChecked);
+        Assert.Equal("Esperando os amigos entrarem", Named<TextBlock>(rooms, "LanSub").Text);
+        Assert.Equal("Seu PC (host)", Named<TextBlock>(rooms, "RelayText").Text);
+        Assert.Equal("1 de 1", Named<TextBlock>(rooms, "OnlineText").Text);
+
+        Click(lan);
+        await Until(() => Named<TextBlock>(rooms, "LanLabel").Text == "Sala fechada" && lan.IsChecked == false);
+        Assert.Equal("Ligue para os amigos conseguirem entrar", Named<TextBlock>(rooms, "LanSub").Text);
     }
 
     [AvaloniaFact]
