@@ -170,7 +170,7 @@ public sealed class DashboardTests
         await Desk.Until(() => list.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.EndsWith(" ms") == true) == 2);
         var texts = list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("São Paulo", texts);
-        Assert.Contains("us-east · liga ao conectar", texts);
+        Assert.Contains("us-mia · liga ao conectar", texts);
     }
 
     [AvaloniaFact]

@@ -90,7 +90,7 @@ public sealed class HomeViewTests
 
         relays.IsDropDownOpen = true;
         relays.SelectedItem = regions.Single(r => r.Name == "Miami");
-        Assert.Equal("Rota via Miami (us-east)", Text(d, "RouteText"));
+        Assert.Equal("Rota via Miami (us-mia)", Text(d, "RouteText"));
         Desk.Click(N<Button>(d, "ProbeButton"));
         await Desk.Until(() => N<Button>(d, "ProbeButton").IsEnabled);
         Assert.Same(regions.OrderBy(r => r.PingMs).First(), relays.SelectedItem);
