@@ -113,6 +113,28 @@ internal sealed class Desk : IAsyncDisposable
     }
 }
 
+/// <summary>Each test gets its own backend stand-in, and the desktop's server setting points at it.</summary>
+public abstract class StandInTests : IAsyncLifetime
+{
+    protected WebApplication _backend = null!;
+    protected string _url = "";
+
+    public async Task InitializeAsync()
+    {
+        _backend = BackendHost.Build("http://127.0.0.1:0", 0);
+        await _backend.StartAsync();
+        _url = _backend.Urls.First();
+        // MainWindow reads the server from the settings, which take this first.
+        Environment.SetEnvironmentVariable(ClientConfig.EnvVar, _url);
+    }
+
+    public async Task DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable(ClientConfig.EnvVar, null);
+        await _backend.DisposeAsync();
+    }
+}
+
 /// <summary>The dashboard after login, one test per job.</summary>
 [Collection("Desktop")]
 public sealed class DashboardTests

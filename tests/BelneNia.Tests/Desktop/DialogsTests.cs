@@ -24,25 +24,13 @@ namespace BelneNia.Tests.Desktop;
 
 /// <summary>The Tools page, the dialogs, the request-a-game window, the overlay, the tray and the updater.</summary>
 [Collection("Desktop")]
-public sealed class DialogsTests : IAsyncLifetime
+public sealed class DialogsTests : StandInTests
 {
     /// <summary>
     /// What the app hands the system to open (a page in the browser, the installer): Process.Start
     /// runs xdg-open for it here, and this one, first on PATH, writes each down in this file.
     /// </summary>
     private static readonly string OpenedLog = OpenerLog();
-    private WebApplication _backend = null!;
-    private string _url = "";
-
-    public async Task InitializeAsync()
-    {
-        _backend = BackendHost.Build("http://127.0.0.1:0", 0);
-        await _backend.StartAsync();
-        _url = _backend.Urls.First();
-    }
-
-    public async Task DisposeAsync() => await _backend.DisposeAsync();
-
     private async Task<BelneNiaApiClient> SignedIn()
     {
         var api = new BelneNiaApiClient(_url);

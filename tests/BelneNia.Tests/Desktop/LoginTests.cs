@@ -25,28 +25,10 @@ public static class HeadlessApp
 
 /// <summary>MainWindow's login screen against the in-process backend stand-in.</summary>
 [Collection("Desktop")]
-public sealed class LoginTests : IAsyncLifetime
+public sealed class LoginTests : StandInTests
 {
     private const string Email = "teste@belnenia.local";
     private const string Password = "belnenia123";
-    private WebApplication _backend = null!;
-    private string _url = "";
-
-    public async Task InitializeAsync()
-    {
-        _backend = BackendHost.Build("http://127.0.0.1:0", 0);
-        await _backend.StartAsync();
-        _url = _backend.Urls.First();
-        // MainWindow reads the server from the settings, which take this first.
-        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", _url);
-    }
-
-    public async Task DisposeAsync()
-    {
-        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", null);
-        await _backend.DisposeAsync();
-    }
-
     private static async Task<MainWindow> StartAsync()
     {
         var win = new MainWindow(startInTray: false);

@@ -15,27 +15,11 @@ namespace BelneNia.Tests.Desktop;
 /// <summary>The Rooms page, reached from HomeView after login, against the in-process backend stand-in.
 /// The second member, where a job needs one, talks to the stand-in through the API client.</summary>
 [Collection("Desktop")]
-public sealed class RoomsViewTests : IAsyncLifetime
+public sealed class RoomsViewTests : StandInTests
 {
     private const string Email = "teste@belnenia.local";
     private const string Password = "belnenia123";
-    private WebApplication _backend = null!;
-    private string _url = "";
     private readonly List<string> _footer = [];
-
-    public async Task InitializeAsync()
-    {
-        _backend = BackendHost.Build("http://127.0.0.1:0", 0);
-        await _backend.StartAsync();
-        _url = _backend.Urls.First();
-        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", _url);
-    }
-
-    public async Task DisposeAsync()
-    {
-        Environment.SetEnvironmentVariable("BELNENIA_SERVER_URL", null);
-        await _backend.DisposeAsync();
-    }
 
     private static T Named<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
 
