@@ -12,6 +12,9 @@ using Microsoft.AspNetCore.Builder;
 using static BelneNia.Tests.Desktop.Desk;
 
 [assembly: AvaloniaTestApplication(typeof(BelneNia.Tests.Desktop.HeadlessApp))]
+// One app and dispatcher for every test: timers and replies left over from a test's windows then
+// land on a live dispatcher instead of racing its reset before the next test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace BelneNia.Tests.Desktop;
 
