@@ -80,12 +80,29 @@ public sealed class MainWindow : Window
         ShowLogin(null);
     }
 
-    private async Task<IEngineClient?> ConnectEngineAsync()
+    private async Task<IEngineClient?> ConnectEngineAsync(bool again = false)
     {
         var engine = await EngineConnector.CreateAsync(_serverUrl, AppLog.Engine);
-        AppLog.Info(engine is null ? "Engine: indisponível" : "Engine: " + engine.Mode);
+        // While the service is away, the tries that find nothing are not logged.
+        if (engine != null || !again) AppLog.Info(engine is null ? "Engine: indisponível" : "Engine: " + engine.Mode);
         if (engine != null) engine.StatusChanged += s => Dispatcher.UIThread.Post(() => _tray?.Update(s));
+        _ = FindEngineAgainAsync(engine);
         return _engine = engine;
+    }
+
+    /// <summary>
+    /// The service can stop and come back: once its pipe closes, or while nothing answers, the engine
+    /// is looked for again as at start and the new one goes to the home screen. An in-process engine
+    /// lives as long as the app.
+    /// </summary>
+    private async Task FindEngineAgainAsync(IEngineClient? engine)
+    {
+        if (engine is PipeEngineClient pipe) { await pipe.Closed; await pipe.DisposeAsync(); }
+        else if (engine is not null) return;
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        if (_exiting) return;
+        _engineTask = ConnectEngineAsync(again: true);
+        if (await _engineTask is { } found) _home?.SetEngine(found);
     }
 
     private void ShowLogin(string? message)
@@ -98,7 +115,7 @@ public sealed class MainWindow : Window
     private async void OnLoggedIn(AuthResponse auth)
     {
         _api.AccessToken = auth.AccessToken;
-        // DPAPI exists only on Windows: elsewhere the session is not kept and the next start asks again.
+        // A session that cannot be saved only means that the next start asks again.
         try { SessionStore.Save(auth.AccessToken, auth.ExpiresAt, _serverUrl); }
         catch (Exception ex) { AppLog.Warn("Sessão não salva: " + ex.Message); }
         try { await ShowHomeAsync(); }

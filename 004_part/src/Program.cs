@@ -72,10 +72,16 @@ internal sealed class EngineWorker : BackgroundService
     private static NamedPipeServerStream CreatePipe()
     {
         // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket under the file
-        // system's own permissions.
+        // system's own permissions, which give every local user read and write as the rules below do.
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(EnginePipe.Name, PipeDirection.InOut,
+        {
+            var pipe = new NamedPipeServerStream(EnginePipe.Name, PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            File.SetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + EnginePipe.Name),
+                UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite
+                | UnixFileMode.OtherRead | UnixFileMode.OtherWrite);
+            return pipe;
+        }
 
         var security = new PipeSecurity();
         // Signed-in users get ReadWrite only, not FullControl, so they cannot change the pipe's

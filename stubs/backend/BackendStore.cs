@@ -1,9 +1,12 @@
 // Stand-in do backend BelneNia (não é o serviço real): contas, catálogo, sessões e salas em memória,
 // semeados de seed.json, com o RelayHost do próprio core como relay. Nenhuma rota, semente ou data
 // torna uma conta paga; só SetPlan, chamado dentro do processo (por um teste), define um plano.
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using BelneNia.Core.Api;
+using BelneNia.Core.Latency;
 using BelneNia.Core.Protocol;
 using BelneNia.Core.Relaying;
 using BelneNia.Core.Rooms;
@@ -34,18 +37,47 @@ public sealed class BackendStore : IAsyncDisposable
     private readonly Dictionary<string, (string Provider, string RedirectUri)> _oauthStates = new();
     private readonly Dictionary<string, (string Provider, string State)> _oauthCodes = new();
     private readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
+    /// <summary>Os servidores de jogo desta máquina: cada um só aceita a conexão da medição.</summary>
+    private readonly List<TcpListener> _gameServers = new();
+    private readonly Task _gameRttsMeasured;
     private int _nextRoomId = 1;
 
     public BackendStore(string seedFile, int relayPort, Action<string>? log = null)
     {
         _seed = JsonSerializer.Deserialize<SeedData>(File.ReadAllText(seedFile), new JsonSerializerOptions(JsonSerializerDefaults.Web))
             ?? throw new InvalidDataException(seedFile);
-        _games = _seed.Games.Select(g => g with { CoverUrl = $"/covers/{g.Slug}?v=1", HeroUrl = $"/covers/{g.Slug}/hero?v=1" }).ToList();
+        _games = _seed.Games.Select(g => g with
+        {
+            CoverUrl = $"/covers/{g.Slug}?v=1", HeroUrl = $"/covers/{g.Slug}/hero?v=1",
+            Servers = g.Servers?.Select(GameServer).ToList(),
+        }).ToList();
         _regions = _seed.Regions.ToDictionary(r => r.Id, r => new RegionState(r));
         foreach (var u in _seed.Users) AddUser(u.Email, u.Password, u.DisplayName, emailVerified: true).TotpSecret = u.TotpSecret;
         Relay = new RelayHost(relayPort, _secret, new NullPacketDevice(), new RelayNetworkOptions(), log);
         Relay.Start();
+        _gameRttsMeasured = MeasureGameRttsAsync();
     }
+
+    /// <summary>Abre o endereço de medição do servidor de jogo (porta 0 = qualquer livre) e o devolve com a porta aberta.</summary>
+    private GameServerDto GameServer(GameServerDto srv)
+    {
+        var listener = new TcpListener(IPAddress.Parse(srv.ProbeHost), srv.ProbePort ?? 0);
+        listener.Start();
+        _gameServers.Add(listener);
+        _ = Task.Run(async () =>
+        {
+            try { while (true) (await listener.AcceptTcpClientAsync()).Dispose(); }
+            catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
+        });
+        return srv with { ProbePort = ((IPEndPoint)listener.LocalEndpoint).Port };
+    }
+
+    /// <summary>O ping de cada relay até cada servidor de jogo, medido pelo relay (aqui, este processo).</summary>
+    private Task MeasureGameRttsAsync() =>
+        Task.WhenAll(_regions.Values.Select(async region => region.GameRtts = (await Task.WhenAll(
+                _games.SelectMany(g => g.Servers ?? []).Select(async srv =>
+                    (srv.Id, (await TargetProber.ProbeAsync(srv.ProbeHost, srv.ProbePort, udp: false)).AvgMs))))
+            .Where(x => x.AvgMs is not null).Select(x => new RegionGameRtt(x.Id, x.AvgMs!.Value)).ToList()));
 
     public RelayHost Relay { get; }
 
@@ -144,6 +176,7 @@ public sealed class BackendStore : IAsyncDisposable
     // ── Catálogo, conteúdo, configuração ────────────────────────────────
     public CatalogResponse Catalog(string? token)
     {
+        _gameRttsMeasured.Wait();
         lock (_gate)
             return new CatalogResponse(Account(Auth(token)), _games, _regions.Values.Select(ToDto).ToList());
     }
@@ -292,6 +325,7 @@ public sealed class BackendStore : IAsyncDisposable
         {
             var u = Auth(token);
             if (string.IsNullOrWhiteSpace(r.Name)) throw new StandInError(400, "Dê um nome à sala.");
+            RoomPassword(r.Password);
             var limits = Limits(u);
             var host = r.Mode == RoomMode.Host;
             if (!host && r.Mode != RoomMode.BelneNia) throw new StandInError(400, "Modo de sala desconhecido.");
@@ -351,6 +385,7 @@ public sealed class BackendStore : IAsyncDisposable
         {
             var u = Auth(token);
             var room = OwnedRoom(u, id);
+            RoomPassword(r.Password);
             if (!string.IsNullOrWhiteSpace(r.Name)) room.Name = r.Name.Trim();
             if (!string.IsNullOrEmpty(r.Password)) room.Password = r.Password;
             if (r.ClearPassword) room.Password = null;
@@ -530,7 +565,11 @@ public sealed class BackendStore : IAsyncDisposable
         }
     }
 
-    public ValueTask DisposeAsync() => Relay.DisposeAsync();
+    public ValueTask DisposeAsync()
+    {
+        _gameServers.ForEach(l => l.Stop());
+        return Relay.DisposeAsync();
+    }
 
     // ── Regras ──────────────────────────────────────────────────────────
     private User Auth(string? token)
@@ -567,6 +606,12 @@ public sealed class BackendStore : IAsyncDisposable
         // Salas com o PC do próprio usuário como host são grátis, até 6 pessoas.
         return new RoomLimitsDto(paid ? 3 : 0, paid ? 8 : 0, owned.Count(r => r.Mode != RoomMode.Host),
             1, 6, owned.Count(r => r.Mode == RoomMode.Host));
+    }
+
+    /// <summary>A senha de uma sala, quando há, tem 4 ou mais caracteres.</summary>
+    private static void RoomPassword(string? password)
+    {
+        if (password is { Length: > 0 and < 4 }) throw new StandInError(400, "A senha da sala precisa ter 4 ou mais caracteres.");
     }
 
     private RegionState Region(int id) =>
@@ -674,7 +719,7 @@ public sealed class BackendStore : IAsyncDisposable
     private string? GameName(int? id) => _games.FirstOrDefault(g => g.Id == id)?.Name;
 
     private RegionDto ToDto(RegionState r) =>
-        r.Dto with { Status = r.Status, ProbeHost = Loopback, ProbePort = Relay.BoundPort };
+        r.Dto with { Status = r.Status, ProbeHost = Loopback, ProbePort = Relay.BoundPort, GameRtts = r.GameRtts };
 
     private User? FindUser(string email) =>
         _users.Values.FirstOrDefault(u => u.Email.Equals(email.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -739,6 +784,7 @@ public sealed class BackendStore : IAsyncDisposable
         public RegionDto Dto { get; } = dto;
         public string Status { get; set; } = dto.Status;
         public DateTime WakeAt { get; set; }
+        public List<RegionGameRtt>? GameRtts { get; set; }
     }
 
     private sealed record User(Guid Id, string Email, string DisplayName, byte[] Salt, byte[] Hash)

@@ -1,15 +1,16 @@
 /*
  * Stand-in (Linux) for the Windows hosts the BelneNia engine calls through DllImport:
- * the Wintun driver (wintun.dll), kernel32.dll and iphlpapi.dll. Built by the engine's build
- * (stubs/native/native.targets) as one shared library and copied beside each program three
- * times, under those three names. Only the functions the engine's
- * Native/ wrappers declare.
+ * the Wintun driver (wintun.dll), kernel32.dll, iphlpapi.dll and psapi.dll. Built by the engine's
+ * build (stubs/native/native.targets) as one shared library and copied beside each program four
+ * times, under those four names. Only the functions the engine's Native/ wrappers and the core's
+ * PcBoost declare.
  *
  * - Wintun adapter = a Linux TUN device (/dev/net/tun, IFF_TUN | IFF_NO_PI); LUID = ifindex;
  *   a session reads/writes whole IP packets on the TUN fd, its read-wait event is that fd.
  * - kernel32 events = eventfds; WaitForMultipleObjects = poll() on the handles' fds.
  * - iphlpapi: address and routes set by ioctl from the x64 MIB_UNICASTIPADDRESS_ROW /
  *   MIB_IPFORWARD_ROW2 bytes IpHelper.cs writes.
+ * - psapi EmptyWorkingSet trims nothing here (Linux pages memory its own way) and answers success.
  * Errors come back as Win32 codes where the engine tests them (259, 38, 5010, 1168), else errno.
  */
 #define _GNU_SOURCE
@@ -291,3 +292,5 @@ EXPORT int ConvertInterfaceLuidToIndex(const uint64_t *luid, uint32_t *index)
     *index = (uint32_t)*luid;
     return 0;
 }
+
+EXPORT int EmptyWorkingSet(void *process) { (void)process; return 1; }

@@ -2,6 +2,7 @@ using System.Net;
 using BelneNia.Backend;
 using BelneNia.Core.Api;
 using BelneNia.Core.Config;
+using BelneNia.Core.Latency;
 using BelneNia.Core.Tunnel;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -83,6 +84,32 @@ public sealed class BackendTests : IAsyncLifetime
 
         await api.DisconnectAsync(conn.SessionId!.Value);
         Assert.Empty(_store.Relay.GetSessionReports());
+    }
+
+    [Fact]
+    public async Task Each_region_brings_its_measured_ping_to_every_game_server_which_answers_here()
+    {
+        using var api = await SignedIn();
+        var catalog = await api.GetCatalogAsync();
+        var servers = catalog.Games.SelectMany(g => g.Servers ?? []).ToList();
+
+        Assert.NotEmpty(servers);
+        foreach (var srv in servers)
+            Assert.Equal(0, (await TargetProber.ProbeAsync(srv.ProbeHost, srv.ProbePort, udp: false, count: 1)).LossPercent);
+        Assert.All(catalog.Regions, r => Assert.Equal(servers.Select(s => s.Id), r.GameRtts!.Select(x => x.GameServerId)));
+        Assert.All(catalog.Regions.SelectMany(r => r.GameRtts!), x => Assert.True(x.RttMs > 0));
+    }
+
+    [Fact]
+    public async Task A_room_password_of_1_to_3_characters_is_refused_on_create_and_on_update()
+    {
+        using var api = await SignedIn();
+        var created = await Assert.ThrowsAsync<ApiException>(() => api.CreateRoomAsync(new CreateRoomRequest("Sala", "ab", Mode: RoomMode.Host)));
+        Assert.Equal((HttpStatusCode.BadRequest, "A senha da sala precisa ter 4 ou mais caracteres."), (created.Status, created.Message));
+
+        var room = await api.CreateRoomAsync(new CreateRoomRequest("Sala", "abcd", Mode: RoomMode.Host));
+        var updated = await Assert.ThrowsAsync<ApiException>(() => api.UpdateRoomAsync(room.Id, new UpdateRoomRequest(Password: "abc")));
+        Assert.Equal(HttpStatusCode.BadRequest, updated.Status);
     }
 
     [Fact]

@@ -107,6 +107,13 @@ public sealed class ServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Every_local_user_may_read_and_write_the_pipe()
+    {
+        var mode = File.GetUnixFileMode(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + EnginePipe.Name));
+        Assert.Equal(UnixFileMode.OtherRead | UnixFileMode.OtherWrite, mode & (UnixFileMode.OtherRead | UnixFileMode.OtherWrite));
+    }
+
+    [Fact]
     public async Task Recording_and_an_unknown_elevated_action_answer_with_their_errors()
     {
         // No flow monitor runs off Windows (ETW), so recording is refused with the monitor's reason.
@@ -124,15 +131,10 @@ public sealed class EngineConnectorTests
     [Fact]
     public async Task Without_a_service_an_elevated_desktop_runs_the_engine_in_process()
     {
-        // The tests run as root, the elevated process off Windows. Off Windows the pipe is a
-        // socket in the temp folder: an empty one holds no service.
-        var tmp = Environment.GetEnvironmentVariable("TMPDIR");
-        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory().FullName);
-        try
-        {
-            await using var engine = await BelneNia.Desktop.Infrastructure.EngineConnector.CreateAsync("http://127.0.0.1:1", null);
-            Assert.Equal("local", Assert.IsType<LocalEngineClient>(engine).Mode);
-        }
-        finally { Environment.SetEnvironmentVariable("TMPDIR", tmp); }
+        // The tests run as root, the elevated process off Windows, and no worker serves the pipe
+        // here. (The temp folder is not changed to make sure: the runtime keeps the pipes' folder
+        // from their first use, and the service's own socket would move with it.)
+        await using var engine = await BelneNia.Desktop.Infrastructure.EngineConnector.CreateAsync("http://127.0.0.1:1", null);
+        Assert.Equal("local", Assert.IsType<LocalEngineClient>(engine).Mode);
     }
 }

@@ -46,6 +46,8 @@ public sealed class PipeEngineClient : IEngineClient
     }
 
     public string Mode => "service";
+    /// <summary>Completes once the service has closed the pipe.</summary>
+    public Task Closed => _readLoop ?? Task.CompletedTask;
     public string? ServiceVersion { get; private set; }
     public EngineStatus Status { get; private set; } = EngineStatus.Idle;
     public RoomStatus RoomStatus { get; private set; } = RoomStatus.Idle;
@@ -126,6 +128,11 @@ public sealed class PipeEngineClient : IEngineClient
         {
             await _pipe.WriteAsync(bytes);
             await _pipe.FlushAsync();
+        }
+        // A pipe the service closed answers as the read loop does, not with the socket's own error.
+        catch (Exception e) when (e is IOException or ObjectDisposedException)
+        {
+            throw new IOException("O serviço do BelneNia fechou a conexão.", e);
         }
         finally { _write.Release(); }
     }

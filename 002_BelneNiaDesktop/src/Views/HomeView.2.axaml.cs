@@ -114,7 +114,10 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         // handled.
         GamesList.AddHandler(PointerReleasedEvent, GamesList_PointerReleased, RoutingStrategies.Bubble, true);
         ChartArea.SizeChanged += (_, _) => DrawChart();
-        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        // On the window, so the keys arrive even when nothing in the view has focus (a game opened by
+        // a click hides the library that held it).
+        AttachedToVisualTree += (_, e) => (e.Root as InputElement)?.AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        DetachedFromVisualTree += (_, e) => (e.Root as InputElement)?.RemoveHandler(KeyDownEvent, OnKeyDown);
 
         // Dashboard é o início: slides do inbox tomam o lugar dos locais quando chegam.
         DashHost.Content = _dash;

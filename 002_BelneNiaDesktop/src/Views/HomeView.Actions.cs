@@ -274,6 +274,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         if (_engine is not null) _engine.StatusChanged -= OnEngineStatus;
         _engine = engine;
         _roomsView?.SetEngine(engine);
+        // The tools page keeps the engine it was built with, so it is built again on its next visit.
+        _tools = null;
         if (engine is null)
         {
             ApplyStatus(EngineStatus.Idle);

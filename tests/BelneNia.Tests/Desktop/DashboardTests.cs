@@ -27,6 +27,7 @@ internal sealed class Desk : IAsyncDisposable
     public const string Email = "teste@belnenia.local";
     private WebApplication _backend = null!;
     private EngineWorker? _worker;
+    private TrayIcon? _tray;
     public MainWindow Win { get; private set; } = null!;
     public BackendStore Store => _backend.Services.GetRequiredService<BackendStore>();
     public HomeView Home => (HomeView)Win.Content!;
@@ -61,6 +62,7 @@ internal sealed class Desk : IAsyncDisposable
             login.FindControl<TextBox>("PasswordBox")!.Text = "belnenia123";
             Click(login.FindControl<Button>("SubmitButton")!);
             await Until(() => d.Win.Content is HomeView);
+            d._tray = TrayIcon.GetIcons(Application.Current!)!.Single();
             return d;
         }
         catch
@@ -104,8 +106,24 @@ internal sealed class Desk : IAsyncDisposable
 
     public bool Shows(string page) => Home.FindControl<Control>(page)!.IsVisible;
 
+    /// <summary>Stops the service's worker and starts a new one, as a restart of the service does.</summary>
+    public async Task RestartServiceAsync()
+    {
+        await _worker!.StopAsync(CancellationToken.None);
+        _worker.Dispose();
+        _worker = new EngineWorker(NullLogger<EngineWorker>.Instance);
+        await _worker.StartAsync(CancellationToken.None);
+    }
+
+    /// <summary>A click on the tray menu's item.</summary>
+    public static void Pick(TrayIcon tray, string item) =>
+        ((INativeMenuItemExporterEventsImplBridge)tray.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == item)).RaiseClicked();
+
     public async ValueTask DisposeAsync()
     {
+        // "Sair" from the tray, as the user ends the app: nothing of this window (its engine, its
+        // search for the service) runs on into the next test.
+        if (_tray?.IsVisible == true) Pick(_tray, "Sair");
         Win.Close();
         if (_worker is not null) { await _worker.StopAsync(CancellationToken.None); _worker.Dispose(); }
         Environment.SetEnvironmentVariable(ClientConfig.EnvVar, null);
@@ -189,10 +207,11 @@ public sealed class DashboardTests
     {
         await using var d = await Desk.StartAsync();
         var list = d.Dash.FindControl<ItemsControl>("RegionsList")!;
-        await Desk.Until(() => list.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.EndsWith(" ms") == true) == 2);
+        // Each region's ping, and under its code the way to the selected game's server.
+        await Desk.Until(() => list.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text?.EndsWith(" ms") == true) == 4);
         var texts = list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("São Paulo", texts);
-        Assert.Contains("us-mia · liga ao conectar", texts);
+        Assert.Contains(texts, t => t?.StartsWith("us-mia · liga ao conectar · jogo ~") == true);
     }
 
     [AvaloniaFact]

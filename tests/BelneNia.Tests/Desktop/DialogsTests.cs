@@ -11,6 +11,7 @@ using BelneNia.Core.Api;
 using BelneNia.Core.Config;
 using BelneNia.Core.Engine;
 using BelneNia.Core.I18n;
+using BelneNia.Core.Net;
 using BelneNia.Core.Windows;
 using BelneNia.Desktop;
 using BelneNia.Desktop.Infrastructure;
@@ -28,9 +29,13 @@ public sealed class DialogsTests : StandInTests
 {
     /// <summary>
     /// What the app hands the system to open (a page in the browser, the installer): Process.Start
-    /// runs xdg-open for it here, and this one, first on PATH, writes each down in this file.
+    /// runs xdg-open for it here, and this one, first on PATH, writes each down in this file. The
+    /// app opens from a thread-pool continuation, so the opener is put on PATH before any test runs
+    /// (the static constructor), not at the first look at the file, which an open may come before.
     /// </summary>
-    private static readonly string OpenedLog = OpenerLog();
+    private static readonly string OpenedLog;
+
+    static DialogsTests() => OpenedLog = OpenerLog();
     private async Task<BelneNiaApiClient> SignedIn()
     {
         var api = new BelneNiaApiClient(_url);
@@ -77,7 +82,7 @@ public sealed class DialogsTests : StandInTests
     private static bool Opened(string target) => File.Exists(OpenedLog) && File.ReadAllLines(OpenedLog).Contains(target);
 
     [AvaloniaFact]
-    public async Task Tools_tabs_switch_the_header_and_the_shaper_applies_and_clears_through_the_engine()
+    public async Task Tools_tabs_switch_the_header_and_the_shaper_refuses_a_rate_out_of_range()
     {
         var engine = new FakeEngine();
         var tools = new ToolsView(null, engine, new AppPrefs(), () => [], () => ["jogo.exe"]);
@@ -86,23 +91,10 @@ public sealed class DialogsTests : StandInTests
         tools.OpenTab("boost");
         Assert.Equal("Desempenho do PC", tools.PageTitle.Text);
         tools.OpenTab("shaper");
-        var rate = tools.GetVisualDescendants().OfType<TextBox>().Single();
-        var apply = ButtonNamed(tools, "Aplicar aos programas em segundo plano");
-        rate.Text = "64";
-        Click(apply);
+        tools.GetVisualDescendants().OfType<TextBox>().Single().Text = "64";
+        Click(ButtonNamed(tools, "Aplicar aos programas em segundo plano"));
         await Until(() => Shows(tools, "Use um número de 100"));
         Assert.Empty(engine.Elevated);
-
-        rate.Text = "1000";
-        Click(apply);
-        await Until(() => Shows(tools, "Limite aplicado a"));
-        var (action, script) = Assert.Single(engine.Elevated);
-        Assert.Equal("qos-apply", action);
-        Assert.Contains("-ThrottleRateActionBitsPerSecond 1000000", script);
-
-        Click(ButtonNamed(tools, "Remover limites"));
-        await Until(() => Shows(tools, "Limites removidos."));
-        Assert.Equal("qos-clear", engine.Elevated.Last().Action);
     }
 
     [AvaloniaFact]
@@ -118,24 +110,50 @@ public sealed class DialogsTests : StandInTests
         File.Delete(path);
     }
 
-    [AvaloniaFact]
-    public async Task Dns_apply_waits_for_a_test_and_flush_and_undo_reach_the_services_powershell()
+    /// <summary>What the powershell.exe stand-in got since <paramref name="from"/> (the log's length before).</summary>
+    private static string PowerShellSince(long from)
     {
-        await using var d = await Desk.StartAsync(engine: true);
+        using var log = File.OpenRead(Path.Combine(Path.GetTempPath(), "powershell-stand-in.log"));
+        log.Position = from;
+        return new StreamReader(log).ReadToEnd();
+    }
+
+    private static long PowerShellLogLength() =>
+        new FileInfo(Path.Combine(Path.GetTempPath(), "powershell-stand-in.log")) is { Exists: true } f ? f.Length : 0;
+
+    private static ToolsView ToolsOf(Desk d, string tab)
+    {
         Click(d.Home.FindControl<Button>("NavTools")!);
         var tools = (ToolsView)d.Home.FindControl<ContentControl>("ToolsHost")!.Content!;
-        tools.OpenTab("dns");
+        tools.OpenTab(tab);
         d.Win.UpdateLayout();
+        return tools;
+    }
+
+    [AvaloniaFact]
+    public async Task Dns_and_the_shaper_run_their_scripts_through_the_services_powershell()
+    {
+        await using var d = await Desk.StartAsync(engine: true);
+        var tools = ToolsOf(d, "dns");
+        var from = PowerShellLogLength();
 
         Click(ButtonNamed(tools, "Aplicar o mais rápido"));
         Assert.True(Shows(tools, "Faça o teste primeiro."));
-        foreach (var label in new[] { "Limpar cache DNS", "Desfazer" })
+        foreach (var (label, done) in new[] { ("Limpar cache DNS", "Cache limpo."), ("Desfazer", "DNS original restaurado.") })
         {
-            var button = ButtonNamed(tools, label);
-            Click(button);
-            await Until(() => button.IsEnabled);
-            Assert.True(Shows(tools, "An error occurred trying to start process 'powershell.exe'"), label);
+            Click(ButtonNamed(tools, label));
+            await Until(() => Shows(tools, done));
         }
+        Assert.Contains(DnsOptimizer.BuildUndoScript(), PowerShellSince(from));
+
+        tools.OpenTab("shaper");
+        tools.GetVisualDescendants().OfType<TextBox>().Single().Text = "1000";
+        Click(ButtonNamed(tools, "Aplicar aos programas em segundo plano"));
+        await Until(() => Shows(tools, "Limite aplicado a"));
+        Assert.Contains("-ThrottleRateActionBitsPerSecond 1000000", PowerShellSince(from));
+        Click(ButtonNamed(tools, "Remover limites"));
+        await Until(() => Shows(tools, "Limites removidos."));
+        Assert.EndsWith(QosShaper.BuildClearScript() + "\n", PowerShellSince(from));
     }
 
     [AvaloniaFact]
@@ -153,24 +171,24 @@ public sealed class DialogsTests : StandInTests
     }
 
     [AvaloniaFact]
-    public async Task Boost_applies_frees_ram_and_undo_restores_from_the_snapshot()
+    public async Task Boost_applies_frees_ram_with_its_count_and_undo_restores_from_the_snapshot()
     {
-        var engine = new FakeEngine();
-        var tools = Tools(null, engine, new AppPrefs());
-        tools.OpenTab("boost");
+        await using var d = await Desk.StartAsync(engine: true);
+        var tools = ToolsOf(d, "boost");
         var snapshot = PcBoost.SnapshotPath(AppInfo.DataDir);
+        var from = PowerShellLogLength();
 
         Click(ButtonNamed(tools, Loc.T("boost.apply")));
         await Until(() => Shows(tools, "Boost aplicado."));
         Assert.True(File.Exists(snapshot));
+        Assert.Contains(PcBoost.ApplyScript(true, true, true), PowerShellSince(from));
         Click(ButtonNamed(tools, Loc.T("boost.ram")));
         await Until(() => Shows(tools, "Memória RAM liberada."));
+        Assert.Matches("^trimmed=[1-9][0-9]*$", await ((IRoomsHost)d.Home).Engine!.RunElevatedAsync("boost-ram"));
         Click(ButtonNamed(tools, Loc.T("boost.undo")));
         await Until(() => Shows(tools, "Ajustes desfeitos."));
 
         Assert.False(File.Exists(snapshot));
-        Assert.Equal(["boost-apply", "boost-ram", "boost-undo"], engine.Elevated.Select(e => e.Action));
-        Assert.Equal(PcBoost.ApplyScript(true, true, true), engine.Elevated[0].Script);
     }
 
     [AvaloniaFact]
@@ -307,7 +325,7 @@ public sealed class DialogsTests : StandInTests
     {
         await using var d = await Desk.StartAsync(maxApps: 1, engine: true);
         var tray = Assert.Single(TrayIcon.GetIcons(Application.Current!)!);
-        void Pick(string item) => ((INativeMenuItemExporterEventsImplBridge)tray.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == item)).RaiseClicked();
+        void Pick(string item) => Desk.Pick(tray, item);
         Toast? toast = null;
         using (Window.WindowOpenedEvent.AddClassHandler<Toast>((t, _) => toast = t))
             d.Win.Close();
@@ -331,6 +349,21 @@ public sealed class DialogsTests : StandInTests
         await Until(() => Opened(Environment.GetEnvironmentVariable(ClientConfig.EnvVar) + "/conta"));
         Pick("Sair");
         Assert.False(tray.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task After_the_service_restarts_the_home_gets_its_new_pipe_and_the_old_one_answers_closed()
+    {
+        await using var d = await Desk.StartAsync(engine: true);
+        var first = Assert.IsType<PipeEngineClient>(((IRoomsHost)d.Home).Engine);
+
+        await d.RestartServiceAsync();
+        await Until(() => ((IRoomsHost)d.Home).Engine is PipeEngineClient again && again != first);
+
+        var closed = await Assert.ThrowsAsync<IOException>(() => first.RunElevatedAsync("nada"));
+        Assert.Equal("O serviço do BelneNia fechou a conexão.", closed.Message);
+        var again = await Assert.ThrowsAsync<InvalidOperationException>(() => ((IRoomsHost)d.Home).Engine!.RunElevatedAsync("nada"));
+        Assert.Equal("Ação desconhecida: nada", again.Message);
     }
 
     [AvaloniaFact]
@@ -406,7 +439,7 @@ public sealed class DialogsTests : StandInTests
         public Task<string?> RunElevatedAsync(string action, string? script = null, string? json = null)
         {
             Elevated.Add((action, script));
-            return Task.FromResult(action == "boost-ram" ? "trimmed=3" : null);
+            return Task.FromResult<string?>(null);
         }
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }

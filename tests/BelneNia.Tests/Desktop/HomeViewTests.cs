@@ -1,6 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -36,8 +36,8 @@ public sealed class HomeViewTests
         Key(list, Avalonia.Input.Key.Enter);
     }
 
-    /// <summary>Waits for the relay probe the view runs once shown, which also writes the footer.</summary>
-    private static Task Probed(Desk d) => Desk.Until(() => Text(d, "FooterText")?.StartsWith("Melhor servidor:") == true);
+    /// <summary>Waits for the relay probe the view runs once shown, which also writes the best route to the game's server.</summary>
+    private static Task Probed(Desk d) => Desk.Until(() => Text(d, "FooterText")?.StartsWith("Melhor rota até ") == true);
 
     private static void Type(Desk d, string box, string text)
     {
@@ -72,9 +72,15 @@ public sealed class HomeViewTests
         Assert.Equal("Reino BR", Text(d, "InfoRoute"));
         Desk.Click(Labeled(d.Home, "‹ Voltar"));
         Assert.True(N<DockPanel>(d, "LibraryView").IsVisible);
-        Key(N<ListBox>(d, "GamesList"), Avalonia.Input.Key.Enter);
-        Assert.True(N<ScrollViewer>(d, "GameDetail").IsVisible);
-        Key(d.Home, Avalonia.Input.Key.Escape);
+
+        // A click on the card, then Esc from the keyboard: the library that held the focus is hidden.
+        var list = N<ListBox>(d, "GamesList");
+        d.Win.UpdateLayout();
+        var card = list.ContainerFromItem(list.Items.OfType<GameItem>().Single(g => g.Name == "Arena Teste"))!.TranslatePoint(new(20, 20), d.Win)!.Value;
+        d.Win.MouseDown(card, MouseButton.Left);
+        d.Win.MouseUp(card, MouseButton.Left);
+        Assert.Equal("Arena Teste", Text(d, "GameTitle"));
+        d.Win.KeyPress(Avalonia.Input.Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(N<ScrollViewer>(d, "GameDetail").IsVisible);
     }
 
@@ -86,37 +92,27 @@ public sealed class HomeViewTests
         var relays = N<ComboBox>(d, "RelaysList");
         var regions = relays.Items.OfType<RegionItem>().ToList();
         Assert.All(regions, r => Assert.True(r.PingMs is not null && !r.Estimated));
-        Assert.Same(regions.OrderBy(r => r.PingMs).First(), relays.SelectedItem);
+        Assert.Same(regions.OrderBy(r => r.GameMs).First(), relays.SelectedItem);
 
         relays.IsDropDownOpen = true;
         relays.SelectedItem = regions.Single(r => r.Name == "Miami");
         Assert.Equal("Rota via Miami (us-mia)", Text(d, "RouteText"));
         Desk.Click(N<Button>(d, "ProbeButton"));
         await Desk.Until(() => N<Button>(d, "ProbeButton").IsEnabled);
-        Assert.Same(regions.OrderBy(r => r.PingMs).First(), relays.SelectedItem);
+        Assert.Same(regions.OrderBy(r => r.GameMs).First(), relays.SelectedItem);
     }
 
     [AvaloniaFact]
     public async Task A_game_server_is_kept_for_the_game_and_its_direct_ping_is_compared()
     {
-        // The seed's Arena server answers TCP here, on an address of this test's own namespace.
-        Run("addr add 198.51.100.10/32 dev lo");
-        var server = new TcpListener(IPAddress.Parse("198.51.100.10"), 443);
-        server.Start();
-        try
-        {
-            await using var d = await Desk.StartAsync();
-            Desk.Click(N<Button>(d, "NavGames"));
-            Assert.Equal("Arena SA", Assert.IsType<GameServerDto>(N<ComboBox>(d, "ServersList").SelectedItem).Name);
-            Assert.Equal(100, AppPrefs.Load().GameServers[10]);
-            await Desk.Until(() => Text(d, "CompareText")?.StartsWith("Até Arena SA: direto ") == true);
-            Assert.True(N<Border>(d, "CompareBox").IsVisible);
-        }
-        finally
-        {
-            server.Stop();
-            Run("addr del 198.51.100.10/32 dev lo");
-        }
+        // The stand-in's game servers listen on loopback, and it measures each relay's way to them.
+        await using var d = await Desk.StartAsync();
+        Desk.Click(N<Button>(d, "NavGames"));
+        Assert.Equal("Arena SA", Assert.IsType<GameServerDto>(N<ComboBox>(d, "ServersList").SelectedItem).Name);
+        Assert.Equal(100, AppPrefs.Load().GameServers[10]);
+        await Desk.Until(() => Text(d, "CompareText")?.StartsWith("Até Arena SA: direto ") == true
+            && Text(d, "CompareText")!.Contains(" ms · pelo BelneNia ~") || Text(d, "CompareText")!.Contains(" ms → pelo BelneNia ~"));
+        Assert.True(N<Border>(d, "CompareBox").IsVisible);
     }
 
     [AvaloniaFact]
@@ -292,6 +288,4 @@ public sealed class HomeViewTests
         await Desk.Until(() => Text(d, "FooterText") == "Configurações da conta atualizadas.");
         Assert.StartsWith("Multipath desligado", Text(d, "AccountConfigText"));
     }
-
-    private static void Run(string args) => System.Diagnostics.Process.Start("ip", args)!.WaitForExit();
 }

@@ -86,6 +86,28 @@ public sealed class LoginTests : StandInTests
     }
 
     [AvaloniaFact]
+    public async Task The_saved_session_opens_home_at_the_next_start_and_a_foreign_or_corrupt_one_asks_again()
+    {
+        var win = await StartAsync();
+        Submit(Assert.IsType<LoginView>(win.Content), Email, Password);
+        await Until(() => win.Content is HomeView);
+        Assert.IsType<HomeView>((await StartAsync()).Content);
+
+        // Another account (its own profile, so its own key) cannot read the file back.
+        var session = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelneNia", "session.dat");
+        var profile = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var other = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(other, "BelneNia"));
+        File.Copy(session, Path.Combine(other, "BelneNia", "session.dat"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", other);
+        try { Assert.IsType<LoginView>((await StartAsync()).Content); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile); }
+
+        File.WriteAllText(session, "corrompido");
+        Assert.IsType<LoginView>((await StartAsync()).Content);
+    }
+
+    [AvaloniaFact]
     public async Task Register_creates_the_account_with_its_name_and_shows_home()
     {
         var win = await StartAsync();
