@@ -29,9 +29,9 @@ public sealed class DialogsTests : StandInTests
 {
     /// <summary>
     /// What the app hands the system to open (a page in the browser, the installer): Process.Start
-    /// runs xdg-open for it here, and this one, first on PATH, writes each down in this file. The
-    /// app opens from a thread-pool continuation, so the opener is put on PATH before any test runs
-    /// (the static constructor), not at the first look at the file, which an open may come before.
+    /// runs xdg-open for it here, and this one, first on PATH, writes each down in this file. It is
+    /// put on PATH before any test of the class runs (the static constructor), not at the first look
+    /// at the file: the app's open can come before that look, and then finds no xdg-open.
     /// </summary>
     private static readonly string OpenedLog;
 
