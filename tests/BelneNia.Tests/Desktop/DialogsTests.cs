@@ -110,16 +110,18 @@ public sealed class DialogsTests : StandInTests
         File.Delete(path);
     }
 
-    /// <summary>What the powershell.exe stand-in got since <paramref name="from"/> (the log's length before).</summary>
+    /// <summary>Where the powershell.exe stand-in writes down each script it gets.</summary>
+    private static readonly string PowerShellLog = Path.Combine(Path.GetTempPath(), "powershell-stand-in.log");
+
+    /// <summary>What the stand-in got since <paramref name="from"/> (the log's length before).</summary>
     private static string PowerShellSince(long from)
     {
-        using var log = File.OpenRead(Path.Combine(Path.GetTempPath(), "powershell-stand-in.log"));
+        using var log = File.OpenRead(PowerShellLog);
         log.Position = from;
         return new StreamReader(log).ReadToEnd();
     }
 
-    private static long PowerShellLogLength() =>
-        new FileInfo(Path.Combine(Path.GetTempPath(), "powershell-stand-in.log")) is { Exists: true } f ? f.Length : 0;
+    private static long PowerShellLogLength() => new FileInfo(PowerShellLog) is { Exists: true } f ? f.Length : 0;
 
     private static ToolsView ToolsOf(Desk d, string tab)
     {
