@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using BelneNia.Backend;
 using BelneNia.Core.Api;
 using BelneNia.Core.Net;
@@ -76,7 +77,10 @@ public sealed class HomeViewTests
         // A click on the card, then Esc from the keyboard: the library that held the focus is hidden.
         var list = N<ListBox>(d, "GamesList");
         d.Win.UpdateLayout();
-        var card = list.ContainerFromItem(list.Items.OfType<GameItem>().Single(g => g.Name == "Arena Teste"))!.TranslatePoint(new(20, 20), d.Win)!.Value;
+        var arena = list.ContainerFromItem(list.Items.OfType<GameItem>().Single(g => g.Name == "Arena Teste"))!;
+        var card = arena.TranslatePoint(new(20, 20), d.Win)!.Value;
+        // Input hit-tests the last frame drawn: waits until the library shown again is in it.
+        await Desk.Until(() => (d.Win.InputHitTest(card) as Visual)?.FindAncestorOfType<ListBoxItem>(true) == arena);
         d.Win.MouseDown(card, MouseButton.Left);
         d.Win.MouseUp(card, MouseButton.Left);
         Assert.Equal("Arena Teste", Text(d, "GameTitle"));
