@@ -75,6 +75,8 @@ public sealed class HomeViewTests
         Assert.True(N<DockPanel>(d, "LibraryView").IsVisible);
 
         // A click on the card, then Esc from the keyboard: the library that held the focus is hidden.
+        // The inbox's promo banner, shown above the library once loaded, moves the cards down.
+        await Desk.Until(() => N<Border>(d, "PromoBanner").IsVisible);
         var list = N<ListBox>(d, "GamesList");
         d.Win.UpdateLayout();
         var arena = list.ContainerFromItem(list.Items.OfType<GameItem>().Single(g => g.Name == "Arena Teste"))!;
