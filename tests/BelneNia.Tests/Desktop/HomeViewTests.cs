@@ -116,8 +116,8 @@ public sealed class HomeViewTests
         Desk.Click(N<Button>(d, "NavGames"));
         Assert.Equal("Arena SA", Assert.IsType<GameServerDto>(N<ComboBox>(d, "ServersList").SelectedItem).Name);
         Assert.Equal(100, AppPrefs.Load().GameServers[10]);
-        await Desk.Until(() => Text(d, "CompareText")?.StartsWith("Até Arena SA: direto ") == true
-            && Text(d, "CompareText")!.Contains(" ms · pelo BelneNia ~") || Text(d, "CompareText")!.Contains(" ms → pelo BelneNia ~"));
+        await Desk.Until(() => Text(d, "CompareText") is { } t && t.StartsWith("Até Arena SA: direto ")
+            && (t.Contains(" ms · pelo BelneNia ~") || t.Contains(" ms → pelo BelneNia ~")));
         Assert.True(N<Border>(d, "CompareBox").IsVisible);
     }
 
