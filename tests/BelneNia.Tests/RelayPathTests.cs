@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
 using BelneNia.Core.Api;
 using BelneNia.Core.Config;
 using BelneNia.Core.Net;
@@ -35,7 +37,11 @@ public sealed class RelayPathTests : IAsyncLifetime
     [Fact]
     public async Task Hello_is_acked_packets_reach_the_device_and_pings_fill_the_quality()
     {
-        using var tunnel = new RelayTunnel(Relay(Guid.NewGuid()));
+        // Both ends key the session with HMAC-SHA256(secret, "belnenia-session-v1" ++ session id).
+        var session = Guid.NewGuid();
+        Assert.Equal(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Secret), "belnenia-session-v1"u8.ToArray().Concat(session.ToByteArray()).ToArray()),
+            TunnelCrypto.SessionKey(Secret, session));
+        using var tunnel = new RelayTunnel(Relay(session));
         var ack = await tunnel.ConnectAsync(CancellationToken.None);
         Assert.NotEqual(0u, ack.SessionId);
 

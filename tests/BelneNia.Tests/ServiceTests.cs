@@ -94,6 +94,47 @@ public sealed class ServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_cancel_while_links_open_frees_the_next_connect_and_the_main_game_takes_its_own_regions_link()
+    {
+        _store.SetPlan(Email, "Squad", DateTimeOffset.UtcNow.AddDays(30), maxApps: 3);
+        var tunnel = new LinkTunnel { Hold = true };
+        using var controller = new ConnectionController(() => new BelneNiaApiClient(_backend.Urls.First()), (_, _, _) => tunnel)
+            { StartingPoll = TimeSpan.FromMilliseconds(200) };
+        // Connected in Miami (it wakes first), with Arena itself asking for São Paulo.
+        var cmd = new ConnectCommand(_token, 10, 2, AppIds: [11], AppRegions: new Dictionary<int, int> { [10] = 1 });
+
+        var first = controller.ConnectAsync(cmd);
+        await tunnel.Linking.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        controller.Cancel();
+        await first;
+        Assert.Equal("canceled", controller.Status.ErrorCode);
+
+        tunnel = new LinkTunnel();
+        await controller.ConnectAsync(cmd);
+        Assert.Equal(EngineState.Connected, controller.Status.State);
+        Assert.Equal("r1", tunnel.Apps!.Single(p => p.GameId == 10).LinkId);
+    }
+
+    /// <summary>A tunnel that takes every link, or holds a link open until it is cancelled.</summary>
+    private sealed class LinkTunnel : ITunnelEngine
+    {
+        public bool Hold;
+        public readonly TaskCompletionSource Linking = new();
+        public IReadOnlyList<GameProfile>? Apps;
+        public event Action? Rejected { add { } remove { } }
+        public Task StartAsync(CancellationToken ct) => Task.CompletedTask;
+        public EngineStats GetStats() => new(true, false, 0, "100.64.0.2", 0, 0, 0, 0, null, true);
+        public bool SetApps(IReadOnlyList<GameProfile> apps) { Apps = apps; return true; }
+        public async Task<string> AddLinkAsync(string linkId, RelayServer relay, int regionId, CancellationToken ct)
+        {
+            Linking.TrySetResult();
+            if (Hold) await Task.Delay(Timeout.Infinite, ct);
+            return null!;
+        }
+        public void Dispose() { }
+    }
+
+    [Fact]
     public async Task A_room_on_the_users_pc_connects_and_disconnects()
     {
         using var api = new BelneNiaApiClient(_backend.Urls.First()) { AccessToken = _token };

@@ -199,6 +199,8 @@ public sealed class ConnectionController : IDisposable
             if (extras.Count > 0)
             {
                 linkWarning = await OpenLinksAsync(api, conn.SessionId!.Value, extras, cmd.AppRegions, ct);
+                // o jogo principal também pode ter servidor próprio (área diferente da conexão)
+                profile.LinkId = _appRegions.TryGetValue(profile.GameId, out var mainR) && _links.ContainsKey(mainR) ? LinkId(mainR) : null;
                 // _extraApps changes only when the tunnel accepts the list. Otherwise the status
                 // lists just the game.
                 if (tunnel.SetApps(new[] { profile }.Concat(extras.Select(AppProfile)).ToList())) _extraApps = extras;

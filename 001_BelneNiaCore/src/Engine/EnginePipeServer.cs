@@ -79,12 +79,15 @@ public sealed class EnginePipeServer : IAsyncDisposable
                 pipe = _createPipe();
                 await pipe.WaitForConnectionAsync(ct);
             }
+            // The instance that never got a client is disposed, so its handle and slot are freed.
             catch (OperationCanceledException)
             {
+                pipe?.Dispose();
                 break;
             }
             catch (Exception ex)
             {
+                pipe?.Dispose();
                 _log("Pipe: " + ex.Message);
                 try { await Task.Delay(500, ct); } catch { break; }
                 continue;

@@ -10,6 +10,7 @@ public sealed class LocalEngineClient : IEngineClient, IAsyncDisposable
 {
     private readonly ConnectionController _controller;
     private readonly RoomController? _rooms;
+    private readonly Action<double?> _onFps;
 
     public LocalEngineClient(ConnectionController controller, RoomController? rooms = null)
     {
@@ -19,8 +20,10 @@ public sealed class LocalEngineClient : IEngineClient, IAsyncDisposable
         _controller.StatusChanged += s => StatusChanged?.Invoke(s);
         if (rooms is not null)
             rooms.StatusChanged += s => RoomChanged?.Invoke(s);
-        // FPS chega do PresentMonHost (in-process).
-        PresentMonHost.Instance.FpsChanged += fps => FpsChanged?.Invoke(fps);
+        // FPS chega do PresentMonHost (in-process). The handler is kept so DisposeAsync can take
+        // it off the process-wide host.
+        _onFps = fps => FpsChanged?.Invoke(fps);
+        PresentMonHost.Instance.FpsChanged += _onFps;
     }
 
     public string Mode => "local";
@@ -69,6 +72,7 @@ public sealed class LocalEngineClient : IEngineClient, IAsyncDisposable
         // stopped for the whole process.
         _rooms?.Dispose();
         _controller.Dispose();
+        PresentMonHost.Instance.FpsChanged -= _onFps;
         PresentMonHost.Instance.Stop();
         return ValueTask.CompletedTask;
     }

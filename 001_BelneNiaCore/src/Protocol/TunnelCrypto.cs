@@ -29,12 +29,13 @@ public static class TunnelCrypto
 
     public static byte[] SessionKey(string relaySecret, Guid sessionId)
     {
-        var material = new byte[32];
-        // The 16-character ASCII label fills bytes 0 to 15, and the Guid fills bytes 16 to 31.
-        Encoding.ASCII.GetBytes("belnenia-session-v1").CopyTo(material, 0);
+        var label = Encoding.ASCII.GetBytes("belnenia-session-v1");
+        var material = new byte[label.Length + 16];
+        // The 19-byte ASCII label comes first, and the Guid's 16 bytes follow it.
+        label.CopyTo(material, 0);
         // Guid.TryWriteBytes uses the Guid's little-endian field layout, so the peer must
         // serialise it identically or the keys differ.
-        sessionId.TryWriteBytes(material.AsSpan(16));
+        sessionId.TryWriteBytes(material.AsSpan(label.Length));
         return HMACSHA256.HashData(Encoding.UTF8.GetBytes(relaySecret), material);
     }
 

@@ -202,6 +202,8 @@ public sealed class RoomController : IDisposable
             catch (Exception ex)
             {
                 tunnel?.Dispose();
+                // A punched socket the tunnel never took is closed here too.
+                relay.PreboundSocket?.Dispose();
                 if (hub is not null) await hub.DisposeAsync();
                 try { await api.DisconnectRoomAsync(cmd.RoomId, conn.SessionId); } catch { }
                 api.Dispose();

@@ -238,10 +238,11 @@ public sealed class RoomHubHost : IAsyncDisposable
     private async Task OpenUplinkAsync()
     {
         if (Interlocked.Exchange(ref _uplinkOpening, 1) == 1) return;
+        RelayTunnel? tunnel = null;
         try
         {
             var access = await _api.RoomUplinkAsync(_roomId, new RoomSessionRequest(_sessionId), _cts.Token);
-            var tunnel = new RelayTunnel(new Config.RelayServer
+            tunnel = new RelayTunnel(new Config.RelayServer
             {
                 Id = $"room-{_roomId}-ponte", Name = access.RelayName,
                 Host = access.RelayHost, Port = access.RelayPort, Token = access.Ticket,
@@ -262,8 +263,9 @@ public sealed class RoomHubHost : IAsyncDisposable
             _uplink = tunnel;
             _log($"Hub: ponte até {access.RelayName} aberta (amigos sem conexão direta passam por ela).");
         }
-        catch (Exception e) when (!_cts.IsCancellationRequested) { _log("Hub: não foi possível abrir a ponte (" + e.Message + ")."); }
-        catch { /* fechou o overlay */ }
+        // A tunnel that did not become the uplink is disposed, so its socket is not left open.
+        catch (Exception e) when (!_cts.IsCancellationRequested) { tunnel?.Dispose(); _log("Hub: não foi possível abrir a ponte (" + e.Message + ")."); }
+        catch { tunnel?.Dispose(); /* fechou o overlay */ }
         finally { Interlocked.Exchange(ref _uplinkOpening, 0); }
     }
 

@@ -107,14 +107,14 @@ public sealed class RelayTunnel : IDisposable
             ?? await RelayProber.ResolveAsync(_relay.Host, _relay.Port, ct);
 
         // A prebound socket skips local binds entirely and yields one direct path on that socket.
-        // Otherwise at most 4 local IPs each get their own direct path.
+        // Otherwise, when direct paths are allowed, at most 4 local IPs each get their own direct path.
         var binds = _relay.PreboundSocket != null ? new List<string>()
             : _relay.BindLocalIps.Where(ip => !string.IsNullOrWhiteSpace(ip)).Take(4).ToList();
         if (binds.Count == 0)
         {
             if (_useDirect) _paths.Add(new TunnelPath(_relay.Name, RemoteEndPoint!, null, null, _relay.PreboundSocket) { Ready = true });
         }
-        else
+        else if (_useDirect)
         {
             for (int i = 0; i < binds.Count; i++)
             {
@@ -188,6 +188,8 @@ public sealed class RelayTunnel : IDisposable
                 Session = await _helloWaiter.Task;
                 break;
             }
+            // A cancelled delay ends at once: the caller's cancel ends the wait, not a timeout.
+            ct.ThrowIfCancellationRequested();
             // At most 3 tries × 1.5 s before giving up.
             if (attempt >= 3)
                 throw new TimeoutException("Relay " + _relay.Name + " não respondeu.");
@@ -308,9 +310,11 @@ public sealed class RelayTunnel : IDisposable
                     if (_helloWaiter is not { Task: { IsCompleted: true } }
                         || BinaryPrimitives.ReadUInt32BigEndian(packet[1..]) != Session.SessionId)
                         break;
-                    long previous = Interlocked.Exchange(ref _lastRehelloTicks, Stopwatch.GetTimestamp());
-                    // No máximo 1 hello por segundo, mesmo sob pacotes hostis na porta aberta.
-                    if (Stopwatch.GetElapsedTime(previous) > TimeSpan.FromSeconds(1)) SendHello();
+                    long previous = Interlocked.Read(ref _lastRehelloTicks);
+                    // No máximo 1 hello por segundo, mesmo sob pacotes hostis na porta aberta. Só o
+                    // hello enviado marca a hora, então pedidos seguidos ainda recebem um por segundo.
+                    if (Stopwatch.GetElapsedTime(previous) > TimeSpan.FromSeconds(1)
+                        && Interlocked.CompareExchange(ref _lastRehelloTicks, Stopwatch.GetTimestamp(), previous) == previous) SendHello();
                     break;
                 // A kick counts only if it validates under the current down key.
                 case 5 when _down != null && RelayProtocol.IsValidKick(packet, _down): // expulso

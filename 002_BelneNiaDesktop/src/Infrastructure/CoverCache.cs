@@ -110,7 +110,10 @@ public sealed partial class CoverCache
             if (File.Exists(file))
             {
                 var data = await File.ReadAllBytesAsync(file);
-                return await DecodeAsync(data, width);  // cached image still needs decode — only the download is saved
+                // cached image still needs decode — only the download is saved
+                if (await DecodeAsync(data, width) is { } cached) return cached;
+                // A truncated or corrupt file is dropped and downloaded again below.
+                File.Delete(file);
             }
             // The slot is held only for the network call, not for the decode.
             await _downloads.WaitAsync();
@@ -121,7 +124,8 @@ public sealed partial class CoverCache
             if (bytes is not { Length: > 0 }) return null;
             var img = await DecodeAsync(bytes, width);
             if (img is null) return null;                 // not a decodable image — don't cache it
-            await File.WriteAllBytesAsync(file, bytes);
+            // A failed cache write (another card writing the same file) keeps the decoded image.
+            try { await File.WriteAllBytesAsync(file, bytes); } catch (IOException) { }
             // Drops older versions of this prefix. The pattern "foo.*.img" does not match
             // "foo-hero.*.img", so heroes survive cover updates.
             foreach (var other in Directory.GetFiles(_dir, prefix + ".*.img"))

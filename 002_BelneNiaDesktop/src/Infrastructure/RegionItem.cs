@@ -64,8 +64,9 @@ public sealed class RegionItem : Observable
     public string Status
     {
         get => _status;
-        // Subtitle and the on-demand badge both read Status, so they are raised with it.
-        set { Set(ref _status, value); Raise(nameof(Subtitle)); Raise(nameof(OnDemandBadge)); }
+        // Subtitle, the on-demand badge and PingText (through the badge) read Status, so they are
+        // raised with it.
+        set { Set(ref _status, value); Raise(nameof(Subtitle)); Raise(nameof(OnDemandBadge)); Raise(nameof(PingText)); }
     }
 
     /// <summary>Cidade + status, e o ping até o jogo quando há: é a info que importa.</summary>

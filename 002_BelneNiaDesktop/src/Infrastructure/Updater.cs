@@ -53,16 +53,16 @@ public static class Updater
         }
 
         // Never trust the binary without the hash.
+        string hex;
+        // The file is closed before a mismatch deletes it.
         await using (var verify = File.OpenRead(path))
+            hex = Convert.ToHexString(await SHA256.HashDataAsync(verify, ct)).ToLowerInvariant();
+        // Compared case-insensitively, so an uppercase catalog hash also matches.
+        if (!string.Equals(hex, v.Sha256, StringComparison.OrdinalIgnoreCase))
         {
-            var hex = Convert.ToHexString(await SHA256.HashDataAsync(verify, ct)).ToLowerInvariant();
-            // Compared case-insensitively, so an uppercase catalog hash also matches.
-            if (!string.Equals(hex, v.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                // A mismatched file is deleted so it cannot be run later.
-                File.Delete(path);
-                throw new InvalidOperationException("O arquivo baixado não confere (SHA-256). Tente de novo.");
-            }
+            // A mismatched file is deleted so it cannot be run later.
+            File.Delete(path);
+            throw new InvalidOperationException("O arquivo baixado não confere (SHA-256). Tente de novo.");
         }
 
         // Defesa em profundidade no app elevado: o instalador TEM que estar assinado

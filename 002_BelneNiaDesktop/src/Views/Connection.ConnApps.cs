@@ -9,17 +9,22 @@ public sealed class ConnAppItem : Observable
     private bool _enabled, _auto, _isMain, _connected;
     private RegionItem? _region, _liveRegion;
     private string? _liveRelay;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _onGame;
 
     public ConnAppItem(GameItem game, bool enabled, bool auto)
     {
         Game = game;
         _enabled = enabled;
         _auto = auto;
-        game.PropertyChanged += (_, e) =>
+        _onGame = (_, e) =>
         {
             if (e.PropertyName is nameof(GameItem.IsRunning)) { Raise(nameof(StatusText)); Raise(nameof(StatusBrush)); }
         };
+        game.PropertyChanged += _onGame;
     }
+
+    /// <summary>Solta o jogo quando o card sai da lista, para o card não ficar preso a ele.</summary>
+    public void Detach() => Game.PropertyChanged -= _onGame;
 
     public GameItem Game { get; }
     public int GameId => Game.Dto.Id;

@@ -134,12 +134,17 @@ public partial class ConnectionsView : UserControl
             }
 
             // Resends every enabled app except this one, with the main app first. The card is
-            // removed only after this succeeds, so a failed call leaves it in place.
-            var error = await _host.SetAppsAsync(_items.Where(i => i.Enabled && i != item).OrderByDescending(i => i.IsMain).Select(i => i.GameId).ToList(), AppRegions());
+            // removed only after this succeeds, so a failed call leaves it in place. Busy blocks
+            // other picks and removals meanwhile, as a server pick does.
+            _busy = true;
+            string? error;
+            try { error = await _host.SetAppsAsync(_items.Where(i => i.Enabled && i != item).OrderByDescending(i => i.IsMain).Select(i => i.GameId).ToList(), AppRegions()); }
+            finally { _busy = false; }
             if (error != null) { _host.Footer(error, true, false); return; }
         }
 
         _items.Remove(item);
+        item.Detach();
         RebuildCards();
         SavePrefs();
         Refresh();

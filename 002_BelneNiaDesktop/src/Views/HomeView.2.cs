@@ -385,7 +385,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         }
 
         ChartLine.Points = line;
-        // With fewer than two answered samples, the previous fill is kept.
+        // With fewer than two answered samples there is no area, so the previous fill goes too.
+        ChartFill.Points = [];
         if (line.Count >= 2)
         {
             // The line is closed down to the bottom edge, which turns it into the filled area

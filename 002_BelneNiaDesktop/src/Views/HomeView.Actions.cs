@@ -270,8 +270,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
 
     public void SetEngine(IEngineClient? engine)
     {
-        // Detach from the old engine first so its status events stop reaching this view.
-        if (_engine is not null) _engine.StatusChanged -= OnEngineStatus;
+        // Detach from the old engine first so its status and fps events stop reaching this view.
+        if (_engine is not null) { _engine.StatusChanged -= OnEngineStatus; _engine.FpsChanged -= OnEngineFps; }
         _engine = engine;
         _roomsView?.SetEngine(engine);
         // The tools page keeps the engine it was built with, so it is built again on its next visit.
@@ -288,7 +288,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
             return;
         }
         engine.StatusChanged += OnEngineStatus;
-        engine.FpsChanged += fps => Dispatcher.UIThread.Post(() => { _fps = fps; _overlay?.SetStats(_status.Stats?.RelayRttMs, _fps); });
+        engine.FpsChanged += OnEngineFps;
         // Status that already exists before subscribing is applied here.
         ApplyStatus(engine.Status);
         ApplyOverlay();
@@ -314,6 +314,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     /// controls.
     /// </summary>
     void OnEngineStatus(EngineStatus s) => Dispatcher.UIThread.Post(() => ApplyStatus(s));
+    void OnEngineFps(double? fps) => Dispatcher.UIThread.Post(() => { _fps = fps; _overlay?.SetStats(_status.Stats?.RelayRttMs, _fps); });
 
     void ApplyAccount()
     {

@@ -307,8 +307,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         _catalogTimer.Stop();
         _pingTimer.Stop();
         _clock.Stop();
-        // Unsubscribing stops engine status callbacks from reaching this view after shutdown.
-        if (_engine != null) _engine.StatusChanged -= OnEngineStatus;
+        // Unsubscribing stops engine status and fps callbacks from reaching this view after shutdown.
+        if (_engine != null) { _engine.StatusChanged -= OnEngineStatus; _engine.FpsChanged -= OnEngineFps; }
         _overlay?.Close();
         _overlay = null;
     }

@@ -133,7 +133,8 @@ public partial class RequestGameWindow : Window
         {
             endpoints = await _engine!.StopRecordingAsync();
         }
-        catch (Exception ex) { ShowStatus("A gravação falhou: " + ex.Message, error: true); RecordButton.IsEnabled = true; return; }
+        // The recording is still on, so the next click tries the stop again.
+        catch (Exception ex) { _recording = true; ShowStatus("A gravação falhou: " + ex.Message, error: true); RecordButton.IsEnabled = true; return; }
         await SendAsync(proc, endpoints);
     }
 

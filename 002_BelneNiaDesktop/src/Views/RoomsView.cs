@@ -176,6 +176,8 @@ public partial class RoomsView : UserControl
         try
         {
             var room = await _host!.Api.GetRoomAsync(id);
+            // A quiet reload that comes back after another room was picked is dropped.
+            if (quiet && _selectedId != id) return;
             this.ShowRoom(room);
         }
         catch (ApiException ex) when (ex.Status == HttpStatusCode.NotFound)

@@ -125,6 +125,11 @@ public sealed class ConnectionsTests
         await Desk.Until(() => Text(d, "PowerLabel") == "BelneNia ligado", 40);
         Assert.Equal("2 apps via São Paulo", Text(d, "PowerSub"));
         Assert.Equal("MULTI APP · 2 DE 2", Text(d, "PlanPillText"));
+        // The main app can't leave the live connection: its switch goes back on.
+        var main = In<ToggleSwitch>(d, Cards(d)[0]);
+        Desk.Click(main);
+        Assert.Equal("Arena Teste é o app principal desta conexão. Desligue o BelneNia para trocar.", Footer(d));
+        Assert.True(main.IsChecked);
         Desk.Click(d.Apps.FindControl<ToggleSwitch>("PowerSwitch")!);
         await Desk.Until(() => Text(d, "PowerLabel") == "BelneNia desligado");
     }
