@@ -200,7 +200,7 @@ public sealed class ConnectionController : IDisposable
             {
                 linkWarning = await OpenLinksAsync(api, conn.SessionId!.Value, extras, cmd.AppRegions, ct);
                 // o jogo principal também pode ter servidor próprio (área diferente da conexão)
-                profile.LinkId = _appRegions.TryGetValue(profile.GameId, out var mainR) && _links.ContainsKey(mainR) ? LinkId(mainR) : null;
+                profile.LinkId = OpenLinkOf(profile.GameId);
                 // _extraApps changes only when the tunnel accepts the list. Otherwise the status
                 // lists just the game.
                 if (tunnel.SetApps(new[] { profile }.Concat(extras.Select(AppProfile)).ToList())) _extraApps = extras;
@@ -256,7 +256,7 @@ public sealed class ConnectionController : IDisposable
         var p = ToProfile(_catalogGames[id]);
         // LinkId is set only when the app's region has an open link. With null, the app goes
         // through the main tunnel.
-        p.LinkId = _appRegions.TryGetValue(id, out var rg) && _links.ContainsKey(rg) ? LinkId(rg) : null;
+        p.LinkId = OpenLinkOf(id);
         return p;
     }
     /// <summary>
@@ -264,6 +264,8 @@ public sealed class ConnectionController : IDisposable
     /// region.
     /// </summary>
     private static string LinkId(int regionId) => $"r{regionId}";
+    /// <summary>The link id of the game's region when that link is open; null sends it through the main tunnel.</summary>
+    private string? OpenLinkOf(int gameId) => _appRegions.TryGetValue(gameId, out var rg) && _links.ContainsKey(rg) ? LinkId(rg) : null;
     private string ConnectedText()
     {
         if (_links.Count == 0 || _mainProfile is null)
@@ -428,7 +430,7 @@ public sealed class ConnectionController : IDisposable
             string? linkWarning;
             linkWarning = await OpenLinksAsync(api, sid, extras, wantedRegions, lcts.Token);
             // o jogo principal também pode ter servidor próprio (área diferente da conexão)
-            main.LinkId = _appRegions.TryGetValue(main.GameId, out var mainR) && _links.ContainsKey(mainR) ? LinkId(mainR) : null;
+            main.LinkId = OpenLinkOf(main.GameId);
             var profiles = new[] { main }.Concat(extras.Select(AppProfile)).ToList();
             if (!tunnel.SetApps(profiles))
                 return "Este motor do BelneNia não suporta vários apps. Atualize o BelneNia.";

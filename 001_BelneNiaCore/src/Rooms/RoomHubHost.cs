@@ -263,10 +263,14 @@ public sealed class RoomHubHost : IAsyncDisposable
             _uplink = tunnel;
             _log($"Hub: ponte até {access.RelayName} aberta (amigos sem conexão direta passam por ela).");
         }
-        // A tunnel that did not become the uplink is disposed, so its socket is not left open.
-        catch (Exception e) when (!_cts.IsCancellationRequested) { tunnel?.Dispose(); _log("Hub: não foi possível abrir a ponte (" + e.Message + ")."); }
-        catch { tunnel?.Dispose(); /* fechou o overlay */ }
-        finally { Interlocked.Exchange(ref _uplinkOpening, 0); }
+        catch (Exception e) when (!_cts.IsCancellationRequested) { _log("Hub: não foi possível abrir a ponte (" + e.Message + ")."); }
+        catch { /* fechou o overlay */ }
+        finally
+        {
+            // A tunnel that did not become the uplink is disposed, so its socket is not left open.
+            if (!ReferenceEquals(tunnel, _uplink)) tunnel?.Dispose();
+            Interlocked.Exchange(ref _uplinkOpening, 0);
+        }
     }
 
     private void CloseUplink(string why)
