@@ -1,29 +1,54 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BelneNia.Core.Api;
+
 namespace BelneNia.Core.Engine;
 
-/// <summary>Códigos de erro do evento error.</summary>
-public static class EngineError
-{
-    public const string Unauthorized = "unauthorized";
-    public const string Forbidden = "forbidden";
-    /// <summary>
-    /// The value is "update", not the member name, so match on the string.
-    /// </summary>
-    public const string UpdateRequired = "update";
-    public const string Rejected = "rejected";
-    public const string Failed = "failed";
-    public const string Canceled = "canceled";
-}
-
-public enum EngineState
+/// <summary>Motor de repasse do túnel.</summary>
+public interface ITunnelEngine : IDisposable
 {
     /// <summary>
-    /// Idle is value 0, so a default EngineState reads as Idle.
+    /// Only StartAsync, GetStats and Rejected must be implemented. The other members have default
+    /// bodies that report no support with an empty result, false or a message, so an engine that
+    /// lacks them still compiles.
     /// </summary>
-    Idle,
-    Starting,
-    Connecting,
-    Connected,
+    Task StartAsync(CancellationToken ct);
+    EngineStats GetStats();
+    event Action? Rejected;
+    /// <summary>Endpoints observados desde a última leitura. O padrão devolve lista vazia.</summary>
+    List<ObservedEndpoint> DrainObserved() => new();
+    /// <summary>Troca os apps repassados com o túnel já no ar. false = motor sem suporte.</summary>
+    bool SetApps(IReadOnlyList<Config.GameProfile> apps) => false;
+    /// <summary>Endpoints observados agrupados por appId. O padrão devolve dicionário vazio.</summary>
+    Dictionary<int, List<ObservedEndpoint>> DrainObservedByApp() => new();
+    /// <summary>Relay extra para um app. O padrão responde que o motor não suporta servidor por app.</summary>
+    Task<string> AddLinkAsync(string linkId, Config.RelayServer relay, int regionId, CancellationToken ct) =>
+        Task.FromResult<string>("Este motor do BelneNia não suporta servidor por app. Atualize o BelneNia.");
+    /// <summary>Encerra o relay extra de um link.</summary>
+    void RemoveLink(string linkId) { }
 }
 
-/// <summary>Construtor do engine de túnel de um jogo.</summary>
-public delegate ITunnelEngine TunnelFactory(Config.GameProfile game, Config.RelayServer relay, Action<string> log);
+/// <summary>
+/// Only the first three values are required and every later one has a default. A new option should
+/// go at the end with a default so that existing positional callers still compile.
+/// </summary>
+public sealed record ConnectCommand(
+    string AccessToken,
+    int GameId,
+    int RegionId,
+    string? DeviceId = null,
+    string? AppVersion = null,
+    int? GameServerId = null,
+    bool Multipath = false,
+    /// <summary>Pings medidos por região.</summary>
+    IReadOnlyList<RegionPing>? Pings = null,
+    /// <summary>Ranges de IP extras a repassar.</summary>
+    IReadOnlyList<string>? ExtraIpRanges = null,
+    /// <summary>IPs locais aos quais o túnel se vincula.</summary>
+    IReadOnlyList<string>? BindLocalIps = null,
+    /// <summary>Modo multi-rede; null = padrão.</summary>
+    string? MultiNetMode = null,
+    /// <summary>Apps a repassar nesta sessão.</summary>
+    IReadOnlyList<int>? AppIds = null,
+    /// <summary>Servidor por app: appId → regionId. Ausente = todos no mesmo servidor.</summary>
+    IReadOnlyDictionary<int, int>? AppRegions = null);
