@@ -22,10 +22,10 @@ public sealed record RoomDto(
     string MyState,
     int MaxMembers,   // 服务器返回的成员上限；房间列表用它显示“人数/上限”
     IReadOnlyList<RoomMemberDto> Members,
-    // M-9: 房主设置的房间公告 + 撮合模式（"belnenia" 自定义端口 / "official" 官方联机）。
+    // 房主设置的房间公告 + 撮合模式（"belnenia" 自定义端口 / "official" 官方联机）。
     string? Notice = null,
     string Mode = "belnenia",
-    // N-3: 房主是否在线。前端用此标志驱动「房主在准备开房… / 等房主启动游戏…」。
+    // 房主是否在线。前端用此标志驱动「房主在准备开房… / 等房主启动游戏…」。
     // 服务器未返回时缺省 false。
     bool HostOnline = false);
 
@@ -38,7 +38,7 @@ public sealed record CreateRoomRequest(
     string? Password = null,
     string? AllowedPorts = null,
     int? GameId = null,
-    // M-9: 撮合模式（"belnenia" 自定义端口 / "official" 游戏官方联机）。
+    // 撮合模式（"belnenia" 自定义端口 / "official" 游戏官方联机）。
     string Mode = "belnenia");
 
 /// <summary>

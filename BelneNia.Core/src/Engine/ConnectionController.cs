@@ -206,7 +206,7 @@ public sealed class ConnectionController : IDisposable
                 if (tunnel.SetApps(new[] { profile }.Concat(extras.Select(AppProfile)).ToList())) _extraApps = extras;
                 else _log("Este motor não suporta vários apps: conectando só o jogo.");
             }
-            var connectedAtEpoch = DateTimeOffset.UtcNow;
+            var connectedAt = DateTimeOffset.UtcNow;
             // rota do pacote: 2 saltos ⇒ cita o servidor de entrada
             _connectedMessage = (conn.PathMode is "2 saltos" or "multipath" && conn.Paths is { Count: > 0 }
                 ? $"Conectado ({conn.PathMode} via {conn.Paths[0].Name}). {TrafficText()} passando por {relayName}{LinksText()}."
@@ -214,7 +214,7 @@ public sealed class ConnectionController : IDisposable
                 + (linkWarning is null ? "" : " " + linkWarning);
             Set(new EngineStatus(EngineState.Connected, _connectedMessage,
                 GameId: cmd.GameId, RegionId: cmd.RegionId, RelayName: relayName,
-                ConnectedAt: connectedAtEpoch, Stats: tunnel.GetStats(), AppIds: CurrentApps()));
+                ConnectedAt: connectedAt, Stats: tunnel.GetStats(), AppIds: CurrentApps()));
 
             // 3) tráfego a cada 1s (bytes/velocidade/RTT); relatório a cada ReportInterval
             _statsTimer = new System.Threading.Timer(_ => PushStats(), null,
@@ -233,17 +233,17 @@ public sealed class ConnectionController : IDisposable
             // A cancel is told apart by ct. Any other OperationCanceledException falls through to
             // the generic "failed" status.
             if (ex is OperationCanceledException && ct.IsCancellationRequested)
-                failed = new EngineStatus(EngineState.Idle, "Conexão cancelada.", ErrorCode: "canceled");   // cancelada pelo usuário
-            else if (ex is ApiException api2)
-                failed = api2.Unauthorized
-                    ? new EngineStatus(EngineState.Idle, "Sessão expirada. Entre novamente.", IsError: true, ErrorCode: "unauthorized")
-                    : api2.Status == System.Net.HttpStatusCode.Forbidden
-                        ? new EngineStatus(EngineState.Idle, api2.Message, IsError: true, ErrorCode: "forbidden")
-                        : api2.Status == System.Net.HttpStatusCode.UpgradeRequired
-                            ? new EngineStatus(EngineState.Idle, api2.Message, IsError: true, ErrorCode: "update")
-                            : new EngineStatus(EngineState.Idle, api2.Message, IsError: true, ErrorCode: "failed");
+                failed = new EngineStatus(EngineState.Idle, "Conexão cancelada.", ErrorCode: EngineError.Canceled);   // cancelada pelo usuário
+            else if (ex is ApiException apiEx)
+                failed = apiEx.Unauthorized
+                    ? new EngineStatus(EngineState.Idle, "Sessão expirada. Entre novamente.", IsError: true, ErrorCode: EngineError.Unauthorized)
+                    : apiEx.Status == System.Net.HttpStatusCode.Forbidden
+                        ? new EngineStatus(EngineState.Idle, apiEx.Message, IsError: true, ErrorCode: EngineError.Forbidden)
+                        : apiEx.Status == System.Net.HttpStatusCode.UpgradeRequired
+                            ? new EngineStatus(EngineState.Idle, apiEx.Message, IsError: true, ErrorCode: EngineError.UpdateRequired)
+                            : new EngineStatus(EngineState.Idle, apiEx.Message, IsError: true, ErrorCode: EngineError.Failed);
             else
-                failed = new EngineStatus(EngineState.Idle, $"Não foi possível conectar: {ex.Message}", IsError: true, ErrorCode: "failed");
+                failed = new EngineStatus(EngineState.Idle, $"Não foi possível conectar: {ex.Message}", IsError: true, ErrorCode: EngineError.Failed);
             Set(failed);
             // Cancellations are not logged.
             if (ex is not OperationCanceledException) _log($"Falha ao conectar: {ex.Message}");
@@ -274,8 +274,7 @@ public sealed class ConnectionController : IDisposable
         // relay Y, give "Conectado. G e A por X; B por Y."
         var groups = CurrentApps().GroupBy(id =>
         {
-            var relay = _appRegions.TryGetValue(id, out var rg) && _links.TryGetValue(rg, out var link) ? link.RelayName : _relayName;
-            return relay;
+            return _appRegions.TryGetValue(id, out var rg) && _links.TryGetValue(rg, out var link) ? link.RelayName : _relayName;
         }).Select(g => string.Join(" e ", g.Select(id => id == _mainProfile!.GameId ? _mainProfile.Name : (_catalogGames.GetValueOrDefault(id)?.Name ?? "app"))) + " por " + g.Key);
         return "Conectado. " + string.Join("; ", groups) + ".";
     }
@@ -427,8 +426,7 @@ public sealed class ConnectionController : IDisposable
             catch (Exception ex) { _log($"Servidor não confirmou os apps ({ex.Message}); aplicando assim mesmo."); }
             // servidor por app, um por região
             using var lcts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
-            string? linkWarning;
-            linkWarning = await OpenLinksAsync(api, sid, extras, wantedRegions, lcts.Token);
+            string? linkWarning = await OpenLinksAsync(api, sid, extras, wantedRegions, lcts.Token);
             // o jogo principal também pode ter servidor próprio (área diferente da conexão)
             main.LinkId = OpenLinkOf(main.GameId);
             var profiles = new[] { main }.Concat(extras.Select(AppProfile)).ToList();
@@ -536,7 +534,7 @@ public sealed class ConnectionController : IDisposable
     }
 
     // ── desconectar / encerrar a gravação ──
-    private void OnRejected() => _ = DisconnectCoreAsync("O servidor encerrou sua conexão.", "rejected", true);
+    private void OnRejected() => _ = DisconnectCoreAsync("O servidor encerrou sua conexão.", EngineError.Rejected, true);
 
     // desistir de um "Conectando…" que ficou pendurado (ex.: servidor demorando a ligar)
     public void Cancel() => _connectCts?.Cancel();

@@ -205,7 +205,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
             int n = await reader.ReadAsync(buf.AsMemory(), ct);
             if (n == 0) return sb.Length > 0 ? sb.ToString() : null;
             if (buf[0] == '\n') return sb.ToString();
-            if (sb.Length >= 65536) throw new IOException("Mensagem grande demais.");
+            if (sb.Length >= EnginePipe.MaxLine) throw new IOException("Mensagem grande demais.");
             sb.Append(buf[0]);
         }
     }
@@ -233,7 +233,7 @@ public sealed class EnginePipeServer : IAsyncDisposable
     {
         if (_orphanSince is { } since && ClientCount == 0
             && DateTime.UtcNow - since > OrphanTimeout
-            && _rooms is { Status.State: not Rooms.RoomState.Idle } room)
+            && _rooms is { Status.State: not Rooms.RoomState.Idle })
         {
             _log("Nenhum app aberto: saindo da sala.");
             _rooms.DisconnectAsync("O app foi fechado.");

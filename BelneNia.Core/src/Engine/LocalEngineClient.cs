@@ -3,7 +3,7 @@ using BelneNia.Core.Rooms;
 namespace BelneNia.Core.Engine;
 
 /// <summary>
-/// Opção 1 — modo standalone: wraps <see cref="ConnectionController"/> directly, no
+/// Modo standalone: wraps <see cref="ConnectionController"/> directly, no
 /// HTTP detour. Cancel still works because it's the same in-process instance.
 /// </summary>
 public sealed class LocalEngineClient : IEngineClient, IAsyncDisposable

@@ -8,7 +8,7 @@ using BelneNia.Core.Rooms;
 namespace BelneNia.Core.Engine;
 
 /// <summary>
-/// Opção 2 — a UI como casca do serviço: fala com o <see cref="EnginePipeServer"/> pelo named pipe,
+/// A UI como casca do serviço: fala com o <see cref="EnginePipeServer"/> pelo named pipe,
 /// uma linha JSON por mensagem. As respostas não têm id, então cada tipo de resposta tem sua fila
 /// de espera, na ordem dos pedidos.
 /// </summary>
@@ -156,7 +156,7 @@ public sealed class PipeEngineClient : IEngineClient
             while (queue.TryDequeue(out var waiter))
                 waiter.TrySetException(new IOException("O serviço do BelneNia fechou a conexão."));
         _hello.TrySetException(new IOException("O serviço do BelneNia fechou a conexão."));
-        Status = new EngineStatus(EngineState.Idle, "O serviço do BelneNia foi encerrado.", IsError: true, ErrorCode: "failed");
+        Status = new EngineStatus(EngineState.Idle, "O serviço do BelneNia foi encerrado.", IsError: true, ErrorCode: EngineError.Failed);
         StatusChanged?.Invoke(Status);
     }
 

@@ -49,12 +49,11 @@ public static class TunnelCrypto
     public static byte[] DownKey(byte[] sessionKey, ReadOnlySpan<byte> clientSalt,
         ReadOnlySpan<byte> relaySalt)
     {
-        // Despite its name, this array is the HKDF salt: client salt first, then relay salt.
-        // Swapping the order gives a different key.
-        var info = new byte[clientSalt.Length + relaySalt.Length];
-        clientSalt.CopyTo(info);
-        relaySalt.CopyTo(info.AsSpan(clientSalt.Length));
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sessionKey, 32, info,
+        // The HKDF salt: client salt first, then relay salt. Swapping the order gives a different key.
+        var salt = new byte[clientSalt.Length + relaySalt.Length];
+        clientSalt.CopyTo(salt);
+        relaySalt.CopyTo(salt.AsSpan(clientSalt.Length));
+        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sessionKey, 32, salt,
             "belnenia down"u8.ToArray());
     }
 
@@ -67,8 +66,8 @@ public static class TunnelCrypto
         BinaryPrimitives.WriteInt64BigEndian(material[SaltSize..], timestamp);
         Span<byte> full = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.HashData(sessionKey, material, full);
-        // dest must have room for 16 bytes.
-        full[..16].CopyTo(dest);
+        // dest must have room for HelloMacSize bytes.
+        full[..HelloMacSize].CopyTo(dest);
     }
 
     public static bool CheckHelloMac(byte[] sessionKey, ReadOnlySpan<byte> clientSalt,

@@ -43,8 +43,8 @@ public sealed class RelayHost : IAsyncDisposable
     /// header. _downBuffer is written only under _downLock, and _upPlain only from the receive
     /// loop.
     /// </summary>
-    private readonly byte[] _downBuffer = new byte[65507];
-    private readonly byte[] _upPlain = new byte[65507];
+    private readonly byte[] _downBuffer = new byte[RelayProtocol.MaxDatagram];
+    private readonly byte[] _upPlain = new byte[RelayProtocol.MaxDatagram];
     private readonly object _downLock = new();
     private Task? _receiveLoop;
     private Task? _cleanupLoop;
@@ -173,7 +173,7 @@ public sealed class RelayHost : IAsyncDisposable
 
     private async Task ReceiveLoopAsync(CancellationToken ct)
     {
-        var buffer = new byte[65507];
+        var buffer = new byte[RelayProtocol.MaxDatagram];
         EndPoint any = new IPEndPoint(IPAddress.Any, 0);
 
         while (!ct.IsCancellationRequested)
@@ -213,7 +213,7 @@ public sealed class RelayHost : IAsyncDisposable
             // The forward HELLO is matched before the forward lookup, so an endpoint that already
             // forwards can renew or replace its forward. Every other datagram from a forwarding
             // endpoint goes to the exit and never reaches the session protocol.
-            if (buffer[0] == 64)
+            if (buffer[0] == RelayProtocol.ForwardHello)
             {
                 await HandleForwardHelloAsync(buffer.AsMemory(0, length), from);
             }
@@ -237,15 +237,15 @@ public sealed class RelayHost : IAsyncDisposable
         {
             // Each type has a minimum length. Shorter packets, and unknown types, are dropped with
             // no reply.
-            case 4 when packet.Length > 41:
+            case RelayProtocol.Hello when packet.Length > RelayProtocol.HelloHeader:
                 HandleHello(packet, from);
                 break;
 
-            case 18 when packet.Length > 49:
+            case RelayProtocol.DataUp when packet.Length > 49:
                 HandleDataUp(packet, from);
                 break;
 
-            case 32 when packet.Length >= 9:
+            case RelayProtocol.Ping when packet.Length >= 9:
                 SendToClient(RelayProtocol.BuildPong(RelayProtocol.ReadTimestamp(packet)), from);
                 break;
         }
@@ -264,7 +264,7 @@ public sealed class RelayHost : IAsyncDisposable
         {
             // Every refusal answers with the single byte 66, while acceptance and renewal answer
             // 65.
-            SendToClient(new byte[] { 66 }, from);
+            SendToClient(new byte[] { RelayProtocol.ForwardNak }, from);
             return;
         }
 
@@ -273,14 +273,14 @@ public sealed class RelayHost : IAsyncDisposable
         if (_forwards.TryGetValue(from, out var existing) && existing.SessionId == info.SessionId)
         {
             existing.Touch();
-            SendToClient(new byte[] { 65 }, from);
+            SendToClient(new byte[] { RelayProtocol.ForwardAck }, from);
             return;
         }
 
         // The cap applies only to new or replacing forwards. Renewals above pass even at the cap.
         if (_forwards.Count >= MaxForwards)
         {
-            SendToClient(new byte[] { 66 }, from);
+            SendToClient(new byte[] { RelayProtocol.ForwardNak }, from);
             return;
         }
 
@@ -291,7 +291,7 @@ public sealed class RelayHost : IAsyncDisposable
         }
         catch
         {
-            SendToClient(new byte[] { 66 }, from);
+            SendToClient(new byte[] { RelayProtocol.ForwardNak }, from);
             return;
         }
 
@@ -307,7 +307,7 @@ public sealed class RelayHost : IAsyncDisposable
         // The old socket is closed only after the new forward is installed.
         existing?.Dispose();
         forward.Start(_cts.Token);
-        SendToClient(new byte[] { 65 }, from);
+        SendToClient(new byte[] { RelayProtocol.ForwardAck }, from);
         _log($"Encaminhando {from} → {exit} (sessão {info.SessionId.ToString()[..8]})");
     }
 
@@ -320,7 +320,7 @@ public sealed class RelayHost : IAsyncDisposable
         // validation but names a session still reaches the kick below.
         if (info.SessionId == Guid.Empty)
         {
-            SendToClient(new byte[] { 3 }, from);
+            SendToClient(new byte[] { RelayProtocol.HelloNak }, from);
             return;
         }
 
@@ -331,7 +331,7 @@ public sealed class RelayHost : IAsyncDisposable
         // session key can trigger the KICK and removal below.
         if (!TunnelCrypto.CheckHelloMac(key, hello.Salt, hello.Timestamp, hello.Mac))
         {
-            SendToClient(new byte[] { 3 }, from);
+            SendToClient(new byte[] { RelayProtocol.HelloNak }, from);
             return;
         }
 
@@ -349,7 +349,7 @@ public sealed class RelayHost : IAsyncDisposable
             }
             else
             {
-                SendToClient(new byte[] { 3 }, from);
+                SendToClient(new byte[] { RelayProtocol.HelloNak }, from);
             }
             return;
         }
@@ -386,7 +386,7 @@ public sealed class RelayHost : IAsyncDisposable
             session = info.IsRoom ? CreateRoomSession(from, info, key, hello.Salt) : CreateSession(from, info, key, hello.Salt);
             if (session is null)
             {
-                SendToClient(new byte[] { 3 }, from);
+                SendToClient(new byte[] { RelayProtocol.HelloNak }, from);
                 _log("Sem IPs livres na rede dos clientes.");
                 return;
             }
@@ -396,14 +396,13 @@ public sealed class RelayHost : IAsyncDisposable
 
         session.TouchPath(from);
         session.Touch();
-        var ack = _downBuffer;
         lock (_downLock)
         {
-            int len = RelayProtocol.WriteHelloAck(ack, session.RelaySalt,
+            int len = RelayProtocol.WriteHelloAck(_downBuffer, session.RelaySalt,
                 new HelloAckInfo(session.Id, session.VirtualIp,
                     session.IsRoom ? session.RoomSubnet.PrefixLength : _clientNetwork.PrefixLength, _mtu),
             session.Down);
-            SendToClient(ack.AsSpan(0, len), from);
+            SendToClient(_downBuffer.AsSpan(0, len), from);
         }
     }
 
@@ -628,7 +627,7 @@ public sealed class RelayHost : IAsyncDisposable
         }
 
         // Offset 5 skips the type byte and the 4-byte session id read above.
-        var plainLength = session.Up.Open(packet, 5, _upPlain);
+        var plainLength = session.Up.Open(packet, RelayProtocol.DataUpHeader, _upPlain);
         if (plainLength <= 0)
         {
             // -1 ainda renova um caminho já conhecido
@@ -944,7 +943,7 @@ public sealed class RelayHost : IAsyncDisposable
             // and the receive throws.
             _ = Task.Run(async () =>
             {
-                var buffer = new byte[65507];
+                var buffer = new byte[RelayProtocol.MaxDatagram];
                 EndPoint any = new IPEndPoint(IPAddress.Any, 0);
                 while (!ct.IsCancellationRequested)
                 {

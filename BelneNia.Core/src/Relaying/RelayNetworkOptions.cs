@@ -1,3 +1,5 @@
+using BelneNia.Core.Protocol;
+
 namespace BelneNia.Core.Relaying;
 
 public sealed class RelayNetworkOptions
@@ -6,7 +8,7 @@ public sealed class RelayNetworkOptions
     public string ClientNetwork { get; set; } = "100.64.0.0/16";
 
     /// <summary>MTU do túnel L3.</summary>
-    public ushort Mtu { get; set; } = 1400;
+    public ushort Mtu { get; set; } = RelayProtocol.DefaultTunnelMtu;
 
     /// <summary>
     /// Orçamento de largura de banda por sala, em bytes por segundo.

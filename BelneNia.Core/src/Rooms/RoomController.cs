@@ -177,9 +177,9 @@ public sealed class RoomController : IDisposable
                 try { await api.DisconnectRoomAsync(cmd.RoomId, conn.SessionId); } catch { }
                 api.Dispose();
                 // API errors already carry a user-facing message. Anything else gets a prefix.
-                var hubMsg = ex is ApiException ? ex.Message : "Não foi possível abrir a sala: " + ex.Message;
-                Set(new RoomStatus(RoomState.Idle, hubMsg, true, cmd.RoomId));
-                return hubMsg;
+                var msg = ex is ApiException ? ex.Message : "Não foi possível abrir a sala: " + ex.Message;
+                Set(new RoomStatus(RoomState.Idle, msg, true, cmd.RoomId));
+                return msg;
             }
 
             var options = new RoomTunnelOptions(

@@ -121,7 +121,7 @@ public sealed class RoomFirewall
     public void OnOutbound(ReadOnlySpan<byte> ip)
     {
         if (!TryPorts(ip, out var proto, out var local, out var remote)) return;
-        if (proto == 1) return;   // ICMP
+        if (proto == Ipv4.ProtoIcmp) return;   // ICMP
         // Expired flows are pruned first. If the table is still full, every flow is dropped, so
         // live replies then depend on the allowed ports or open mode.
         if (_flows.Count >= MaxFlows) Prune();
@@ -141,7 +141,7 @@ public sealed class RoomFirewall
 
         ushort sport, dport;
 
-        if (proto == 1)
+        if (proto == Ipv4.ProtoIcmp)
         {
             // ICMP: echo, destination unreachable and time exceeded pass; every other type is dropped.
             var headerLength = Ipv4.HeaderLength(ip);
@@ -186,8 +186,8 @@ public sealed class RoomFirewall
         sport = dport = 0;
 
         // ICMP carries no ports.
-        if (proto == 1) return true;
-        if (proto != 6 && proto != 17) return false;   // TCP, UDP
+        if (proto == Ipv4.ProtoIcmp) return true;
+        if (proto != Ipv4.ProtoTcp && proto != Ipv4.ProtoUdp) return false;   // TCP, UDP
 
         var headerLength = Ipv4.HeaderLength(ip);
         // Both ports need the first 4 bytes after the IP header.

@@ -9,7 +9,7 @@ using BelneNia.Core.Tunnel;
 namespace BelneNia.Core.Rooms;
 
 /// <summary>
-/// Hub da sala: um IpRelay com porta fixa e alcançável pela internet, escutando a reserva inteira da sala e
+/// Hub da sala: um RelayHost com porta fixa e alcançável pela internet, escutando a reserva inteira da sala e
 /// retransmitindo entre os amigos sem criar túnel nenhum — o caminho mais curto que existe.
 /// O endereço que os amigos usam é descoberto automaticamente: o IP da máquina, a porta aberta no roteador
 /// (UPnP), o endereço público visto por servidores STUN, ou, no pior caso, o da ponte do BelneNia.
@@ -82,7 +82,7 @@ public sealed class RoomHubHost : IAsyncDisposable
     public string? PublicEndpoint => _public?.ToString();
     public bool PortMapped => _upnp != null;
     /// <summary>Quantos amigos estão conectados direto no hub (sem ponte).</summary>
-    public int DirectMembers => _hub?.RoomSessions().Count(s => !IPAddress.IsLoopback(s.Item3.Address)) ?? 0;
+    public int DirectMembers => _hub?.RoomSessions().Count(s => !IPAddress.IsLoopback(s.SomePath.Address)) ?? 0;
 
     /// <summary>Disparado quando a sala acabou — a UI mostra e fecha o overlay.</summary>
     public event Action<string>? Ended;

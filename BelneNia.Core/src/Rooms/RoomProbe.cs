@@ -28,18 +28,18 @@ public static class RoomProbe
         payload[4] = reply ? (byte)2 : (byte)1;
         BinaryPrimitives.WriteUInt32BigEndian(payload[5..], seq);
         BinaryPrimitives.WriteInt64BigEndian(payload[9..], timestamp);
-        // Both ports are 47999; TryRead accepts only packets whose destination port is 47999.
-        return Ipv4.BuildUdp(src, 47999, dst, 47999, payload);
+        // Both ports are ProbePort; TryRead accepts only packets whose destination port is ProbePort.
+        return Ipv4.BuildUdp(src, RoomNet.ProbePort, dst, RoomNet.ProbePort, payload);
     }
 
     /// <summary>Parses a probe packet if that is what this is; a stray in-room packet reads as not-a-probe.</summary>
     public static bool TryRead(ReadOnlySpan<byte> ip, out bool reply, out uint seq, out long timestamp)
     {
         reply = false; seq = 0; timestamp = 0;
-        if (Ipv4.Protocol(ip) != PayloadSize) return false;
+        if (Ipv4.Protocol(ip) != Ipv4.ProtoUdp) return false;
         var ihl = Ipv4.HeaderLength(ip);
         // 8 is the UDP header; the port read at ihl + 2 is the destination port.
-        if (ip.Length < ihl + 8 + PayloadSize || BinaryPrimitives.ReadUInt16BigEndian(ip[(ihl + 2)..]) != 47999) return false;
+        if (ip.Length < ihl + 8 + PayloadSize || BinaryPrimitives.ReadUInt16BigEndian(ip[(ihl + 2)..]) != RoomNet.ProbePort) return false;
         var data = ip[(ihl + 8)..];
         if (!data[..4].SequenceEqual(Magic) || data[4] is not (1 or 2)) return false;
         reply = data[4] == 2;

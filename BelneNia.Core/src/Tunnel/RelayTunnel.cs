@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using BelneNia.Core.Api;
 using BelneNia.Core.Config;
 using BelneNia.Core.Latency;
+using BelneNia.Core.Net;
 using BelneNia.Core.Protocol;
 
 namespace BelneNia.Core.Tunnel;
@@ -33,7 +34,7 @@ public sealed class RelayTunnel : IDisposable
     private byte[]? _relaySalt;
     private readonly List<TunnelPath> _paths = new();
 
-    private readonly byte[] _sendBuffer = new byte[65507];
+    private readonly byte[] _sendBuffer = new byte[RelayProtocol.MaxDatagram];
     private readonly object _sendLock = new();
     private readonly object _ackLock = new();
 
@@ -235,14 +236,14 @@ public sealed class RelayTunnel : IDisposable
     {
         // Oversized packets are dropped silently. The largest accepted ipPacket is 65478 bytes (29
         // + 65478 = 65507).
-        if (29 + ipPacket.Length > 65507) return;
+        if (29 + ipPacket.Length > RelayProtocol.MaxDatagram) return;
         // The shared _sendBuffer and the _up sealer are used by every caller, so sealing and
         // sending are serialized.
         lock (_sendLock)
         {
-            int length = RelayProtocol.WriteDataUp(_sendBuffer, Session.SessionId, ipPacket, _up!);
+            int length = RelayProtocol.WriteDataUp(_sendBuffer, Session.SessionId, ipPacket, _up);
             // Failover: só o melhor caminho recebe o jogo.
-            if (string.Equals(_relay.MultiNetMode, "failover", StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(_relay.MultiNetMode, MultiNetMode.Failover, StringComparison.OrdinalIgnoreCase)
                 && _relay.BindLocalIps.Count > 1)
             {
                 Best?.Send(_sendBuffer.AsSpan(0, length));
@@ -256,8 +257,8 @@ public sealed class RelayTunnel : IDisposable
 
     private void ReceiveLoop(TunnelPath path)
     {
-        var buffer = new byte[65507];
-        var plaintext = new byte[65507];
+        var buffer = new byte[RelayProtocol.MaxDatagram];
+        var plaintext = new byte[RelayProtocol.MaxDatagram];
         while (!_cts.IsCancellationRequested)
         {
             int length;
@@ -270,26 +271,26 @@ public sealed class RelayTunnel : IDisposable
             {
                 // Data is ignored until a hello ack has set the down key. Packets that fail to
                 // open (written <= 0) are dropped.
-                case 19 when _down != null: // dados de volta
-                    int written = _down.Open(packet, 1, plaintext);
+                case RelayProtocol.DataDown when _down != null: // dados de volta
+                    int written = _down.Open(packet, RelayProtocol.DataDownHeader, plaintext);
                     if (written > 0) PacketReceived?.Invoke(plaintext.AsSpan(0, written));
                     break;
                 // 1 type byte plus an 8-byte timestamp.
-                case 33 when length >= 1 + 8: // pong
+                case RelayProtocol.Pong when length >= 1 + 8: // pong
                     long now = Stopwatch.GetTimestamp();
                     double? round = path.Meter.OnPong(RelayProtocol.ReadTimestamp(packet), now);
                     if (round is double ms) path.LastRttMs = ms;
                     path.MarkPong(now);
                     break;
-                case 65 when path.ViaRelay: // entrada pronta
+                case RelayProtocol.ForwardAck when path.ViaRelay: // entrada pronta
                     path.Ready = true;
                     break;
-                case 66 when path.ViaRelay: // entrada recusou
+                case RelayProtocol.ForwardNak when path.ViaRelay: // entrada recusou
                     path.Refused = true;
                     break;
                 // One receive thread runs per path, so acks can arrive concurrently. The lock
                 // keeps _down and _relaySalt consistent.
-                case 2 when length >= 52: // resposta do hello
+                case RelayProtocol.HelloAck when length >= 52: // resposta do hello
                     bool accepted;
                     HelloAckInfo info;
                     lock (_ackLock)
@@ -305,7 +306,7 @@ public sealed class RelayTunnel : IDisposable
                         Session = info;
                     break;
 
-                case 6 when length >= 5: // relay pede novo hello
+                case RelayProtocol.Rehello when length >= 5: // relay pede novo hello
                     // Only honored after connect finished and only for the current SessionId.
                     if (_helloWaiter is not { Task: { IsCompleted: true } }
                         || BinaryPrimitives.ReadUInt32BigEndian(packet[1..]) != Session.SessionId)
@@ -317,13 +318,13 @@ public sealed class RelayTunnel : IDisposable
                         && Interlocked.CompareExchange(ref _lastRehelloTicks, Stopwatch.GetTimestamp(), previous) == previous) SendHello();
                     break;
                 // A kick counts only if it validates under the current down key.
-                case 5 when _down != null && RelayProtocol.IsValidKick(packet, _down): // expulso
+                case RelayProtocol.Kick when _down != null && RelayProtocol.IsValidKick(packet, _down): // expulso
                     if (_helloWaiter is { Task: { IsCompleted: false } })
                         _helloWaiter.TrySetException(new UnauthorizedAccessException("Acesso recusado pelo relay."));
                     else Rejected?.Invoke();
                     break;
 
-                case 3: // hello recusado
+                case RelayProtocol.HelloNak: // hello recusado
                     if (_helloWaiter is { Task: { IsCompleted: false } })
                         _helloWaiter.TrySetException(new UnauthorizedAccessException("Acesso recusado pelo relay."));
                     break;
