@@ -50,7 +50,7 @@ public sealed class ConfigSync : IDisposable
             var remote = await _api.GetConfigAsync(cts.Token);
             // Local prefs stay as they are and CloudDirty is untouched, yet the read still counts
             // as successful.
-            if (remote.UpdatedAt is not { } updatedAt) return true;    // nunca salvo na conta
+            if (remote.UpdatedAt is null) return true;    // nunca salvo na conta
             Apply(remote);
             return true;
         }

@@ -13,7 +13,7 @@ public static class EngineConnector
     {
         // Waits up to 1.5 s for the service pipe. The pipe name must match the one the service
         // listens on.
-        var svc = await PipeEngineClient.TryConnectAsync(TimeSpan.FromSeconds(1.5), "BelneNia.Engine.v1");
+        var svc = await PipeEngineClient.TryConnectAsync(TimeSpan.FromSeconds(1.5), EnginePipe.Name);
         if (svc != null)
             return svc;
         // Null tells the caller that neither the service nor an in-process engine can run.

@@ -78,7 +78,7 @@ public partial class ConnectionsView : UserControl
             Setters =
             {
                 new Setter(Border.BorderBrushProperty, FindStaticResource<object>(root, "AccentLine")),
-                new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(255712407u))
+                new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x0F3DDC97u))
             }
         });
 
@@ -92,7 +92,7 @@ public partial class ConnectionsView : UserControl
                 new Setter(Layoutable.HeightProperty, 104d),
                 new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 14, 14)),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(12)),
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
                 new Setter(TemplatedControl.BorderBrushProperty, FindStaticResource<object>(root, "Line2")),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
@@ -106,7 +106,7 @@ public partial class ConnectionsView : UserControl
             {
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(Layoutable.MinHeightProperty, 0d),
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 new Setter(TemplatedControl.FontSizeProperty, 11d),
                 new Setter(TemplatedControl.ForegroundProperty, FindStaticResource<object>(root, "Muted"))
@@ -121,7 +121,7 @@ public partial class ConnectionsView : UserControl
         {
             Setters =
             {
-                new Setter(ContentPresenter.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
+                new Setter(ContentPresenter.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
                 new Setter(ContentPresenter.ForegroundProperty, FindStaticResource<object>(root, "Text"))
             }
         });
@@ -137,7 +137,7 @@ public partial class ConnectionsView : UserControl
                 new Setter(Layoutable.MinHeightProperty, 0d),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(11)),
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)),
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 new Setter(Visual.OpacityProperty, 0.55)
             }
@@ -284,7 +284,7 @@ public partial class ConnectionsView : UserControl
         var upsellBox = root.UpsellBox = Register(names, "UpsellBox", new Border
         {
             Background = FindStaticResource<IBrush>(root, "InfoSoft"),
-            BorderBrush = new ImmutableSolidColorBrush(1432005119u),
+            BorderBrush = new ImmutableSolidColorBrush(0x555AA9FFu),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(16, 12, 16, 12),

@@ -253,7 +253,7 @@ public partial class ConnectionsView : UserControl
         var st = _host.Status;
         // Checked in any state other than Off, so Starting and Handshaking show as on and a click
         // can cancel.
-        PowerSwitch.SetCurrentValue(ToggleButton.IsCheckedProperty, (bool?)(st.State != EngineState.Idle));
+        PowerSwitch.SetCurrentValue(ToggleButton.IsCheckedProperty, st.State != EngineState.Idle);
         // Turning on needs permission to connect and at least one enabled app. Turning off or
         // cancelling is always allowed when not busy.
         PowerSwitch.IsEnabled = !_busy && (st.State != EngineState.Idle || (_host.Account.CanConnect && enabled > 0));
@@ -362,17 +362,17 @@ public partial class ConnectionsView : UserControl
             item.Enabled = on;
             try
             {
-                var err2 = await _host!.SetAppsAsync(ids, AppRegions());
-                if (err2 is not null)
+                var error = await _host!.SetAppsAsync(ids, AppRegions());
+                if (error is not null)
                 {
                     item.Enabled = !on;
                     Refresh();
                     // Errors whose text mentions the Multi App plan open the upsell instead of the
                     // footer.
-                    if (err2.Contains("Multi App"))
-                        await _host.ShowUpsellAsync(err2);
+                    if (error.Contains("Multi App"))
+                        await _host.ShowUpsellAsync(error);
                     else
-                        _host.Footer(err2, true, false);
+                        _host.Footer(error, true, false);
                 }
                 else
                 {

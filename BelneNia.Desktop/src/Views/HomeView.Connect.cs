@@ -405,12 +405,12 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         {
             switch (s.ErrorCode)
             {
-                case "unauthorized":
+                case EngineError.Unauthorized:
                     SessionExpired?.Invoke(); break;
-                case "forbidden":
-                case "rejected":
+                case EngineError.Forbidden:
+                case EngineError.Rejected:
                     _ = RefreshAccountAsync(); break;
-                case "update":
+                case EngineError.UpdateRequired:
                     UpdateRequired?.Invoke(); break;
                 default:
                     _ = RefreshAccountAsync(); break;

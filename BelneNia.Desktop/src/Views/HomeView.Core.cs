@@ -372,7 +372,7 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
     {
         var srv = SelectedServer;
         // Ping até o servidor por cada relay (região → relay + relay → jogo), para o seletor.
-        foreach (var r in _regions) r.GameMs = srv is not null && r.PingMs is { } rm && r.RelayToGame(srv.Id) is { } to2 ? rm + to2 : null;
+        foreach (var r in _regions) r.GameMs = srv is not null && r.PingMs is { } rm && r.RelayToGame(srv.Id) is { } toGame ? rm + toGame : null;
         UpdateLegs();
 
         if (srv is null)

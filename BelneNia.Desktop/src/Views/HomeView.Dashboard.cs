@@ -432,14 +432,14 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
         if (eng is null) return "O serviço do BelneNia não está rodando.";
         try
         {
-            var warnEn = await eng.SetAppsAsync(appIds,
+            var warning = await eng.SetAppsAsync(appIds,
                 appRegions is { Count: > 0 } ? appRegions : null);
             AppLog.Info("Apps na conexão: " + string.Join(",", appIds)
                 + (appRegions is { Count: > 0 }
                     ? " servidores [" + string.Join(",", appRegions.Select(kv => $"{kv.Key}→{kv.Value}")) + "]"
                     : "")
-                + (warnEn is null ? "" : " aviso: " + warnEn));
-            return warnEn;
+                + (warning is null ? "" : " aviso: " + warning));
+            return warning;
         }
         catch (Exception ex) { return ex.Message; }
     }

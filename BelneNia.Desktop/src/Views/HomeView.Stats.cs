@@ -116,9 +116,8 @@ public partial class HomeView : UserControl, IConnectionsHost, IRoomsHost
                 p.Name + " " + (p.RttMs is { } x ? $"{x:0} ms" : "—"))));
         else if (s.PathMode is { } pm and not "direto")
         {
-            var p = s.Paths;
-            if (p != null && p.Count == 1)
-                pathsLines.Add($"{pm}: {p[0].Name}");
+            if (paths != null && paths.Count == 1)
+                pathsLines.Add($"{pm}: {paths[0].Name}");
         }
         if (s.LearnedRoutes > 0)
             pathsLines.Add($"{s.LearnedRoutes} servidor(es) novo(s) do jogo detectado(s)");

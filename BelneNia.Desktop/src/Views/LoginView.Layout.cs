@@ -1,7 +1,6 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
@@ -67,7 +66,7 @@ namespace BelneNia.Desktop.Views
                 return element;
             }
 
-            ((ISupportInitialize)root).BeginInit();
+            root.BeginInit();
 
             root.Styles.Add(new Style(x => x.OfType<Button>().Class("dot"))
             {
@@ -786,7 +785,7 @@ namespace BelneNia.Desktop.Views
                 Children = { showcase, formPanel }
             };
 
-            ((ISupportInitialize)root).EndInit();
+            root.EndInit();
 
             NameScope.SetNameScope(root, nameScope);
             nameScope.Complete();

@@ -119,7 +119,7 @@ public partial class LoginView : UserControl
         if (e.Key == Key.Enter) Submit_Click(sender, e);
     }
 
-    // The button and Enter go to the fuller Submit (LoginView.2.axaml.cs).
+    // The button and Enter go to the fuller Submit (LoginView.Submit.cs).
     private void Submit_Click(object? sender, RoutedEventArgs e) => Submit(sender, e);
 
     private async void Google_Click(object? sender, RoutedEventArgs e) => await OAuthAsync("google");

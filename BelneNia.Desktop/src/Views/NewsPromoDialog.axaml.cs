@@ -49,9 +49,9 @@ public partial class NewsPromoDialog : Window
         ChangelogList.Children.Clear();
         // Only these three kinds reach this tab and "promo" goes to the other tab. Any other kind
         // appears in neither list.
-        var chatSupportMessaging = _inbox.Messages.Where(m => m.Kind == "changelog" || m.Kind == "news" || m.Kind == "tip").ToList();
+        var changelogMessages = _inbox.Messages.Where(m => m.Kind == "changelog" || m.Kind == "news" || m.Kind == "tip").ToList();
 
-        if (chatSupportMessaging.Count == 0)
+        if (changelogMessages.Count == 0)
         {
             var emptyHint = new TextBlock { Text = "Você já está na versão mais recente com todas as novidades ativas!" };
             emptyHint.Classes.Add("hint");
@@ -61,7 +61,7 @@ public partial class NewsPromoDialog : Window
             return;
         }
 
-        foreach (var m in chatSupportMessaging)
+        foreach (var m in changelogMessages)
         {
             ChangelogList.Children.Add(CreateMessageCard(m.Title, m.Body, m.Kind, m.CreatedAt));
         }
@@ -149,13 +149,13 @@ public partial class NewsPromoDialog : Window
 
         // The title is the last child added to the DockPanel, so it fills the space between badge
         // and date and trims with an ellipsis.
-        var tit = new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 13.5, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-        dock.Children.Add(tit);
+        var titleText = new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 13.5, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        dock.Children.Add(titleText);
 
         stack.Children.Add(dock);
 
         // Body
-        var bod = new TextBlock
+        var bodyText = new TextBlock
         {
             Text = body,
             FontSize = 12.5,
@@ -163,8 +163,8 @@ public partial class NewsPromoDialog : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        bod.Classes.Add("hint");
-        stack.Children.Add(bod);
+        bodyText.Classes.Add("hint");
+        stack.Children.Add(bodyText);
 
         border.Child = stack;
         return border;
@@ -196,11 +196,11 @@ public partial class NewsPromoDialog : Window
         DockPanel.SetDock(badge, Dock.Left);
         dock.Children.Add(badge);
 
-        var tit = new TextBlock { Text = b.Title, FontWeight = FontWeight.Bold, FontSize = 14, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-        dock.Children.Add(tit);
+        var titleText = new TextBlock { Text = b.Title, FontWeight = FontWeight.Bold, FontSize = 14, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        dock.Children.Add(titleText);
         stack.Children.Add(dock);
 
-        var bod = new TextBlock
+        var bodyText = new TextBlock
         {
             Text = b.Body,
             FontSize = 12.5,
@@ -208,8 +208,8 @@ public partial class NewsPromoDialog : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        bod.Classes.Add("hint");
-        stack.Children.Add(bod);
+        bodyText.Classes.Add("hint");
+        stack.Children.Add(bodyText);
 
         border.Child = stack;
         return border;

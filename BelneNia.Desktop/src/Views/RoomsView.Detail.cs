@@ -33,20 +33,20 @@ public partial class RoomsView : UserControl
         var lan = Lan;
         var room = _room;
         if (room == null) return;
-        // mRoom covers every engine state other than Idle for this room, connecting included. on is
+        // inRoom covers every engine state other than Idle for this room, connecting included. on is
         // true only once the engine reports Connected, so labels can tell "entering" apart from
         // "on".
-        var mRoom = lan.RoomId == room.Id && lan.State != RoomState.Idle;
-        var on = mRoom && lan.State == RoomState.Connected;
+        var inRoom = lan.RoomId == room.Id && lan.State != RoomState.Idle;
+        var on = inRoom && lan.State == RoomState.Connected;
         // The engine is busy with a different room, so this room's subtitle names that room
         // instead of a generic hint.
         var otherRoom = lan.State != RoomState.Idle && lan.RoomId != room.Id;
         var hosting = room.Mode == "host";
-        // A guest can't start a host-mode room while its owner is offline. The !mRoom term still
+        // A guest can't start a host-mode room while its owner is offline. The !inRoom term still
         // lets a guest who is already in that LAN switch it off.
-        var hostOffline = hosting && !room.IsOwner && !room.HostOnline && !mRoom;
+        var hostOffline = hosting && !room.IsOwner && !room.HostOnline && !inRoom;
 
-        LanSwitch.IsChecked = mRoom;
+        LanSwitch.IsChecked = inRoom;
         // The switch needs all of these: no call in flight, an active membership, an assigned IP,
         // a reachable host, and your own member row not over the limit. If you have no row at all,
         // the last check passes.
@@ -55,13 +55,13 @@ public partial class RoomsView : UserControl
             && !hostOffline
             && room.Members.FirstOrDefault(m => m.IsMe) is not { OverLimit: true };
         LanLabel.Text = !hosting || !room.IsOwner
-            ? (on ? "LAN ligada" : !mRoom ? "LAN desligada" : "Entrando…")
-            : (on ? "Sala aberta no seu PC" : !mRoom ? "Sala fechada" : "Abrindo…");
+            ? (on ? "LAN ligada" : !inRoom ? "LAN desligada" : "Entrando…")
+            : (on ? "Sala aberta no seu PC" : !inRoom ? "Sala fechada" : "Abrindo…");
         // The pending state takes priority over every engine message.
         LanSub.Text = room.MyState == "pending"
             ? "Esperando o dono aprovar"
             : !on
-                ? (mRoom && lan.Message is { Length: > 0 } m ? m
+                ? (inRoom && lan.Message is { Length: > 0 } m ? m
                     : otherRoom ? "Você está na LAN de " + lan.RoomName
                     : hostOffline ? room.OwnerName + " ainda não abriu a sala"
                     : hosting && room.IsOwner ? "Ligue para os amigos conseguirem entrar"

@@ -18,9 +18,9 @@ namespace BelneNia.Desktop.Views
                 Margin = new Avalonia.Thickness(22, 9, 22, 9)
             };
 
-            var n = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+            var memberCell = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
             // A corner radius of half the 30-pixel size makes the avatar a circle.
-            n.Children.Add(new Border { Width = 30, Height = 30, CornerRadius = new Avalonia.CornerRadius(15),
+            memberCell.Children.Add(new Border { Width = 30, Height = 30, CornerRadius = new Avalonia.CornerRadius(15),
                 [!Border.BackgroundProperty] = new Avalonia.Data.Binding("AvatarBrush"),
                 Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Initial"),
                     FontSize = 12, FontWeight = Avalonia.Media.FontWeight.Bold,
@@ -42,13 +42,13 @@ namespace BelneNia.Desktop.Views
                         Child = new TextBlock { Text = "VOCÊ", Foreground = Res("Muted") } }
                 } }
             } };
-            n.Children.Add(namePanel);
-            row.Children.Add(n);
+            memberCell.Children.Add(namePanel);
+            row.Children.Add(memberCell);
 
-            var code = new TextBlock { FontFamily = Res("MonoFont", Avalonia.Media.FontFamily.Default), FontSize = 12, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-            code.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("IpText"));
-            Grid.SetColumn(code, 1);
-            row.Children.Add(code);
+            var ip = new TextBlock { FontFamily = Res("MonoFont", Avalonia.Media.FontFamily.Default), FontSize = 12, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+            ip.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("IpText"));
+            Grid.SetColumn(ip, 1);
+            row.Children.Add(ip);
 
             var pres = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 7, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
             pres.Children.Add(new Avalonia.Controls.Shapes.Ellipse { Width = 7, Height = 7, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,

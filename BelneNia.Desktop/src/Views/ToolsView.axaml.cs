@@ -235,8 +235,7 @@ public partial class ToolsView : UserControl
         if (valueBrush != null) v.Foreground = valueBrush;
         Grid.SetColumn(v, 1);
         grid.Children.Add(v);
-        var row = new Border { Padding = new Thickness(0, 9), BorderBrush = Res("Line"), BorderThickness = new Thickness(0, 0, 0, 1), Child = grid };
-        return row;
+        return new Border { Padding = new Thickness(0, 9), BorderBrush = Res("Line"), BorderThickness = new Thickness(0, 0, 0, 1), Child = grid };
     }
 
     // ---------- Analyzer ----------
@@ -247,7 +246,7 @@ public partial class ToolsView : UserControl
         Panel.Children.Add(H(BelneNia.Core.I18n.Loc.T("tools.analyzer")));
         Panel.Children.Add(M("Testa gateway, Wi-Fi × cabo, perda, jitter, DNS, MTU e bufferbloat, e dá uma nota de A+ a F."));
 
-        var panel = (Panel)Card();
+        var panel = Card();
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         var grade = new TextBlock { Text = "—", FontSize = 44, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = Res("Faint") };
         grade.Classes.Add("display");
@@ -651,7 +650,7 @@ public partial class ToolsView : UserControl
         Panel.Children.Add(H("Hardware"));
         Panel.Children.Add(M("Uso do processador e memória disponível agora."));
 
-        var card = (Panel)Card();
+        var card = Card();
         var rows = new StackPanel();
         card.Children.Add(rows);
 
