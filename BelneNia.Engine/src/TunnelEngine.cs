@@ -146,7 +146,7 @@ public sealed class TunnelEngine : ITunnelEngine
         if (mtuErr != null) _log($"Aviso: não foi possível ajustar o MTU ({mtuErr}).");
 
         // 3) Inicia a sessão de I/O (4 MB de anel, suficiente para rajadas).
-        _session = Wintun.StartSession(_adapter, 4 * 1024 * 1024);
+        _session = Wintun.StartSession(_adapter, Wintun.RingCapacity);
         if (_session == IntPtr.Zero)
             throw new Win32Exception(Marshal.GetLastWin32Error(), "Falha ao iniciar a sessão Wintun.");
 
@@ -194,13 +194,13 @@ public sealed class TunnelEngine : ITunnelEngine
             if (packet == IntPtr.Zero)
             {
                 var err = Marshal.GetLastWin32Error();
-                if (err == 259) // ERROR_NO_MORE_ITEMS
+                if (err == Wintun.ERROR_NO_MORE_ITEMS)
                 {
                     // false = basta um dos dois eventos sinalizado: o do Wintun (pacote na fila) ou o nosso de encerramento.
-                    if (Kernel32.WaitForMultipleObjects(2, handles, false, uint.MaxValue) != 0) break;
+                    if (Kernel32.WaitForMultipleObjects(2, handles, false, Kernel32.INFINITE) != Kernel32.WAIT_OBJECT_0) break;
                     continue;
                 }
-                if (err == 38) break; // ERROR_HANDLE_EOF: sessão encerrada
+                if (err == Wintun.ERROR_HANDLE_EOF) break; // sessão encerrada
                 _log($"Erro lendo do adaptador: {err}");
                 break;
             }
@@ -224,9 +224,9 @@ public sealed class TunnelEngine : ITunnelEngine
                     // This clamps to what was really read. For example, a header claiming 1500
                     // bytes in a 1400-byte buffer copies 1400. The 65536-byte buffer holds the
                     // largest possible IPv4 packet of 65535 bytes.
-                    var wirePacket = Math.Min(Ipv4.TotalLength(ipPayload), ipPayload.Length);
-                    var frame = _rewriteBuffer.AsSpan(0, wirePacket);
-                    ipPayload[..wirePacket].CopyTo(frame);
+                    var length = Math.Min(Ipv4.TotalLength(ipPayload), ipPayload.Length);
+                    var frame = _rewriteBuffer.AsSpan(0, length);
+                    ipPayload[..length].CopyTo(frame);
                     Ipv4.RewriteAddress(frame, true, link.Info.ClientIp);
                     // When a send fails, the packet is dropped uncounted, and the finally still
                     // releases it.
@@ -301,7 +301,7 @@ public sealed class TunnelEngine : ITunnelEngine
         catch (Exception ex)
         {
             _log($"Captura por processo indisponível ({ex.Message}). Usando só as rotas dos jogos.");
-            ((IDisposable?)_monitor)?.Dispose();
+            _monitor?.Dispose();
             _monitor = null;
         }
     }
@@ -425,8 +425,7 @@ public sealed class TunnelEngine : ITunnelEngine
             lock (_appsLock) learned = slot.Learner?.OnFlow(e);
             if (learned is not { } network)
             {
-                // The 512 in this message is fixed text. It is not read from the learner.
-                if (slot.Learner?.TakeLimitNotice() == true) _log($"{slot.Profile.Name} já tem {512} redes aprendidas nesta conexão; as novas ficam fora do túnel até reconectar.");
+                if (slot.Learner?.TakeLimitNotice() == true) _log($"{slot.Profile.Name} já tem {FlowLearner.MaxLearned} redes aprendidas nesta conexão; as novas ficam fora do túnel até reconectar.");
                 continue;
             }
             try
@@ -600,7 +599,7 @@ public sealed class TunnelEngine : ITunnelEngine
     private static int DestinationPort(ReadOnlySpan<byte> p)
     {
         var proto = Ipv4.Protocol(p);
-        if (proto != 6 && proto != 17) return 0; // TCP/UDP: portas estão logo após o header IP
+        if (proto != Ipv4.ProtoTcp && proto != Ipv4.ProtoUdp) return 0; // TCP/UDP: portas estão logo após o header IP
         var ihl = Ipv4.HeaderLength(p);
         // For example, with a 20-byte header, bytes 22 and 23 hold the destination port. The
         // values 0x01 and 0xBB give 443. A packet too short to hold them yields 0.
@@ -638,7 +637,7 @@ public sealed class TunnelEngine : ITunnelEngine
             // LastIp 0 means nothing has been sent yet, so both address and protocol show as null.
             var last = a.LastIp == 0 ? null
                 : $"{RelayProtocol.ToIPAddress(a.LastIp)}{(a.LastPort > 0 ? $":{a.LastPort}" : "")}";
-            var proto = a.LastIp == 0 ? null : a.LastProto switch { 6 => "TCP", 17 => "UDP", 1 => "ICMP", _ => "IP" };
+            var proto = a.LastIp == 0 ? null : a.LastProto switch { Ipv4.ProtoTcp => "TCP", Ipv4.ProtoUdp => "UDP", Ipv4.ProtoIcmp => "ICMP", _ => "IP" };
             return new AppTraffic(a.Profile.GameId, a.Profile.Name,
                 Interlocked.Read(ref a.BytesUp), Interlocked.Read(ref a.BytesDown),
                 Interlocked.Read(ref a.PacketsUp), Interlocked.Read(ref a.PacketsDown),
@@ -672,7 +671,7 @@ public sealed class TunnelEngine : ITunnelEngine
         if (_monitor != null)
         {
             _monitor.Flow -= OnFlow;
-            ((IDisposable)_monitor).Dispose();
+            _monitor.Dispose();
         }
 
         // Signal before joining, or ReadLoop would stay in its infinite wait. The join gives up
