@@ -99,7 +99,7 @@ internal sealed class EngineWorker : BackgroundService
         // MaxAllowedServerInstances allows several pipe instances at once, one per connecting
         // client.
         return NamedPipeServerStreamAcl.Create(
-            "BelneNia.Engine.v1",
+            EnginePipe.Name,
             PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte,
