@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace BelneNia.Core.Api;
 
-/// <summary>Periodický heartbeat z vynikače.</summary>
-/// <param name="Version">Verze běžícího vynikače.</param>
-/// <param name="StartedAt">Kdy byl vynikač spuštěn.</param>
+/// <summary>Periodický heartbeat z relé.</summary>
+/// <param name="Version">Verze běžícího relé.</param>
+/// <param name="StartedAt">Kdy bylo relé spuštěno.</param>
 /// <param name="Sessions">Aktuální aktivní sessions.</param>
 /// <param name="Probes">Volitelný batch výsledků probu (viz <see cref="ProbeResultDto"/>).
 /// Null = neposílá.</param>
